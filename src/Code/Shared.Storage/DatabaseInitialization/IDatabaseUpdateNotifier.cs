@@ -1,0 +1,8 @@
+namespace Shared.Storage.DatabaseInitialization
+{
+    public interface IDatabaseUpdateNotifier
+    {
+        void UpgradeStarted();
+        void DatabaseInitializationCompleted();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Storage.DatabaseInitialization.Locking
+{
+    public interface IDatabaseLockCurrentProcessNameProvider
+    {
+        string GetCurrentProcessName();
+    }
+}

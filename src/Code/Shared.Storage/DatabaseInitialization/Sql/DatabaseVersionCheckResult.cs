@@ -1,0 +1,9 @@
+namespace Shared.Storage.DatabaseInitialization.Sql
+{
+    public enum DatabaseVersionCheckResult
+    {
+        UpgradeNotNeeded,
+        UpgradeNeeded,
+        IncompatibleVersion
+    }
+}

@@ -1,0 +1,9 @@
+using Shared.Storage.DocumentDb.Sql;
+
+namespace Shared.Storage.DatabaseInitialization.Sql
+{
+    public interface ISqlDatabaseUpdaterProviderFactory
+    {
+        IDatabaseUpdaterProvider Create(SqlConnectionInfo connectionInfo);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Storage
+{
+    public interface ICacheThings
+    {
+        void EnableCache(bool enabled);
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Finkit.ManicTime.Shared.Logging;
+using Newtonsoft.Json;
+using Finkit.ManicTime.Shared.Json;
+
+namespace Shared.Storage.DatabaseInitialization.Locking
+{
+  public class ProcessDatabaseLockProvider : IDatabaseLockProvider
+  {
+    private readonly IDatabaseLockCurrentProcessNameProvider _currentProcessNameProvider;
+
+    public ProcessDatabaseLockProvider(IDatabaseLockCurrentProcessNameProvider currentProcessNameProvider = null)
+    {
+      _currentProcessNameProvider = currentProcessNameProvider;
+    }
+
+    public bool IsLockOwnedByMe(string value)
+    {
+      if (value == null)
+      {
+        return false;
+      }
+      using (var currentProcess = Process.GetCurrentProcess())
+      {
+        return LockBelongsToProcess(CreateDto(value), currentProcess, () => _currentProcessNameProvider?.GetCurrentProcessName());
+      }
+    }
+
+    public Task<bool> IsLockOwnerAliveAsync(string value, CancellationToken cancellationToken = default)
+    {
+      if (value == null)
+      {
+        return Task.FromResult(false);
+      }
+      var databaseLock = CreateDto(value);
+      return Task.FromResult(Process.GetProcesses().Any(
+        p =>
+        {
+          using (p)
+          {
+            return LockBelongsToProcess(databaseLock, p);
+          }
+        }));
+    }
+
+    public string CreateLock()
+    {
+      using (var currentProcess = Process.GetCurrentProcess())
+      {
+        return JsonConvert.SerializeObject(
+          new ProcessDatabaseLockDto
+          {
+            ProcessId = currentProcess.Id,
+            ProcessName = _currentProcessNameProvider?.GetCurrentProcessName() ?? currentProcess.ProcessName
+          },
+          JsonSettings.Default);
+      }
+    }
+
+    private bool LockBelongsToProcess(ProcessDatabaseLockDto databaseLock, Process process, Func<string> getProcessName = null)
+    {
+      try
+      {
+        return process.Id == databaseLock?.ProcessId &&
+          string.Equals(getProcessName?.Invoke() ?? process.ProcessName, databaseLock.ProcessName, StringComparison.OrdinalIgnoreCase);
+      }
+      catch (Exception e)
+      {
+        ApplicationLog.WriteError(e);
+        return false;
+      }
+    }
+
+    private ProcessDatabaseLockDto CreateDto(string value)
+    {
+      return JsonConvert.DeserializeObject<ProcessDatabaseLockDto>(value);
+    }
+  }
+}

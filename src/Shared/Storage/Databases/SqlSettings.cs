@@ -1,0 +1,7 @@
+namespace Shared.Storage.Databases
+{
+	public static class SqlSettings
+	{
+		public static readonly int ParameterBatchSize = 50;
+	}
+}

@@ -1,0 +1,28 @@
+using System;
+using Finkit.ManicTime.Shared;
+
+namespace Shared.Storage.Reporting.ReportQueries.TopGroups
+{
+    public class GetTopGroupsQuery : IDayOfWeekQuery, IHourOfDayQuery
+    {
+        public Date? FromDate { get; }
+        public Date? ToDate { get; }
+        public DayOfWeek[] DaysOfWeek { get; }
+        public int[] HoursOfDay { get; }
+        public int? MaxResultCount { get; }
+
+        public Storage.Reporting.CommonQueries.CommonReportQuery ReportQuery { get; }
+
+        public GetTopGroupsQuery(Date? fromDate, Date? toDate, DayOfWeek[] daysOfWeek, int[] hoursOfDay, int? maxResultCount, Storage.Reporting.CommonQueries.CommonReportQuery reportQuery)
+        {
+            FromDate = fromDate;
+            ToDate = toDate;
+            DaysOfWeek = daysOfWeek;
+            HoursOfDay = hoursOfDay;
+            MaxResultCount = maxResultCount;
+            ReportQuery = reportQuery;
+            this.AssertHourOfDay();
+            this.AssertDaysOfWeek();
+        }
+    }
+}

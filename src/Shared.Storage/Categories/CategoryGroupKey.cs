@@ -1,4 +1,4 @@
-using Finkit.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Helpers;
 
 
 

@@ -1,6 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Shared.Storage.Reporting
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 using Shared.Storage.Timelines.Caching;
 
 namespace Shared.Storage.Reporting

@@ -4,9 +4,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Storage.DocumentDb;
-using Finkit.ManicTime.Shared.AsyncHelpers;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Profiling;
 
 namespace Shared.Storage.Users
 {

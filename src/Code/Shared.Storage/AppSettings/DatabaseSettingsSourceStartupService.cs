@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Shared.Storage.AppSettings
 {

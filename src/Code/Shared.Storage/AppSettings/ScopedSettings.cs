@@ -1,5 +1,5 @@
 using System;
-using Finkit.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Helpers;
 
 namespace Shared.Storage.AppSettings
 {

@@ -1,5 +1,5 @@
 using System;
-using Finkit.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Shared.Storage.AppSettings
 {

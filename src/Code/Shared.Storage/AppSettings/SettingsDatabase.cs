@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.AsyncHelpers;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Profiling;
 using Shared.Storage.DocumentDb;
 
 namespace Shared.Storage.AppSettings

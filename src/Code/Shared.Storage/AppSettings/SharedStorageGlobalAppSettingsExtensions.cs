@@ -1,4 +1,4 @@
-using Finkit.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Shared.Storage.Users;
 
 namespace Shared.Storage.AppSettings

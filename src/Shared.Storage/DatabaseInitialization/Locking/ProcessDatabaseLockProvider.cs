@@ -3,9 +3,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Logging;
 using Newtonsoft.Json;
-using Finkit.ManicTime.Shared.Json;
+using Oblatix.ManicTime.Shared.Json;
 
 namespace Shared.Storage.DatabaseInitialization.Locking
 {

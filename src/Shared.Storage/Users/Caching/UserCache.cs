@@ -6,8 +6,8 @@ using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Storage.Caching;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Profiling;
 
 namespace Shared.Storage.Users.Caching
 {
@@ -91,7 +91,7 @@ namespace Shared.Storage.Users.Caching
 
         public IObservable<CachedValueUpdated<int, ServerUser>> Observe()
         {
-            return _cacheUpdatedSubject.ObserveOn(Finkit.ManicTime.Shared.Schedulers.TaskPool);
+            return _cacheUpdatedSubject.ObserveOn(Oblatix.ManicTime.Shared.Schedulers.TaskPool);
         }
 
         public void Dispose()

@@ -2,7 +2,7 @@ using Shared.Storage.Databases;
 using Shared.Storage.DocumentCaching;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Sequences;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Profiling;
 using System;
 using System.Data;
 using System.Linq;

@@ -8,7 +8,6 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Json;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Tasks;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 

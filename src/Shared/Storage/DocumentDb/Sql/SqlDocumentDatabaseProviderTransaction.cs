@@ -3,7 +3,7 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 using Shared.Storage.Databases;
 using Shared.Storage.Sequences;
 
@@ -100,7 +100,7 @@ namespace Shared.Storage.DocumentDb.Sql
         {
 
             string sql = _documentDatabaseProvider.UpdateTimestampSql(metadata.Timestamp != null);
-            DateTime updatedUtcTime = DateTime.UtcNow;
+            DateTime updatedUtcTime = UtcNow();
             
             DbQueryParameter[] parameters = new[]
             {

@@ -299,9 +299,9 @@ namespace Shared.Storage.DocumentCaching
 
         public IDatabaseConnection Connection { get; }
 
-        public EntityCacheDatabaseConnection(IDatabaseConnection connection, bool disposeConnection)
+        public EntityCacheDatabaseConnection(IDatabaseConnection connection, bool closeWhenComplete)
         {
-            _disposeConnection = disposeConnection;
+            _disposeConnection = closeWhenComplete;
             Connection = connection;
         }
 

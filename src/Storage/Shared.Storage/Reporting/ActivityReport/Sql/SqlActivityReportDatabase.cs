@@ -1,9 +1,7 @@
-using Finkit.ExtensionMethodsOfIQueryable;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Extensions;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Json;
-using Finkit.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Json;
+using Oblatix.ManicTime.Shared.Profiling;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
 using Shared.Storage.Annotations;

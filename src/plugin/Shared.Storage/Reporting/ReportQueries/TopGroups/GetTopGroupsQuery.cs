@@ -1,5 +1,5 @@
 using System;
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 
 namespace Shared.Storage.Reporting.ReportQueries.TopGroups
 {

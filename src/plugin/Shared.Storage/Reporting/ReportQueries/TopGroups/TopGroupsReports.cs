@@ -1,9 +1,9 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Profiling;
-using Finkit.ManicTime.Shared.Tags;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Tags;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.CommonQueries;
 

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Shared.AppSettings
+{
+    public interface IGlobalAppSettingsSnapshot
+    {
+        T Get<T>(string key);
+
+        object Get(string key);
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+using System.Globalization;
+using Newtonsoft.Json.Linq;
+
+namespace Oblatix.ManicTime.Shared
+{
+    public static class ObjectConversionExtensions
+    {
+        public static string AsString(this object v)
+        {
+            return IsNull(v) ? null : Convert.ToString(v, CultureInfo.InvariantCulture);
+        }
+
+        public static int AsInt32(this object v)
+        {
+            return IsNull(v) ? default(int) : Convert.ToInt32(v, CultureInfo.InvariantCulture);
+        }
+
+        public static DateTime AsUtcDateTime(this object v)
+        {
+            if (IsNull(v))
+            {
+                return default(DateTime);
+            }
+
+            return DateTime.SpecifyKind(Convert.ToDateTime(v, CultureInfo.InvariantCulture), DateTimeKind.Utc);
+        }
+
+        public static T To<T>(this object v)
+        {
+            if (IsNull(v))
+            {
+                return default(T);
+            }
+
+            if (v is T t)
+            {
+                return t;
+            }
+
+            return JToken.FromObject(v).ToObject<T>();
+        }
+
+        private static bool IsNull(object v)
+        {
+            return v == null || v is DBNull;
+        }
+    }
+}

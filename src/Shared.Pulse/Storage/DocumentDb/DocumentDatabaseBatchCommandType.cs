@@ -1,0 +1,9 @@
+namespace Shared.Storage.DocumentDb
+{
+    public enum DocumentDatabaseBatchCommandType
+    {
+        Create,
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Storage.DocumentDb
+{
+    public interface IDocumentUpdatable
+    {
+    }
+}

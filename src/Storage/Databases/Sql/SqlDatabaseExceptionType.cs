@@ -1,0 +1,8 @@
+namespace Shared.Storage.Databases.Sql
+{
+	public enum SqlDatabaseExceptionType
+	{
+		Unknown,
+		Constraint
+	}
+}

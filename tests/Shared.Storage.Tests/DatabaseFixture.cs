@@ -1,0 +1,59 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Npgsql;
+using Shared.Storage.DatabaseRegistry;
+using Shared.Storage.Databases.Sql;
+using Shared.Storage.DatabaseVersioning;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.DocumentDb.Sql;
+using Shared.Storage.Sequences;
+using Xunit;
+
+namespace Shared.Storage.Tests
+{
+    /// <summary>A PostgreSQL database of its own, brought up to date by the document updaters, dropped at the end.</summary>
+    public class DatabaseFixture : IAsyncLifetime
+    {
+        public const string ServerConnectionString = "Host=localhost;Port=5432;Username=postgres;Password=postgres";
+
+        public string DatabaseName { get; } = "storage_test_" + Guid.NewGuid().ToString("N");
+        public SqlConnectionInfo ConnectionInfo { get; private set; }
+        public PostgreSqlDatabaseProvider DatabaseProvider { get; } = new PostgreSqlDatabaseProvider();
+        public ISqlDatabase Database { get; private set; }
+        public SqlDocumentDatabase DocumentDatabase { get; } = new SqlDocumentDatabase(new SqlDocumentDatabaseProvider(), new SqlSequence());
+
+        public static ISqlDatabaseVersionUpdater[] CreateDocumentDbVersionUpdaters() => new ISqlDatabaseVersionUpdater[]
+        {
+            new SqlDocumentDbVersionUpdater_1_0_0_0("Key"),
+            new SqlDocumentDbVersionUpdater_1_0_1_0("Key"),
+            new SqlDocumentDbVersionUpdater_1_0_3_0("Key"),
+            new SqlDocumentDbVersionUpdater_1_0_5_0("Key"),
+            new SqlDocumentDbVersionUpdater_1_0_6_0("Key"),
+            new SqlDocumentDbVersionUpdater_1_0_7_0("Key"),
+            new SqlDocumentDbVersionUpdater_1_0_8_0("Key")
+        };
+
+        public async Task InitializeAsync()
+        {
+            await ExecuteOnServerAsync("create database " + DatabaseName);
+            ConnectionInfo = new SqlConnectionInfo(ServerConnectionString + ";Database=" + DatabaseName, null, null);
+            Database = DatabaseProvider.GetDatabase(ConnectionInfo);
+            await new DatabaseRegistryTable().UpgradeAsync(Database, "Document", CreateDocumentDbVersionUpdaters(), CancellationToken.None);
+        }
+
+        public async Task DisposeAsync()
+        {
+            DatabaseProvider.Dispose();
+            await ExecuteOnServerAsync($"drop database if exists {DatabaseName} with (force)");
+        }
+
+        private static async Task ExecuteOnServerAsync(string sql)
+        {
+            await using var connection = new NpgsqlConnection(ServerConnectionString + ";Database=postgres;Pooling=false");
+            await connection.OpenAsync();
+            await using var command = new NpgsqlCommand(sql, connection);
+            await command.ExecuteNonQueryAsync();
+        }
+    }
+}

@@ -47,7 +47,7 @@ namespace Shared.Storage.Host
             Console.WriteLine("Storage stopped.");
         }
 
-        private static ISqlDatabaseVersionUpdater[] CreateDocumentDbVersionUpdaters() => new ISqlDatabaseVersionUpdater[]
+        public static ISqlDatabaseVersionUpdater[] CreateDocumentDbVersionUpdaters() => new ISqlDatabaseVersionUpdater[]
         {
             new SqlDocumentDbVersionUpdater_1_0_0_0("Key"),
             new SqlDocumentDbVersionUpdater_1_0_1_0("Key"),

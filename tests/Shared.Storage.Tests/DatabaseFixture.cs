@@ -4,9 +4,9 @@ using System.Threading.Tasks;
 using Npgsql;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.Databases.Sql;
-using Shared.Storage.DatabaseVersioning;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.DocumentDb.Sql;
+using Shared.Storage.Host;
 using Shared.Storage.Sequences;
 using Xunit;
 
@@ -23,23 +23,12 @@ namespace Shared.Storage.Tests
         public ISqlDatabase Database { get; private set; }
         public SqlDocumentDatabase DocumentDatabase { get; } = new SqlDocumentDatabase(new SqlDocumentDatabaseProvider(), new SqlSequence());
 
-        public static ISqlDatabaseVersionUpdater[] CreateDocumentDbVersionUpdaters() => new ISqlDatabaseVersionUpdater[]
-        {
-            new SqlDocumentDbVersionUpdater_1_0_0_0("Key"),
-            new SqlDocumentDbVersionUpdater_1_0_1_0("Key"),
-            new SqlDocumentDbVersionUpdater_1_0_3_0("Key"),
-            new SqlDocumentDbVersionUpdater_1_0_5_0("Key"),
-            new SqlDocumentDbVersionUpdater_1_0_6_0("Key"),
-            new SqlDocumentDbVersionUpdater_1_0_7_0("Key"),
-            new SqlDocumentDbVersionUpdater_1_0_8_0("Key")
-        };
-
         public async Task InitializeAsync()
         {
             await ExecuteOnServerAsync("create database " + DatabaseName);
             ConnectionInfo = new SqlConnectionInfo(ServerConnectionString + ";Database=" + DatabaseName, null, null);
             Database = DatabaseProvider.GetDatabase(ConnectionInfo);
-            await new DatabaseRegistryTable().UpgradeAsync(Database, "Document", CreateDocumentDbVersionUpdaters(), CancellationToken.None);
+            await new DatabaseRegistryTable().UpgradeAsync(Database, "Document", Program.CreateDocumentDbVersionUpdaters(), CancellationToken.None);
         }
 
         public async Task DisposeAsync()

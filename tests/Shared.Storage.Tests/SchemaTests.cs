@@ -7,6 +7,7 @@ using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.Databases;
 using Shared.Storage.DatabaseVersioning;
+using Shared.Storage.Host;
 using Xunit;
 
 namespace Shared.Storage.Tests
@@ -24,7 +25,7 @@ namespace Shared.Storage.Tests
         [Fact]
         public void VersionCheckAnswersUpgradeNotNeededOrIncompatible()
         {
-            var updaters = DatabaseFixture.CreateDocumentDbVersionUpdaters();
+            var updaters = Program.CreateDocumentDbVersionUpdaters();
             DatabaseVersionRow Row(string version) => new DatabaseVersionRow("Document", Version.Parse(version));
             DatabaseLastUseRow LastUse(string version) => new DatabaseLastUseRow(new DatabaseLastUseDetails(version));
 
@@ -42,7 +43,7 @@ namespace Shared.Storage.Tests
         public async Task UpgradedDatabaseIsLeftAsItIs()
         {
             var registry = new DatabaseRegistryTable();
-            var row = await registry.UpgradeAsync(_fixture.Database, "Document", DatabaseFixture.CreateDocumentDbVersionUpdaters(), None);
+            var row = await registry.UpgradeAsync(_fixture.Database, "Document", Program.CreateDocumentDbVersionUpdaters(), None);
             Assert.Equal(new Version(1, 0, 8, 0), row.Version);
             using var connection = await _fixture.Database.OpenConnectionAsync(None);
             Assert.Equal(7, (await connection.ExecuteScalarAsync("select count(*) from DatabaseVersion", None)).AsInt32());
@@ -58,7 +59,7 @@ namespace Shared.Storage.Tests
                 "('Category', '1', 'Work', '2026-01-01', '{\"name\":\"Work\"}'), ('Category', '2', 'WORK', '2026-02-01', '{\"name\":\"WORK\"}'), " +
                 "('CategoryGroup', 'g', 'g', '2026-01-01', '{}'), ('Settings', 'database', 's', '2026-01-01', '{\"password\":\"secret\",\"name\":\"main\"}')", None);
             await transaction.ExecuteNonQueryAsync("update Document set IndexValue = '1' where DocumentType = 'CategoryGroup'", None);
-            foreach (var updater in DatabaseFixture.CreateDocumentDbVersionUpdaters())
+            foreach (var updater in Program.CreateDocumentDbVersionUpdaters())
                 updater.Patch(transaction, "Document");
 
             Assert.Equal(new[] { "2", "WORK", "{\"name\":\"WORK\"}" },

@@ -42,7 +42,7 @@ namespace Shared.Storage.DatabaseRegistry
             return latestVersionRow;
         }
 
-        public DatabaseVersionRow GetLatestVersionRow(IDatabaseQueryable queryable, string databaseName)
+        private DatabaseVersionRow GetLatestVersionRow(IDatabaseQueryable queryable, string databaseName)
         {
             var version = queryable
                 .EnumerateValues("select Version from DatabaseVersion where DatabaseName = @DatabaseName", DbQueryParameter.Create("DatabaseName", databaseName))
@@ -51,7 +51,7 @@ namespace Shared.Storage.DatabaseRegistry
             return version == null ? null : new DatabaseVersionRow(databaseName, version);
         }
 
-        public DatabaseVersionRow SetDatabaseVersion(IDatabaseQueryable queryable, string databaseName, Version version, string description = null, string details = null)
+        private DatabaseVersionRow SetDatabaseVersion(IDatabaseQueryable queryable, string databaseName, Version version, string description = null, string details = null)
         {
             queryable.ExecuteNonQueryAsync(
                 "insert into DatabaseVersion (DatabaseName, Version, UpdatedUtcTime) values (@DatabaseName, @Version, @UpdatedUtcTime)",

@@ -7,9 +7,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DatabaseVersioning;
-using Shared.Storage.DocumentDb;
 using Shared.Storage.DocumentDb.Sql;
-using Shared.Storage.Sequences;
 
 namespace Shared.Storage.Host
 {
@@ -26,13 +24,14 @@ namespace Shared.Storage.Host
             var database = databaseProvider.GetDatabase(connectionInfo);
             await new DatabaseRegistryTable().UpgradeAsync(database, "Document", CreateDocumentDbVersionUpdaters(), CancellationToken.None).ConfigureAwait(false);
 
-            var documentDatabase = new SqlDocumentDatabase(new SqlDocumentDatabaseProvider(), new SqlSequence());
-            var documentDatabaseFactory = new DocumentDatabaseWithCachingFactory(documentDatabase, databaseProvider, connectionInfo);
+            var storage = new StorageServices(appSettings, databaseProvider, connectionInfo);
 
             using (var connection = await database.OpenConnectionAsync(CancellationToken.None).ConfigureAwait(false))
             {
                 Console.WriteLine(await connection.ExecuteScalarAsync(databaseProvider.GetServerInfoSql(), CancellationToken.None).ConfigureAwait(false));
             }
+            var environment = await storage.StartAsync(CancellationToken.None).ConfigureAwait(false);
+            Console.WriteLine($"Environment {environment.Environment.EnvironmentId} recorded as {environment.GetDisplayName()}; {storage.StartupServices.Length} services started.");
             Console.WriteLine("Storage ready. Press Ctrl+C to stop.");
 
             var stopped = new TaskCompletionSource();
@@ -43,6 +42,7 @@ namespace Shared.Storage.Host
             };
             await stopped.Task.ConfigureAwait(false);
 
+            await storage.StopAsync(CancellationToken.None).ConfigureAwait(false);
             await databaseProvider.CloseConnectionPoolAsync(CancellationToken.None).ConfigureAwait(false);
             Console.WriteLine("Storage stopped.");
         }

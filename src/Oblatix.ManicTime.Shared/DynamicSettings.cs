@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Shared.Json;
 
 namespace Oblatix.ManicTime.Shared
 {
@@ -25,6 +27,39 @@ namespace Oblatix.ManicTime.Shared
             var copy = (JObject)_root.DeepClone();
             copy.Remove(key);
             return new DynamicSettings(copy);
+        }
+
+        /// <summary>A copy with the value at a dotted key, its missing parents made.</summary>
+        public DynamicSettings Set(string key, object value)
+        {
+            var copy = (JObject)_root.DeepClone();
+            var parts = key.Split('.');
+            var parent = parts.Take(parts.Length - 1).Aggregate(copy, (o, part) => o[part] as JObject ?? (JObject)(o[part] = new JObject()));
+            parent[parts.Last()] = value == null ? JValue.CreateNull() : JToken.FromObject(value, JsonSerializer.Create(JsonSettings.Default));
+            return new DynamicSettings(copy);
+        }
+
+        /// <summary>A copy with the other settings laid over these.</summary>
+        public DynamicSettings Merge(DynamicSettings other)
+        {
+            var copy = (JObject)_root.DeepClone();
+            copy.Merge(other._root, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+            return new DynamicSettings(copy);
+        }
+
+        public IEnumerable<string> GetAllRootKeys()
+        {
+            return _root.Properties().Select(p => p.Name).ToArray();
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is DynamicSettings other && JToken.DeepEquals(_root, other._root);
+        }
+
+        public override int GetHashCode()
+        {
+            return new JTokenEqualityComparer().GetHashCode(_root);
         }
 
         public string Serialize()

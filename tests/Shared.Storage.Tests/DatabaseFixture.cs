@@ -2,6 +2,8 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Npgsql;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb;
@@ -29,6 +31,12 @@ namespace Shared.Storage.Tests
             ConnectionInfo = new SqlConnectionInfo(ServerConnectionString + ";Database=" + DatabaseName, null, null);
             Database = DatabaseProvider.GetDatabase(ConnectionInfo);
             await new DatabaseRegistryTable().UpgradeAsync(Database, "Document", Program.CreateDocumentDbVersionUpdaters(), CancellationToken.None);
+        }
+
+        /// <summary>The host's stores and services on this database, with app settings of their own.</summary>
+        public StorageServices CreateStorage(string settingsJson = "{}")
+        {
+            return new StorageServices(new GlobalAppSettings(new DynamicSettings(settingsJson)), DatabaseProvider, ConnectionInfo);
         }
 
         public async Task DisposeAsync()

@@ -5,5 +5,7 @@ namespace Oblatix.ManicTime.Shared.AppSettings
         T Get<T>(string key);
 
         object Get(string key);
+
+        T[] GetArray<T>(string key);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Oblatix.ManicTime.Shared.Helpers
 {
@@ -30,6 +31,13 @@ namespace Oblatix.ManicTime.Shared.Helpers
             {
                 yield return batch.ToArray();
             }
+        }
+
+        public static bool IsEquivalentTo<T>(this IEnumerable<T> first, IEnumerable<T> second)
+        {
+            var firstItems = first.ToList();
+            var secondItems = second.ToList();
+            return firstItems.Count == secondItems.Count && firstItems.All(secondItems.Remove);
         }
 
         public static IEnumerable<T> AppendItem<T>(this IEnumerable<T> source, params T[] items)

@@ -1,3 +1,5 @@
+using System;
+
 namespace Oblatix.ManicTime.Shared.Helpers
 {
     public static class StringExtensions
@@ -10,6 +12,26 @@ namespace Oblatix.ManicTime.Shared.Helpers
             }
 
             return char.ToLowerInvariant(s[0]) + s.Substring(1);
+        }
+
+        public static Tuple<string, string> SplitFirst(this string s, string separator)
+        {
+            return Split(s, s.IndexOf(separator, StringComparison.Ordinal), separator);
+        }
+
+        public static Tuple<string, string> SplitLast(this string s, string separator)
+        {
+            return Split(s, s.LastIndexOf(separator, StringComparison.Ordinal), separator);
+        }
+
+        public static bool EqualsIgnoringCase(this string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static Tuple<string, string> Split(string s, int index, string separator)
+        {
+            return index < 0 ? Tuple.Create(s, "") : Tuple.Create(s.Substring(0, index), s.Substring(index + separator.Length));
         }
     }
 }

@@ -29,6 +29,12 @@ namespace Oblatix.ManicTime.Shared.Profiling
             });
         }
 
+        public static IDisposable NewTask(string name)
+        {
+            CurrentScope.Value = null;
+            return Task(name);
+        }
+
         public static void Info(string name, string value = null)
         {
             var scope = CurrentScope.Value;

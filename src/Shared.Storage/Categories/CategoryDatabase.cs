@@ -208,7 +208,7 @@ namespace Shared.Storage.Categories
       {
         var existingGroups = await GetCategoryGroupsAsync(groups.Select(g => g.CategoryGroupKey).ToArray(), cancellationToken).ConfigureAwait(false);
         var existingGroupsByGroupKeys = existingGroups.ToDictionary(g => g.CategoryGroupKey);
-        var groupsToSave = groups.Where(g => existingGroupsByGroupKeys.ContainsKey(g.CategoryGroupKey)).ToArray();
+        var groupsToSave = groups.Where(g => existingGroupsByGroupKeys.ContainsKey(g.CategoryGroupKey)).Select(g => new CategoryGroup(g.CategoryId, g.CategoryGroupKey, g.Key, g.Name, g.GroupType, existingGroupsByGroupKeys[g.CategoryGroupKey].Timestamp, g.UpdatedUtcTime)).ToArray();
         var newGroups = groups.Where(g => !existingGroupsByGroupKeys.ContainsKey(g.CategoryGroupKey)).ToArray();
 
         foreach (var groupToSave in groupsToSave)

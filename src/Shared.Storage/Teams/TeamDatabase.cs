@@ -60,7 +60,7 @@ namespace Shared.Storage.Teams
 					}
 					else
 					{
-						teamBefore = team;
+						teamBefore = await _documentDatabase.GetSingleAsync(team.TeamId, cancellationToken).ConfigureAwait(false);
 						savedTeam = await _documentDatabase.UpdateAsync(team, cancellationToken).ConfigureAwait(false);
 					}
 				}

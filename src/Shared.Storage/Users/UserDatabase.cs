@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
@@ -26,12 +27,12 @@ namespace Shared.Storage.Users
             var documentConfiguration = DocumentConfiguration
                 .Create<ServerUser>()
                 .SetDocumentType("User")
-                .SetId(u => u.UserId, generated: false)
+                .SetId(u => u.UserId, autoIncrement: false)
                 
                 .SetComputedKey(u => UserTypeAndKey.Format(u.UserType, u.UserKey))
                 .SetComputedTimestamp(u => u.Timestamp?.Format(), t => RandomSequence.Parse(t).Next().Format())
 
-                .SetUpdatedUtcTime(u => u.UpdatedUtcTime, generated: false)
+                .SetUpdatedUtcTime(u => u.UpdatedUtcTime, autoInitialize: false)
 
                 .SetUpdateDocumentMetadata((u, dm) =>
                 {
@@ -63,14 +64,14 @@ namespace Shared.Storage.Users
                 documentDatabaseFactory.Create(
                     DocumentDatabaseWithCachingConfiguration.Create(
                         documentConfiguration: documentConfiguration,
-                        documentBuilder: (ServerUser d) => d,
-                        typeToDocumentId: Convert.ToInt32,
-                        documentToApplicationType: (ServerUser e) => e,
-                        documentIdToString: Convert.ToString,
-                        getApplicationId: (ServerUser e) => e.UserId,
-                        documentToApplicationTimestamp: (ServerUser e) => e.Timestamp,
-                        getApplicationUpdatedUtcTime: (ServerUser e) => e.UpdatedUtcTime,
-                        allCacheExpiryTimeout: TimeSpan.FromMinutes(5)));
+                        createEntity: (ServerUser d) => d,
+                        createEntityId: Convert.ToInt32,
+                        createDocument: (ServerUser e) => e,
+                        createDocumentId: Convert.ToString,
+                        getEntityId: (ServerUser e) => e.UserId,
+                        getEntityTimestamp: (ServerUser e) => e.Timestamp,
+                        getEntityUpdatedUtcTime: (ServerUser e) => e.UpdatedUtcTime,
+                        maxCacheAge: TimeSpan.FromMinutes(5)));
         }
 
         public async Task<ServerUser[]> GetAsync(
@@ -81,7 +82,7 @@ namespace Shared.Storage.Users
 
             using (Profiler.Task("UserDatabase.Get"))
             {
-                var users = query.UserIds?.Length <= 100 ?
+                IEnumerable<ServerUser> users = query.UserIds?.Length <= 100 ?
                     await _documentDatabase.GetAsync(query.UserIds, cancellationToken).ConfigureAwait(false) :
                     await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 

@@ -11,4 +11,13 @@ namespace Shared.Storage.DocumentDb
             Type = type;
         }
     }
+
+    public static class DocumentDatabaseBatchCommand
+    {
+        public static DocumentDatabaseBatchCommand<TEntity> Create<TEntity>(TEntity entity) => new DocumentDatabaseBatchCommand<TEntity>(entity, DocumentDatabaseBatchCommandType.Create);
+
+        public static DocumentDatabaseBatchCommand<TEntity> Update<TEntity>(TEntity entity) => new DocumentDatabaseBatchCommand<TEntity>(entity, DocumentDatabaseBatchCommandType.Update);
+
+        public static DocumentDatabaseBatchCommand<TEntity> Delete<TEntity>(TEntity entity) => new DocumentDatabaseBatchCommand<TEntity>(entity, DocumentDatabaseBatchCommandType.Delete);
+    }
 }

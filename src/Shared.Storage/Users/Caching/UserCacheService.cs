@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Shared.Storage.Users.Caching
@@ -26,6 +27,29 @@ namespace Shared.Storage.Users.Caching
         {
             _cancellationTokenSource.Cancel();
             return Task.WhenAny(_refreshTask, Task.Delay(TimeSpan.FromMinutes(1), cancellationToken));
+        }
+
+        private async Task StartRefreshingAsync(CancellationToken cancellationToken)
+        {
+            try
+            {
+                while (true)
+                {
+                    try
+                    {
+                        await _userCache.RefreshCacheIfStaleAsync(TimeSpan.FromMinutes(5), cancellationToken).ConfigureAwait(false);
+                    }
+                    catch (Exception e) when (!cancellationToken.IsCancellationRequested)
+                    {
+                        ApplicationLog.WriteError(e);
+                    }
+
+                    await Task.Delay(TimeSpan.FromMinutes(1), cancellationToken).ConfigureAwait(false);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
         }
     }
 }

@@ -40,15 +40,15 @@ namespace Shared.Storage.Timelines.Diagnostics
 
             _documentDatabase = documentDatabaseFactory.Create(DocumentDatabaseWithCachingConfiguration.Create
             (
-                configuration: configuration,
-                createModel: d => d.CreateTimelineEnvironment(),
-                convertIdToKey: did => did,
+                documentConfiguration: configuration,
+                createEntity: d => d.CreateTimelineEnvironment(),
+                createEntityId: did => did,
                 createDocument: TimelineEnvironmentDocument.CreateFrom,
-                convertModelIdToDocumentId: eid => eid,
-                getModelId: e => e.Environment.EnvironmentId,
-                getModelTimestamp: e => e.Timestamp,
-                getModelUpdatedUtcTime: e => e.UpdatedUtcTime,
-                cachedItemLifetime: TimeSpan.FromMinutes(5)
+                createDocumentId: eid => eid,
+                getEntityId: e => e.Environment.EnvironmentId,
+                getEntityTimestamp: e => e.Timestamp,
+                getEntityUpdatedUtcTime: e => e.UpdatedUtcTime,
+                maxCacheAge: TimeSpan.FromMinutes(5)
             ));
         }
 

@@ -36,7 +36,7 @@ namespace Shared.Storage.Timelines.Diagnostics
             _environmentDeviceName = _appSettings.GetSnapshot().Get<string>("environment.deviceName");
             _appSettingsSubscription = ((IObservable<IGlobalAppSettingsSnapshot>)_appSettings).Subscribe(OnAppSettingsChanged);
             UpdateTimelineEnvironmentAsync(_cancellationTokenSource.Token);
-            return Task.FromResult(StartupServiceStartResult.Success);
+            return Task.FromResult(StartupServiceStartResult.Started);
         }
 
         public Task StopAsync(CancellationToken cancellationToken)

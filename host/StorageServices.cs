@@ -1,0 +1,102 @@
+using System.Linq;
+using System.Reactive.Subjects;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DeviceInformation;
+using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.SystemInformation;
+using Shared.Storage.AppSettings;
+using Shared.Storage.Categories;
+using Shared.Storage.Categories.Caching;
+using Shared.Storage.Databases.Sql;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.DocumentDb.Sql;
+using Shared.Storage.Sequences;
+using Shared.Storage.Teams;
+using Shared.Storage.Teams.Caching;
+using Shared.Storage.Timelines.Diagnostics;
+using Shared.Storage.Timelines.Diagnostics.Caching;
+using Shared.Storage.Users;
+using Shared.Storage.Users.Caching;
+
+namespace Shared.Storage.Host
+{
+    /// <summary>The stores, caches and services of one storage database, joined as the host runs them.</summary>
+    public class StorageServices
+    {
+        public GlobalAppSettings AppSettings { get; }
+        public DocumentDatabaseWithCachingFactory DocumentDatabaseFactory { get; }
+        public SettingsDatabase SettingsDatabase { get; }
+        public DatabaseSettingsSource DatabaseSettingsSource { get; }
+        public UserDatabase UserDatabase { get; }
+        public UserCache UserCache { get; }
+        public TeamDatabase TeamDatabase { get; }
+        public TeamCache TeamCache { get; }
+        public CategoryDatabase CategoryDatabase { get; }
+        public CategoryCache CategoryCache { get; }
+        public CategoryGroupCache CategoryGroupCache { get; }
+        public TimelineEnvironmentDatabase TimelineEnvironmentDatabase { get; }
+        public TimelineEnvironmentCache TimelineEnvironmentCache { get; }
+        public IDeviceInfoReader DeviceInfoReader { get; }
+        public IStartupService[] StartupServices { get; }
+
+        public StorageServices(GlobalAppSettings appSettings, ISqlDatabaseProvider databaseProvider, SqlConnectionInfo connectionInfo)
+        {
+            var userSaved = new Subject<UserSaved>();
+            var teamSaved = new Subject<TeamSaved>();
+            var categorySaved = new Subject<CategorySaved>();
+            var categoryGroupSaved = new Subject<CategoryGroupSaved>();
+
+            AppSettings = appSettings;
+            DocumentDatabaseFactory = new DocumentDatabaseWithCachingFactory(
+                new SqlDocumentDatabase(new SqlDocumentDatabaseProvider(), new SqlSequence()), databaseProvider, connectionInfo);
+            SettingsDatabase = new SettingsDatabase(DocumentDatabaseFactory);
+            DatabaseSettingsSource = new DatabaseSettingsSource(SettingsDatabase);
+            UserDatabase = new UserDatabase(DocumentDatabaseFactory, userSaved);
+            UserCache = new UserCache(UserDatabase, userSaved);
+            TeamDatabase = new TeamDatabase(DocumentDatabaseFactory, teamSaved);
+            TeamCache = new TeamCache(TeamDatabase, teamSaved);
+            CategoryDatabase = new CategoryDatabase(DocumentDatabaseFactory, categorySaved, categoryGroupSaved);
+            CategoryCache = new CategoryCache(CategoryDatabase, categorySaved);
+            CategoryGroupCache = new CategoryGroupCache(CategoryDatabase, categoryGroupSaved);
+            TimelineEnvironmentDatabase = new TimelineEnvironmentDatabase(DocumentDatabaseFactory);
+            TimelineEnvironmentCache = new TimelineEnvironmentCache(TimelineEnvironmentDatabase);
+            DeviceInfoReader = new DeviceInfoReader(appSettings);
+            StartupServices = new IStartupService[]
+            {
+                new DatabaseSettingsSourceStartupService(appSettings, DatabaseSettingsSource),
+                new UserCacheService(UserCache),
+                new TimelineEnvironmentUpdaterService(TimelineEnvironmentDatabase, DeviceInfoReader, appSettings)
+            };
+        }
+
+        /// <summary>Loads the database settings into the app settings, records this machine's environment, fills the caches and starts the other services.</summary>
+        public async Task<TimelineEnvironment> StartAsync(CancellationToken cancellationToken)
+        {
+            await StartupServices[0].StartAsync(cancellationToken).ConfigureAwait(false);
+            var deviceInfo = await DeviceInfoReader.GetDeviceInfoAsync(cancellationToken).ConfigureAwait(false);
+            var environment = await TimelineEnvironmentDatabase.CreateOrUpdateSystemEnvironmentAsync(
+                SystemEnvironment.CreateCurrent(SystemInfo.Current, deviceInfo), cancellationToken).ConfigureAwait(false);
+            await Task.WhenAll(
+                TeamCache.RefreshAsync(cancellationToken),
+                CategoryCache.RefreshAsync(cancellationToken),
+                CategoryGroupCache.RefreshAsync(cancellationToken),
+                TimelineEnvironmentCache.RefreshAsync(cancellationToken)).ConfigureAwait(false);
+            foreach (var service in StartupServices.Skip(1))
+            {
+                await service.StartAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            return environment;
+        }
+
+        public async Task StopAsync(CancellationToken cancellationToken)
+        {
+            foreach (var service in StartupServices.Reverse())
+            {
+                await service.StopAsync(cancellationToken).ConfigureAwait(false);
+            }
+        }
+    }
+}

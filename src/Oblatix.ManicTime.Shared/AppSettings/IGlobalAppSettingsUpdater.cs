@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.AppSettings
+{
+    public interface IGlobalAppSettingsUpdater
+    {
+        void Update(string key, object value, bool save);
+    }
+}

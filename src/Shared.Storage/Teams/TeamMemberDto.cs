@@ -1,0 +1,8 @@
+namespace Shared.Storage.Teams
+{
+	public class TeamMemberDto
+	{
+		public int MemberId { get; set; }
+		public string DeviceName { get; set; }
+	}
+}

@@ -114,7 +114,7 @@ namespace Shared.Storage.Tests
         }
 
         [Fact]
-        public void IdentitiesAreReadFromKeysClaimsAndHeaders()
+        public async Task IdentitiesAreReadFromKeysClaimsAndHeaders()
         {
             var key = UserTypeAndKey.Parse("Test/a/b");
             Assert.Equal(("Test", "a/b", "Test/a/b"), (key.UserType, key.UserKey, key.Format()));
@@ -125,7 +125,7 @@ namespace Shared.Storage.Tests
 
             var testUser = TestUser.CreateFromWebRequestHeaderValue("k, user , Name");
             Assert.Equal(("k", "user", "Test"), (testUser.UserKey, testUser.Username, testUser.UserType));
-            Assert.Equal("Name", testUser.GetUserDetailsAsync(TimeSpan.Zero, None).Result.Name);
+            Assert.Equal("Name", (await testUser.GetUserDetailsAsync(TimeSpan.Zero, None)).Name);
             Assert.Null(TestUser.CreateFromWebRequestHeaderValue(""));
 
             var shortcut = TagShortcut.ToTagKeyShortcut(new TagShortcut { Tags = new[] { "a", ":billable", "b" }, Key = '1' });

@@ -16,6 +16,12 @@ namespace Oblatix.ManicTime.Shared
             return IsNull(v) ? default(int) : Convert.ToInt32(v, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>Null for null or DBNull; otherwise a boolean, a number (non-zero is true) or "True"/"False".</summary>
+        public static bool? AsNullableBoolean(this object v)
+        {
+            return IsNull(v) ? (bool?)null : Convert.ToBoolean(v, CultureInfo.InvariantCulture);
+        }
+
         public static DateTime AsUtcDateTime(this object v)
         {
             if (IsNull(v))

@@ -48,7 +48,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 		{
 			_timer?.Start();
 
-			return Task.FromResult(StartupServiceStartResult.Stop);
+			return Task.FromResult(StartupServiceStartResult.Started);
 		}
 
 		public async Task StopAsync(CancellationToken cancellationToken)

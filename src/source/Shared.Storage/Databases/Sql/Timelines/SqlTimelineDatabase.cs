@@ -1652,7 +1652,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 
                 return changeLogsByTimeline.Keys
                     .Where(t => timelineLastUpdateByTimelineKey.ContainsKey(t.TimelineKey))
-                    .Select(t => t.CreatTimeline(
+                    .Select(t => t.CreateTimeline(
                         deviceUpdateStateByTimelineKey.GetValueOrDefault(t.TimelineKey),
                         timelineLastUpdateByTimelineKey[t.TimelineKey],
                         changeLogs,

@@ -38,7 +38,7 @@ namespace Shared.Storage.Timelines
         public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
         {
             _timer?.Start();
-            return Task.FromResult(StartupServiceStartResult.Ok);
+            return Task.FromResult(StartupServiceStartResult.Started);
         }
 
         public async Task StopAsync(CancellationToken cancellationToken)

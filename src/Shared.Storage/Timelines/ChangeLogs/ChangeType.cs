@@ -1,0 +1,9 @@
+namespace Shared.Storage.Timelines.ChangeLogs
+{
+    public enum ChangeType
+    {
+        Create,
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Storage.Timelines
+{
+    public enum TimelineUpdateProtocol
+    {
+        Activities,
+        Changes
+    }
+}

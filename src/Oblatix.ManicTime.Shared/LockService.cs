@@ -19,7 +19,6 @@ namespace Oblatix.ManicTime.Shared
 
         public Task<IDisposable> LockSingleAsync(string key, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            AssertValidTimeout(timeout);
             return LockAsync(key, timeout, cancellationToken);
         }
 
@@ -29,7 +28,6 @@ namespace Oblatix.ManicTime.Shared
         /// </summary>
         public async Task<IDisposable> LockManyAsync(string[] keys, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            AssertValidTimeout(timeout);
             var orderedKeys = keys.Distinct(StringComparer.Ordinal).OrderBy(k => k, StringComparer.Ordinal).ToArray();
             var stopwatch = Stopwatch.StartNew();
             var heldLocks = new List<IDisposable>(orderedKeys.Length);
@@ -129,14 +127,6 @@ namespace Oblatix.ManicTime.Shared
             for (var i = heldLocks.Count - 1; i >= 0; i--)
             {
                 heldLocks[i].Dispose();
-            }
-        }
-
-        private static void AssertValidTimeout(TimeSpan timeout)
-        {
-            if (timeout < TimeSpan.Zero && timeout != Timeout.InfiniteTimeSpan)
-            {
-                throw new ArgumentOutOfRangeException(nameof(timeout), timeout, "The timeout must not be negative, except for an infinite timeout.");
             }
         }
 

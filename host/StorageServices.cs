@@ -10,13 +10,17 @@ using Shared.Storage.AppSettings;
 using Shared.Storage.Categories;
 using Shared.Storage.Categories.Caching;
 using Shared.Storage.Databases.Sql;
+using Shared.Storage.Databases.Sql.Timelines;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Sequences;
 using Shared.Storage.Teams;
 using Shared.Storage.Teams.Caching;
+using Shared.Storage.Timelines;
+using Shared.Storage.Timelines.Caching;
 using Shared.Storage.Timelines.Diagnostics;
 using Shared.Storage.Timelines.Diagnostics.Caching;
+using Shared.Storage.Timelines.Locking;
 using Shared.Storage.Users;
 using Shared.Storage.Users.Caching;
 
@@ -38,6 +42,11 @@ namespace Shared.Storage.Host
         public CategoryGroupCache CategoryGroupCache { get; }
         public TimelineEnvironmentDatabase TimelineEnvironmentDatabase { get; }
         public TimelineEnvironmentCache TimelineEnvironmentCache { get; }
+        public ChangeLogCache ChangeLogCache { get; }
+        public SqlTimelineDatabase TimelineDatabase { get; }
+        public TimelineService TimelineService { get; }
+        public TimelineCache TimelineCache { get; }
+        public TimelineLockService TimelineLockService { get; }
         public IDeviceInfoReader DeviceInfoReader { get; }
         public IStartupService[] StartupServices { get; }
 
@@ -48,9 +57,10 @@ namespace Shared.Storage.Host
             var categorySaved = new Subject<CategorySaved>();
             var categoryGroupSaved = new Subject<CategoryGroupSaved>();
 
+            var documentDatabase = new SqlDocumentDatabase(new SqlDocumentDatabaseProvider(), new SqlSequence());
+
             AppSettings = appSettings;
-            DocumentDatabaseFactory = new DocumentDatabaseWithCachingFactory(
-                new SqlDocumentDatabase(new SqlDocumentDatabaseProvider(), new SqlSequence()), databaseProvider, connectionInfo);
+            DocumentDatabaseFactory = new DocumentDatabaseWithCachingFactory(documentDatabase, databaseProvider, connectionInfo);
             SettingsDatabase = new SettingsDatabase(DocumentDatabaseFactory);
             DatabaseSettingsSource = new DatabaseSettingsSource(SettingsDatabase);
             UserDatabase = new UserDatabase(DocumentDatabaseFactory, userSaved);
@@ -62,12 +72,21 @@ namespace Shared.Storage.Host
             CategoryGroupCache = new CategoryGroupCache(CategoryDatabase, categoryGroupSaved);
             TimelineEnvironmentDatabase = new TimelineEnvironmentDatabase(DocumentDatabaseFactory);
             TimelineEnvironmentCache = new TimelineEnvironmentCache(TimelineEnvironmentDatabase);
+            ChangeLogCache = new ChangeLogCache();
+            TimelineDatabase = new SqlTimelineDatabase(appSettings.GetSnapshot(), databaseProvider, new PostgreSqlTimelineDatabaseProvider(connectionInfo),
+                documentDatabase, ChangeLogCache, new SqlSequence());
+            TimelineService = new TimelineService(TimelineDatabase);
+            TimelineCache = new TimelineCache(TimelineDatabase);
+            TimelineLockService = new TimelineLockService(TimelineService);
             DeviceInfoReader = new DeviceInfoReader(appSettings);
             StartupServices = new IStartupService[]
             {
                 new DatabaseSettingsSourceStartupService(appSettings, DatabaseSettingsSource),
                 new UserCacheService(UserCache),
-                new TimelineEnvironmentUpdaterService(TimelineEnvironmentDatabase, DeviceInfoReader, appSettings)
+                new TimelineEnvironmentUpdaterService(TimelineEnvironmentDatabase, DeviceInfoReader, appSettings),
+                TimelineCache,
+                new ChangeLogCacheGarbageCollectorService(appSettings.GetSnapshot(), TimelineDatabase, ChangeLogCache),
+                new TimelineGarbageCollectorService(appSettings, TimelineService, TimelineLockService)
             };
         }
 

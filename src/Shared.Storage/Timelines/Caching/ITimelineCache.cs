@@ -1,0 +1,8 @@
+namespace Shared.Storage.Timelines.Caching
+{
+    public interface ITimelineCache
+    {
+        Timeline[] Timelines { get; }
+        Timeline Get(string timelineKey);
+    }
+}

@@ -8,6 +8,7 @@ using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DatabaseVersioning;
 using Shared.Storage.DocumentDb.Sql;
+using Shared.Storage.Reporting.ActivityReport.Sql;
 
 namespace Shared.Storage.Host
 {
@@ -23,6 +24,7 @@ namespace Shared.Storage.Host
             using var databaseProvider = new PostgreSqlDatabaseProvider();
             var database = databaseProvider.GetDatabase(connectionInfo);
             await new DatabaseRegistryTable().UpgradeAsync(database, "Document", CreateDocumentDbVersionUpdaters(), CancellationToken.None).ConfigureAwait(false);
+            await new DatabaseRegistryTable().UpgradeAsync(database, "Report", CreateReportDbVersionUpdaters(), CancellationToken.None).ConfigureAwait(false);
 
             var storage = new StorageServices(appSettings, databaseProvider, connectionInfo);
 
@@ -56,6 +58,11 @@ namespace Shared.Storage.Host
             new SqlDocumentDbVersionUpdater_1_0_6_0("Key"),
             new SqlDocumentDbVersionUpdater_1_0_7_0("Key"),
             new SqlDocumentDbVersionUpdater_1_0_8_0("Key")
+        };
+
+        public static ISqlDatabaseVersionUpdater[] CreateReportDbVersionUpdaters() => new ISqlDatabaseVersionUpdater[]
+        {
+            new SqlReportDbVersionUpdater_1_0_0_0(StorageServices.ReportTablePrefix)
         };
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
@@ -13,6 +14,15 @@ using Shared.Storage.Databases.Sql;
 using Shared.Storage.Databases.Sql.Timelines;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.DocumentDb.Sql;
+using Shared.Storage.Multitenancy;
+using Shared.Storage.Reporting;
+using Shared.Storage.Reporting.ActivityReport.Sql;
+using Shared.Storage.Reporting.CategoryReporting.Sql;
+using Shared.Storage.Reporting.CommonQueries;
+using Shared.Storage.Reporting.EnvironmentReporting.Sql;
+using Shared.Storage.Reporting.Sql;
+using Shared.Storage.Reporting.TeamReporting.Sql;
+using Shared.Storage.Reporting.UserReporting.Sql;
 using Shared.Storage.Sequences;
 using Shared.Storage.Teams;
 using Shared.Storage.Teams.Caching;
@@ -29,6 +39,9 @@ namespace Shared.Storage.Host
     /// <summary>The stores, caches and services of one storage database, joined as the host runs them.</summary>
     public class StorageServices
     {
+        /// <summary>The prefix of the report tables' names.</summary>
+        public const string ReportTablePrefix = "Report_";
+
         public GlobalAppSettings AppSettings { get; }
         public DocumentDatabaseWithCachingFactory DocumentDatabaseFactory { get; }
         public SettingsDatabase SettingsDatabase { get; }
@@ -47,6 +60,8 @@ namespace Shared.Storage.Host
         public TimelineService TimelineService { get; }
         public TimelineCache TimelineCache { get; }
         public TimelineLockService TimelineLockService { get; }
+        public SqlActivityReportDatabase ActivityReportDatabase { get; }
+        public IObservable<ReportDeleted> ReportDeleted { get; }
         public IDeviceInfoReader DeviceInfoReader { get; }
         public IStartupService[] StartupServices { get; }
 
@@ -56,6 +71,7 @@ namespace Shared.Storage.Host
             var teamSaved = new Subject<TeamSaved>();
             var categorySaved = new Subject<CategorySaved>();
             var categoryGroupSaved = new Subject<CategoryGroupSaved>();
+            var reportDeleted = new Subject<ReportDeleted>();
 
             var documentDatabase = new SqlDocumentDatabase(new SqlDocumentDatabaseProvider(), new SqlSequence());
 
@@ -78,6 +94,23 @@ namespace Shared.Storage.Host
             TimelineService = new TimelineService(TimelineDatabase);
             TimelineCache = new TimelineCache(TimelineDatabase);
             TimelineLockService = new TimelineLockService(TimelineService);
+            ActivityReportDatabase = new SqlActivityReportDatabase(
+                databaseProvider,
+                new SqlActivityReportDatabaseProvider(connectionInfo, ReportTablePrefix),
+                new SqlEntityReportDatabaseProvider(ReportTablePrefix),
+                new SqlEnvironmentReportDatabaseProvider(ReportTablePrefix),
+                new SqlUserReportDatabaseProvider(ReportTablePrefix),
+                new SqlTeamReportDatabaseProvider(ReportTablePrefix),
+                new SqlCategoryReportDatabaseProvider(ReportTablePrefix),
+                new SqlSequence(),
+                new SqlReportingDatabase(ReportTablePrefix, new SqlSequence()),
+                documentDatabase,
+                new SqlEntityReportCache(),
+                new SqlActivityReportCache(),
+                new CommonReportingQueries(),
+                new TenantAccessor(),
+                reportDeleted);
+            ReportDeleted = reportDeleted;
             DeviceInfoReader = new DeviceInfoReader(appSettings);
             StartupServices = new IStartupService[]
             {

@@ -31,6 +31,7 @@ namespace Shared.Storage.Tests
             ConnectionInfo = new SqlConnectionInfo(ServerConnectionString + ";Database=" + DatabaseName, null, null);
             Database = DatabaseProvider.GetDatabase(ConnectionInfo);
             await new DatabaseRegistryTable().UpgradeAsync(Database, "Document", Program.CreateDocumentDbVersionUpdaters(), CancellationToken.None);
+            await new DatabaseRegistryTable().UpgradeAsync(Database, "Report", Program.CreateReportDbVersionUpdaters(), CancellationToken.None);
         }
 
         /// <summary>The host's stores and services on this database, with app settings of their own.</summary>

@@ -46,7 +46,7 @@ namespace Shared.Storage.Tests
             var row = await registry.UpgradeAsync(_fixture.Database, "Document", Program.CreateDocumentDbVersionUpdaters(), None);
             Assert.Equal(new Version(1, 0, 8, 0), row.Version);
             using var connection = await _fixture.Database.OpenConnectionAsync(None);
-            Assert.Equal(7, (await connection.ExecuteScalarAsync("select count(*) from DatabaseVersion", None)).AsInt32());
+            Assert.Equal(7, (await connection.ExecuteScalarAsync("select count(*) from DatabaseVersion where DatabaseName = 'Document'", None)).AsInt32());
             Assert.Equal(0, (await connection.ExecuteScalarAsync("select count(*) from Document", None)).AsInt32());
         }
 

@@ -14,6 +14,15 @@ namespace Oblatix.ManicTime.Shared.Helpers
             }
         }
 
+        public static void Each<T>(this IEnumerable<T> source, Action<T, int> action)
+        {
+            var index = 0;
+            foreach (var item in source)
+            {
+                action(item, index++);
+            }
+        }
+
         public static IEnumerable<T[]> Batch<T>(this IEnumerable<T> source, int size)
         {
             var batch = new List<T>(size);

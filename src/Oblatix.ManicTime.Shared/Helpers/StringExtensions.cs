@@ -29,6 +29,12 @@ namespace Oblatix.ManicTime.Shared.Helpers
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>The key as it is compared: upper case, invariant culture.</summary>
+        public static string ToUpperKey(this string s)
+        {
+            return s?.ToUpperInvariant();
+        }
+
         private static Tuple<string, string> Split(string s, int index, string separator)
         {
             return index < 0 ? Tuple.Create(s, "") : Tuple.Create(s.Substring(0, index), s.Substring(index + separator.Length));

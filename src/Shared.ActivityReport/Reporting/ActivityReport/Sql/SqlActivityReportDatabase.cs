@@ -67,15 +67,8 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     sql,
                     dbParameters,
                     batchSize,
-                    async (rows, t) => await onBatchReady(rows.Select(r => new ActivityReportActivityWithTimelinePublishKey(
-                            r[0].AsInt32(),
-                            timelinePublishKeysByReportId[r[1].AsInt32()],
-                            r[2].AsDateTime(),
-                            r[3].AsDateTime(),
-                            r[4].AsNullableString(), 
-                            r[5].AsNullableInt32(),
-                            r[6].AsNullableInt32(),
-                            r[7].AsNullableString())).ToArray(), t).ConfigureAwait(false),
+                    async (rows, t) => await onBatchReady(rows.Select(r => CreateActivityWithTimelinePublishKey(
+                            timelinePublishKeysByReportId[r[0].AsInt32()], r)).ToArray(), t).ConfigureAwait(false),
                     cancellationToken).ConfigureAwait(false);
             }
         }

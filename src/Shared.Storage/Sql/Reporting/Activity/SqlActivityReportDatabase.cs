@@ -180,7 +180,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     .ToArray();
 
                 var deletionQueries = activityTimeTableDeltas.Deletions.Select(
-                    (e, i) => new DbQuery($"DELETE FROM [ActivityTimeTableByHour] WHERE [ReportId] = @ReportId AND [Hour] = @Hour{i} AND [DayOfWeek] = @DayOfWeek{i} AND [ActivityId] = @ActivityId{i}", DbQueryParameter.Create("ReportId", reportId), DbQueryParameter.Create("Hour" + i, e.Hour), DbQueryParameter.Create("DayOfWeek" + i, e.DayOfWeek), DbQueryParameter.Create("ActivityId" + i, e.ActivityId)))
+                    (e, i) => new DbQuery($"DELETE FROM {_activityDatabaseProvider.ActivityTimeTableByHour().Name} WHERE ReportId = @ReportId AND Hour = @Hour{i} AND DayOfWeek = @DayOfWeek{i} AND ActivityId = @ActivityId{i}", DbQueryParameter.Create("ReportId", reportId), DbQueryParameter.Create("Hour" + i, e.Hour), DbQueryParameter.Create("DayOfWeek" + i, e.DayOfWeek), DbQueryParameter.Create("ActivityId" + i, e.ActivityId)))
                     .ToArray();
 
                 if (deletionQueries.Any())

@@ -1,0 +1,36 @@
+using System;
+
+namespace Oblatix.ManicTime.Shared
+{
+    /// <summary>One calendar day.</summary>
+    public struct Date : IEquatable<Date>
+    {
+        public DateTime StartDateTime { get; }
+
+        /// <summary>The day that contains <paramref name="dateTime"/>.</summary>
+        public Date(DateTime dateTime)
+        {
+            StartDateTime = dateTime.Date;
+        }
+
+        public bool Equals(Date other)
+        {
+            return StartDateTime == other.StartDateTime;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is Date other && Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return StartDateTime.GetHashCode();
+        }
+
+        public override string ToString()
+        {
+            return StartDateTime.ToString("yyyy-MM-dd");
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Storage.Reporting.ReportQueries
+{
+    public enum GroupByTime
+    {
+        Day,
+        Week,
+        Month,
+        Year
+    }
+}

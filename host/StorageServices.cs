@@ -16,6 +16,7 @@ using Shared.Storage.DocumentDb;
 using Shared.Storage.DocumentDb.Sql;
 using Shared.Storage.Multitenancy;
 using Shared.Storage.Reporting;
+using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Reporting.CategoryReporting.Sql;
 using Shared.Storage.Reporting.CommonQueries;
@@ -63,6 +64,8 @@ namespace Shared.Storage.Host
         public SqlActivityReportDatabase ActivityReportDatabase { get; }
         public IObservable<ReportDeleted> ReportDeleted { get; }
         public IDeviceInfoReader DeviceInfoReader { get; }
+        public ActivityReportGenerator ReportGenerator { get; }
+        public ReportUpdater ReportUpdater { get; }
         public IStartupService[] StartupServices { get; }
 
         public StorageServices(GlobalAppSettings appSettings, ISqlDatabaseProvider databaseProvider, SqlConnectionInfo connectionInfo)
@@ -112,6 +115,9 @@ namespace Shared.Storage.Host
                 reportDeleted);
             ReportDeleted = reportDeleted;
             DeviceInfoReader = new DeviceInfoReader(appSettings);
+            ReportGenerator = new ActivityReportGenerator(ActivityReportDatabase, TimelineService, UserCache, TimelineEnvironmentCache, TeamCache, CategoryCache, CategoryGroupCache,
+                new TenantScopeFactory());
+            ReportUpdater = new ReportUpdater(appSettings, TimelineService, TimelineCache, TimelineCache, ReportGenerator, DeviceInfoReader);
             StartupServices = new IStartupService[]
             {
                 new DatabaseSettingsSourceStartupService(appSettings, DatabaseSettingsSource),
@@ -119,7 +125,8 @@ namespace Shared.Storage.Host
                 new TimelineEnvironmentUpdaterService(TimelineEnvironmentDatabase, DeviceInfoReader, appSettings),
                 TimelineCache,
                 new ChangeLogCacheGarbageCollectorService(appSettings.GetSnapshot(), TimelineDatabase, ChangeLogCache),
-                new TimelineGarbageCollectorService(appSettings, TimelineService, TimelineLockService)
+                new TimelineGarbageCollectorService(appSettings, TimelineService, TimelineLockService),
+                new ReportUpdateService(new ReportUpdateController(ReportUpdater, new ReportUpdateWaiter(TimelineCache, reportDeleted), ReportGenerator))
             };
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Oblatix.ManicTime.Shared
 {
@@ -12,6 +13,23 @@ namespace Oblatix.ManicTime.Shared
         public Hour(DateTime dateTime)
         {
             StartDateTime = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, 0, 0, dateTime.Kind);
+        }
+
+        /// <summary>This hour and every hour after it up to <paramref name="last"/>.</summary>
+        public IEnumerable<Hour> Through(Hour last)
+        {
+            for (var start = StartDateTime; start <= last.StartDateTime; start = start.AddHours(1))
+            {
+                yield return new Hour(start);
+            }
+        }
+
+        /// <summary>How much of [<paramref name="from"/>, <paramref name="to"/>) lies in this hour.</summary>
+        public TimeSpan GetDuration(DateTime from, DateTime to)
+        {
+            var start = from > StartDateTime ? from : StartDateTime;
+            var end = to < EndDateTime ? to : EndDateTime;
+            return end > start ? end - start : TimeSpan.Zero;
         }
 
         public bool Equals(Hour other)

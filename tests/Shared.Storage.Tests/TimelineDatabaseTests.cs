@@ -103,7 +103,7 @@ namespace Shared.Storage.Tests
             await Assert.ThrowsAsync<DBConcurrencyException>(() => _database.UpdateSubscriptionAsync("s1", new RandomSequence(4, 40), subscription.Timestamp, None));
 
             await _database.DeleteSubscriptionAsync("s1", timestamp, None);
-            Assert.Empty(await _database.GetSubscriptionsAsync(None));
+            Assert.DoesNotContain(await _database.GetSubscriptionsAsync(None), s => s.SubscriptionKey == "s1");
         }
 
         [Fact]

@@ -20,6 +20,16 @@ namespace Oblatix.ManicTime.Shared.Helpers
             return dictionary.TryGetValue(key, out var value) ? value : default(TValue);
         }
 
+        public static TValue GetOrAdd<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, System.Func<TKey, TValue> createValue)
+        {
+            if (!dictionary.TryGetValue(key, out var value))
+            {
+                value = createValue(key);
+                dictionary.Add(key, value);
+            }
+            return value;
+        }
+
         public static void AddOrUpdate<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
         {
             dictionary[key] = value;

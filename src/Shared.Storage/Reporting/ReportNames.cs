@@ -3,6 +3,12 @@ namespace Shared.Storage.Reporting
     public static class ReportNames
     {
         /// <summary>The name a report is known by outside the report tables: its timeline subscriptions and its documents.</summary>
+        /// <summary>The public name of the report a generator makes: ActivityReportGenerator makes the "Activity" report.</summary>
+        public static string GetPublicName(IReportGenerator reportGenerator)
+        {
+            return GetPublicName(reportGenerator.GetType().Name.Replace("ReportGenerator", ""));
+        }
+
         public static string GetPublicName(string reportName)
         {
             return reportName + "Report";

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Profiling;
+using Shared.Storage.Timelines.ChangeLogs;
 
 namespace Shared.Storage.Timelines
 {
@@ -28,6 +29,46 @@ namespace Shared.Storage.Timelines
         public Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken)
         {
             return _timelineDatabase.GetTimelinesAsync(false, cancellationToken);
+        }
+
+        public Task<Change[]> GetChangesAsync(string changeLogKey, int fromSequence, int toSequence, int maxChangeCount, CancellationToken cancellationToken)
+        {
+            return _timelineDatabase.GetChangesAsync(changeLogKey, fromSequence, toSequence, maxChangeCount, cancellationToken);
+        }
+
+        /// <summary>The source ids of entities of the timeline's public change log, by entity id.</summary>
+        public async Task<Dictionary<int, string>> GetEntitySourceIdsAsync(string timelineKey, string entityType, int[] entityIds, CancellationToken cancellationToken)
+        {
+            var timeline = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            return await _timelineDatabase.GetEntitySourceIdsAsync(timeline.PublicChangeLogKey, entityType, entityIds, cancellationToken).ConfigureAwait(false);
+        }
+
+        public async Task<TimelineSubscription[]> GetSubscriptionsAsync(string subscriptionName, CancellationToken cancellationToken)
+        {
+            return (await _timelineDatabase.GetSubscriptionsAsync(cancellationToken).ConfigureAwait(false))
+                .Where(s => s.SubscriptionName == subscriptionName)
+                .ToArray();
+        }
+
+        public Task<TimelineSubscription> GetSubscriptionAsync(string subscriptionName, string timelinePublishKey, CancellationToken cancellationToken)
+        {
+            return _timelineDatabase.GetSubscriptionAsync(subscriptionName, timelinePublishKey, cancellationToken);
+        }
+
+        public Task<TimelineSubscription> CreateSubscriptionAsync(string subscriptionName, string timelineKey, string timelinePublishKey, CancellationToken cancellationToken)
+        {
+            var subscription = TimelineSubscription.CreateNew(subscriptionName, timelineKey, timelinePublishKey);
+            return _timelineDatabase.CreateSubscriptionAsync(subscription.SubscriptionKey, subscriptionName, timelineKey, timelinePublishKey, cancellationToken);
+        }
+
+        public Task<RandomSequence> UpdateSubscriptionAsync(string subscriptionKey, RandomSequence newPosition, RandomSequence timestamp, CancellationToken cancellationToken)
+        {
+            return _timelineDatabase.UpdateSubscriptionAsync(subscriptionKey, newPosition, timestamp, cancellationToken);
+        }
+
+        public Task DeleteSubscriptionAsync(string subscriptionKey, RandomSequence timestamp, CancellationToken cancellationToken)
+        {
+            return _timelineDatabase.DeleteSubscriptionAsync(subscriptionKey, timestamp, cancellationToken);
         }
 
         /// <summary>Saves the timeline without its undo change logs that hold no change, then deletes those change logs.</summary>

@@ -10,7 +10,6 @@ using Shared.Storage.Multitenancy;
 using Shared.Storage.Reporting.Entities;
 using Shared.Storage.Reporting.EnvironmentReporting;
 using Shared.Storage.Reporting.Generator;
-using Shared.Storage.Reporting.HierarchyReporting;
 using Shared.Storage.Reporting.TeamReporting;
 using Shared.Storage.Reporting.UserReporting;
 using Shared.Storage.Retention;

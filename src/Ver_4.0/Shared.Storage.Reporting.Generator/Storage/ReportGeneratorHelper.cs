@@ -95,7 +95,7 @@ namespace Shared.Storage.Reporting.Generator
 				var groupListCacheBeforeUpdate = new Dictionary<int, ReportGroupList>();
 				var groupListCache = new Dictionary<int, ReportGroupList>();
 
-				Func<string, bool, IEnumerable<ReportChange>> getChanges = (entityType, returnPhantomDeletes) =>
+				IEnumerable<ReportChange> getChanges(string entityType, bool returnPhantomDeletes) =>
 					((reportChanges.CreateByEntityTypeAndId.GetValueOrDefault(entityType)?.Values) ?? Enumerable.Empty<ReportChange>())
 					.Concat(reportChanges.UpdateByEntityTypeAndId.GetValueOrDefault(entityType)?.Values ?? Enumerable.Empty<ReportChange>())
 					.Concat(reportChanges.DeleteByEntityTypeAndId.GetValueOrDefault(entityType)?.Values ?? Enumerable.Empty<ReportChange>())
@@ -259,7 +259,7 @@ namespace Shared.Storage.Reporting.Generator
 			}
 		}
 
-		public static ReportUpdate CreateUpdate(Report report, ReportTimeline reportTimeline, Timeline timeline, ReportChanges reportChanges, EntityCache entityCache, ReportGroupListCalculatedFieldsUpdate[] groupListCalculatedFieldsUpdates, RandomSequence lastChangeId, ReportGroupType[] validReportGroupTypes)
+		public static ReportUpdate CreateUpdate(Report report, ReportTimeline reportTimeline, Timeline timeline, ReportChanges reportChanges, EntityCache entityCache, ReportGroupListCalculatedFieldsUpdate[] groupListCalculatedFieldsUpdates, RandomSequence lastChangeId, ReportGroupType[] validReportGroupTypes = null)
 		{
 			var update = new ReportUpdate
 			{
@@ -337,7 +337,7 @@ namespace Shared.Storage.Reporting.Generator
 			return CreateList(getGroup, groupIds, g => g.Name);
 		}
 
-		public static ReportGroupType GetReportGroupType(Timeline timeline, EntityValues state, Func<int, ReportFolder> getFolder, ReportGroupType[] validReportGroupTypes)
+		public static ReportGroupType GetReportGroupType(Timeline timeline, EntityValues state, Func<int, ReportFolder> getFolder, ReportGroupType[] validReportGroupTypes = null)
 		{
 			var groupFolderId = state.GetValueOrDefault<int?>("folderId");
 			var reportGroupType = ReportGroupTypeMap.GetGroupType(timeline.Schema.Type.Name, state.GetValueOrDefault<string>("groupType"), groupFolderId == null ? null : getFolder(groupFolderId.Value).Key);

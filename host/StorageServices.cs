@@ -21,12 +21,17 @@ using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Reporting.CategoryReporting.Sql;
 using Shared.Storage.Reporting.CommonQueries;
 using Shared.Storage.Reporting.EnvironmentReporting.Sql;
+using Shared.Storage.Reporting.ReportQueries.ActiveTime;
+using Shared.Storage.Reporting.ReportQueries.TopGroups;
+using Shared.Storage.Reporting.ReportQueries.TopGroupUsers;
 using Shared.Storage.Reporting.Sql;
 using Shared.Storage.Reporting.TeamReporting.Sql;
 using Shared.Storage.Reporting.UserReporting.Sql;
 using Shared.Storage.Sequences;
 using Shared.Storage.Teams;
 using Shared.Storage.Teams.Caching;
+using Shared.Storage.TimelineAlerts.Caching;
+using Shared.Storage.TimelineEntities;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.Caching;
 using Shared.Storage.Timelines.Diagnostics;
@@ -61,8 +66,13 @@ namespace Shared.Storage.Host
         public TimelineService TimelineService { get; }
         public TimelineCache TimelineCache { get; }
         public TimelineLockService TimelineLockService { get; }
+        public CommonReportingQueries CommonReportingQueries { get; }
         public SqlActivityReportDatabase ActivityReportDatabase { get; }
+        public TimelineAlertsReportItemsCache TimelineAlertsReportItemsCache { get; }
         public IObservable<ReportDeleted> ReportDeleted { get; }
+        public TopGroupsReports TopGroupsReports { get; }
+        public TopGroupUsersReports TopGroupUsersReports { get; }
+        public ActiveTimeReports ActiveTimeReports { get; }
         public IDeviceInfoReader DeviceInfoReader { get; }
         public ActivityReportGenerator ReportGenerator { get; }
         public ReportUpdater ReportUpdater { get; }
@@ -97,6 +107,7 @@ namespace Shared.Storage.Host
             TimelineService = new TimelineService(TimelineDatabase);
             TimelineCache = new TimelineCache(TimelineDatabase);
             TimelineLockService = new TimelineLockService(TimelineService);
+            CommonReportingQueries = new CommonReportingQueries(TeamDatabase);
             ActivityReportDatabase = new SqlActivityReportDatabase(
                 databaseProvider,
                 new SqlActivityReportDatabaseProvider(connectionInfo, ReportTablePrefix),
@@ -110,10 +121,15 @@ namespace Shared.Storage.Host
                 documentDatabase,
                 new SqlEntityReportCache(),
                 new SqlActivityReportCache(),
-                new CommonReportingQueries(),
+                CommonReportingQueries,
                 new TenantAccessor(),
                 reportDeleted);
+            TimelineAlertsReportItemsCache = new TimelineAlertsReportItemsCache(
+                new GroupReader(ActivityReportDatabase.EntityReportDatabase), new GroupListReader(ActivityReportDatabase.EntityReportDatabase));
             ReportDeleted = reportDeleted;
+            TopGroupsReports = new TopGroupsReports(CommonReportingQueries, ActivityReportDatabase);
+            TopGroupUsersReports = new TopGroupUsersReports(CommonReportingQueries, ActivityReportDatabase);
+            ActiveTimeReports = new ActiveTimeReports(ActivityReportDatabase, CommonReportingQueries);
             DeviceInfoReader = new DeviceInfoReader(appSettings);
             ReportGenerator = new ActivityReportGenerator(ActivityReportDatabase, TimelineService, UserCache, TimelineEnvironmentCache, TeamCache, CategoryCache, CategoryGroupCache,
                 new TenantScopeFactory());

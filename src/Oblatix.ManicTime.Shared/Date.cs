@@ -13,6 +13,28 @@ namespace Oblatix.ManicTime.Shared
             StartDateTime = dateTime.Date;
         }
 
+        /// <summary>The first hour of the day (00:00).</summary>
+        public Hour StartHour()
+        {
+            return new Hour(StartDateTime);
+        }
+
+        /// <summary>The last hour of the day (23:00).</summary>
+        public Hour EndHour()
+        {
+            return new Hour(StartDateTime.AddHours(23));
+        }
+
+        public static bool operator >=(Date a, Date b)
+        {
+            return a.StartDateTime >= b.StartDateTime;
+        }
+
+        public static bool operator <=(Date a, Date b)
+        {
+            return a.StartDateTime <= b.StartDateTime;
+        }
+
         public bool Equals(Date other)
         {
             return StartDateTime == other.StartDateTime;

@@ -9,6 +9,9 @@ namespace Oblatix.ManicTime.Shared
         public DateTime StartDateTime { get; }
         public DateTime EndDateTime => StartDateTime.AddHours(1);
 
+        /// <summary>The day the hour is in.</summary>
+        public Date Date => new Date(StartDateTime);
+
         /// <summary>The hour that contains <paramref name="dateTime"/>.</summary>
         public Hour(DateTime dateTime)
         {
@@ -30,6 +33,16 @@ namespace Oblatix.ManicTime.Shared
             var start = from > StartDateTime ? from : StartDateTime;
             var end = to < EndDateTime ? to : EndDateTime;
             return end > start ? end - start : TimeSpan.Zero;
+        }
+
+        public static Hour operator +(Hour hour, int hours)
+        {
+            return new Hour(hour.StartDateTime.AddHours(hours));
+        }
+
+        public static Hour operator -(Hour hour, int hours)
+        {
+            return new Hour(hour.StartDateTime.AddHours(-hours));
         }
 
         public bool Equals(Hour other)

@@ -25,7 +25,7 @@ namespace Shared.Storage.Tests
         public ISqlDatabase Database { get; private set; }
         public SqlDocumentDatabase DocumentDatabase { get; } = new SqlDocumentDatabase(new SqlDocumentDatabaseProvider(), new SqlSequence());
 
-        public async Task InitializeAsync()
+        public virtual async Task InitializeAsync()
         {
             await ExecuteOnServerAsync("create database " + DatabaseName);
             ConnectionInfo = new SqlConnectionInfo(ServerConnectionString + ";Database=" + DatabaseName, null, null);

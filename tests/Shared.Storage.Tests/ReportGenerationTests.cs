@@ -19,7 +19,7 @@ namespace Shared.Storage.Tests
     public class ReportGenerationTests : IClassFixture<DatabaseFixture>
     {
         private static readonly CancellationToken None = CancellationToken.None;
-        private static readonly DateTime Day = new DateTime(2026, 3, 2);
+        internal static readonly DateTime Day = new DateTime(2026, 3, 2);
         private readonly DatabaseFixture _fixture;
 
         public ReportGenerationTests(DatabaseFixture fixture)
@@ -27,18 +27,18 @@ namespace Shared.Storage.Tests
             _fixture = fixture;
         }
 
-        private static Change Create(int sequence, string entityType, object values) => Change.CreateNew(new RandomSequence(sequence, sequence), entityType, sequence, Values(values));
+        internal static Change Create(int sequence, string entityType, object values) => Change.CreateNew(new RandomSequence(sequence, sequence), entityType, sequence, Values(values));
 
-        private static EntityValues Values(object values) => new EntityValues(values.GetType().GetProperties().ToDictionary(p => p.Name, p => p.GetValue(values)));
+        internal static EntityValues Values(object values) => new EntityValues(values.GetType().GetProperties().ToDictionary(p => p.Name, p => p.GetValue(values)));
 
-        private static object Activity(string name, int? groupId, int? groupListId, int fromMinute, int toMinute) => new
+        internal static object Activity(string name, int? groupId, int? groupListId, int fromMinute, int toMinute) => new
         {
             name, groupId, groupListId, isActive = true,
             startTime = new DateTimeOffset(Day.AddMinutes(fromMinute), TimeSpan.FromHours(1)), endTime = new DateTimeOffset(Day.AddMinutes(toMinute), TimeSpan.FromHours(1))
         };
 
         /// <summary>Saves the timeline (created when <paramref name="current"/> is null) with the changes added to its public change log.</summary>
-        private static Task<Timeline> SaveAsync(StorageServices storage, string key, ChangeLogSchema schema, Timeline current, params Change[] changes)
+        internal static Task<Timeline> SaveAsync(StorageServices storage, string key, ChangeLogSchema schema, Timeline current, params Change[] changes)
         {
             var from = current?.PublicChangeLog.CommitedRange.From ?? changes.First().ChangeId;
             var timeline = new Timeline(key, key + "-publish", key, 7, "laptop", schema, null, TimelineUpdateProtocol.Changes, current?.Timestamp,
@@ -47,7 +47,7 @@ namespace Shared.Storage.Tests
             return storage.TimelineDatabase.SaveTimelineAsync(current, timeline, new Dictionary<string, Change[]> { [key + "-public"] = changes }, null, null, null, None);
         }
 
-        private static async Task UpdateReportsAsync(StorageServices storage)
+        internal static async Task UpdateReportsAsync(StorageServices storage)
         {
             await storage.TimelineCache.RefreshAsync(None);
             for (var i = 0; i < 4; i++)
@@ -58,7 +58,7 @@ namespace Shared.Storage.Tests
 
         private static async Task<int> GetTotalSecondsAsync(StorageServices storage, string key, ReportGroupType groupType)
         {
-            var hourQueryByTable = new CommonReportingQueries().GetHourQueryByTable(new Date(Day), new Date(Day), false, 0);
+            var hourQueryByTable = storage.CommonReportingQueries.GetHourQueryByTable(new Date(Day), new Date(Day), false, 0);
             var totals = await storage.ActivityReportDatabase.GetTotalSecondsByTimelinePublishKeysAsync(new[] { key + "-publish" }, null, groupType, hourQueryByTable,
                 Enum.GetValues<DayOfWeek>(), Enumerable.Range(0, 24).ToArray(), 0, None);
             return totals.GetValueOrDefault(key + "-publish");

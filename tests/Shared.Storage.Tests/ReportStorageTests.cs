@@ -33,25 +33,25 @@ namespace Shared.Storage.Tests
             _reports = _storage.ActivityReportDatabase;
         }
 
-        private static ReportGroup Group(int id, string key, ReportGroupType type = ReportGroupType.Application) => new ReportGroup
+        internal static ReportGroup Group(int id, string key, ReportGroupType type = ReportGroupType.Application) => new ReportGroup
         {
             GroupId = id, ReportGroupType = (byte)type, Key = key, KeyHash = ReportHelper.CreateKeyHash(key), Name = key, GroupType = "app", FolderId = 1, CurrentChangeId = new RandomSequence(id, id)
         };
 
-        private static ActivityReportActivity Activity(int id, int groupId, int? groupListId, int fromMinute, int toMinute) => new ActivityReportActivity
+        internal static ActivityReportActivity Activity(int id, int groupId, int? groupListId, int fromMinute, int toMinute) => new ActivityReportActivity
         {
             ActivityId = id, Name = "activity " + id, GroupId = groupId, GroupListId = groupListId, IsActive = true,
             StartTime = new DateTimeOffset(Day.AddMinutes(fromMinute), TimeSpan.FromHours(1)), EndTime = new DateTimeOffset(Day.AddMinutes(toMinute), TimeSpan.FromHours(1)),
             CurrentChangeId = new RandomSequence(id, id)
         };
 
-        private static ActivityReportTimeDelta Delta(ReportGroup group, int hour, int seconds) => new ActivityReportTimeDelta
+        internal static ActivityReportTimeDelta Delta(ReportGroup group, int hour, int seconds) => new ActivityReportTimeDelta
         {
             EntityId = group.GroupId, CommonKey = new ActivityReportCommonKey(group), Hour = new Hour(Day.AddHours(hour)), DeltaSeconds = seconds
         };
 
         /// <summary>An update of the report of timeline key/publish key with the given entities; the entity cache holds the groups and lists it names.</summary>
-        private static ActivityReportUpdate Update(string key, Report report, ReportGroup[] createGroups, ReportGroup[] updateGroups, ReportGroupList[] createGroupLists,
+        internal static ActivityReportUpdate Update(string key, Report report, ReportGroup[] createGroups, ReportGroup[] updateGroups, ReportGroupList[] createGroupLists,
             ActivityReportActivity[] createActivities, int[] deleteActivityIds, ActivityReportTimeDelta[] deltas, RandomSequence position)
         {
             var groups = createGroups.Concat(updateGroups).ToDictionary(g => g.GroupId);
@@ -82,7 +82,7 @@ namespace Shared.Storage.Tests
 
         private Task<Dictionary<string, int>> GetTotalSecondsAsync(string publishKey)
         {
-            var hourQueryByTable = new CommonReportingQueries().GetHourQueryByTable(new Date(Day), new Date(Day), false, 0);
+            var hourQueryByTable = _storage.CommonReportingQueries.GetHourQueryByTable(new Date(Day), new Date(Day), false, 0);
             return _reports.GetTotalSecondsByTimelinePublishKeysAsync(new[] { publishKey }, null, ReportGroupType.Application, hourQueryByTable, AllDays, AllHours, 0, None);
         }
 

@@ -16,6 +16,16 @@ namespace Oblatix.ManicTime.Shared.Helpers
             return new Hour(time.AddTicks(-1));
         }
 
+        public static DateTime GetMaxTime(DateTime a, DateTime b)
+        {
+            return a > b ? a : b;
+        }
+
+        public static DateTime GetMinTime(DateTime a, DateTime b)
+        {
+            return a < b ? a : b;
+        }
+
         /// <summary>The local time with its offset from the UTC time stored beside it.</summary>
         public static DateTimeOffset CreateDateTimeOffset(DateTime localTime, DateTime utcTime)
         {

@@ -1,12 +1,39 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
+using Shared.Storage.Teams;
 using Shared.Storage.Reporting.ActivityReport.Sql;
 
 namespace Shared.Storage.Reporting.CommonQueries
 {
     public class CommonReportingQueries
     {
+        private readonly TeamDatabase _teamDatabase;
+
+        public CommonReportingQueries(TeamDatabase teamDatabase)
+        {
+            _teamDatabase = teamDatabase;
+        }
+
+        /// <summary>The teams with the timelines of their members' devices, for the teams that have any.</summary>
+        public async Task<Dictionary<Team, CommonReportTimeline[]>> GetTimelinesByTeamAsync(CommonReportTimeline[] timelines, CancellationToken cancellationToken)
+        {
+            var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            return teams
+                .Select(team => new { Team = team, Timelines = timelines.Where(t => team.Includes(t.Owner.UserId, t.DeviceName)).ToArray() })
+                .Where(x => x.Timelines.Any())
+                .ToDictionary(x => x.Team, x => x.Timelines);
+        }
+
+        /// <summary>The owners of the timelines, each once.</summary>
+        public IEnumerable<CommonReportUser> GetUsers(CommonReportTimeline[] timelines)
+        {
+            return timelines.Select(t => t.Owner).GroupBy(u => u.UserId).Select(g => g.First());
+        }
+
         /// <summary>
         /// The hours of the days from <paramref name="fromDate"/> to <paramref name="toDate"/> (each day shifted by <paramref name="dayStartShift"/> hours; a null end is open),
         /// split among the group time tables: whole years from the year table, the rest from the hour table, or everything from the hour table when <paramref name="tablesByHour"/>.

@@ -29,7 +29,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroupUsers
                     (byte)query.ReportQuery.GroupType,
                     ReportHelper.CreateKeyHash(k));
             });
-            var groupKeyIds = groupKeys == null ? null : (await _activityReportDatabase.GetCommonGroupIdsAsync(groupKeys, cancellationToken).ConfigureAwait(false)).Values.ToArray();
+            var groupKeyIds = groupKeys == null ? null : (await (query.ReportQuery.GroupType == ReportGroupType.Tag ? _activityReportDatabase.GetCommonGroupListIdsAsync(groupKeys, cancellationToken) : _activityReportDatabase.GetCommonGroupIdsAsync(groupKeys, cancellationToken)).ConfigureAwait(false)).Values.ToArray();
 
             switch (query.GroupBy)
             {

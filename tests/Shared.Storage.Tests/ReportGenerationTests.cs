@@ -8,8 +8,10 @@ using Shared.Storage.Host;
 using Shared.Storage.Reporting;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.CommonQueries;
+using Shared.Storage.Categories;
 using Shared.Storage.Teams;
 using Shared.Storage.Timelines;
+using Shared.Storage.Users;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Xunit;
@@ -122,15 +124,27 @@ namespace Shared.Storage.Tests
         }
 
         [Fact]
-        public async Task TeamReportFollowsTheTeams()
+        public async Task TeamUserEnvironmentAndCategoryReportsFollowTheirStores()
         {
-            var storage = _fixture.CreateStorage();
+            var storage = _fixture.CreateStorage("{\"environment\":{\"deviceName\":\"Desk\"}}");
             await storage.StartAsync(None);
             await storage.StopAsync(None);
             await storage.TeamDatabase.SaveAsync(Team.CreateNew("Support").AddMembers(TeamMember.Parse("7;Laptop")), None);
+            await storage.UserDatabase.SaveAsync(ServerUser.CreateNew("Test", "bob", "bob", "Bob"), None);
+            await storage.UserCache.RefreshCacheIfStaleAsync(TimeSpan.Zero, None);
+            var work = await storage.CategoryDatabase.SetCategoryAsync(new[] { CategoryGroup.CreateNew(new CategoryGroupKey("ManicTime/Applications", "h"), "notepad", "Notepad", ReportGroupType.Application) }, "Work", None);
             await UpdateReportsAsync(storage);
-            var team = (await storage.ActivityReportDatabase.TeamReportDatabase.GetTeamsAsync(None)).Single(t => t.Name == "Support");
-            Assert.Equal("Laptop", team.Members.Single().DeviceDisplayName);
+
+            var reports = storage.ActivityReportDatabase;
+            Assert.Equal("Laptop", (await reports.TeamReportDatabase.GetTeamsAsync(None)).Single(t => t.Name == "Support").Members.Single().DeviceDisplayName);
+            Assert.Contains(await reports.UserReportDatabase.GetUsersAsync(None), u => u.DisplayName == "Bob");
+            Assert.Contains(await reports.EnvironmentReportDatabase.GetEnvironmentsAsync(None), e => e.DeviceDisplayName == "Desk");
+            Assert.Equal("Work", (await reports.CategoryReportDatabase.GetCategoriesAsync(None)).Single().Name);
+            Assert.Equal((work.CategoryId, "Notepad"), (await reports.CategoryReportDatabase.GetCategoryGroupsAsync(None)).Select(g => (g.CategoryId, g.Name)).Single());
+
+            await storage.CategoryDatabase.DeleteCategoryAsync(work.CategoryId, None);
+            await UpdateReportsAsync(storage);
+            Assert.Empty(await reports.CategoryReportDatabase.GetCategoryGroupsAsync(None));
         }
 
         [Fact]

@@ -145,6 +145,12 @@ namespace Shared.Storage.Tests
             await storage.CategoryDatabase.DeleteCategoryAsync(work.CategoryId, None);
             await UpdateReportsAsync(storage);
             Assert.Empty(await reports.CategoryReportDatabase.GetCategoryGroupsAsync(None));
+
+            await storage.ReportUpdater.DeleteAllReportsAsync(None);
+            Assert.Empty(await reports.UserReportDatabase.GetUsersAsync(None));
+            Assert.Empty(await reports.EnvironmentReportDatabase.GetEnvironmentsAsync(None));
+            Assert.Null(await reports.CategoryReportDatabase.GetReportTimestampAsync(None));
+            Assert.Empty(await reports.TeamReportDatabase.GetTeamsAsync(None));
         }
 
         [Fact]

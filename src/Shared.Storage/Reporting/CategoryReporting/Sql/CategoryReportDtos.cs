@@ -1,8 +1,8 @@
+using Shared.Storage.Reporting.Sql;
+
 namespace Shared.Storage.Reporting.CategoryReporting.Sql
 {
-    public class CategoryReportDto
+    public class CategoryReportDto : ReportDocumentDto
     {
-        public string ReportName { get; set; }
-        public string Timestamp { get; set; }
     }
 }

@@ -13,35 +13,21 @@ using Shared.Storage.Categories;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb;
+using Shared.Storage.Reporting.Sql;
 
 namespace Shared.Storage.Reporting.CategoryReporting.Sql
 {
     public class SqlCategoryReportDatabase : ICategoryReportDatabase
     {
-        private readonly string _publicReportName;
+        private readonly SqlReportDocument<CategoryReportDto> _reportDocument;
         private readonly ISqlCategoryReportDatabaseProvider _databaseProvider;
-        private readonly SqlDocumentDatabase _documentDatabase;
         private readonly ISqlDatabase _database;
 
         public SqlCategoryReportDatabase(string reportName, ISqlDatabase database, ISqlCategoryReportDatabaseProvider databaseProvider, SqlDocumentDatabase documentDatabase)
         {
-            _publicReportName = ReportNames.GetPublicName(reportName);
+            _reportDocument = new SqlReportDocument<CategoryReportDto>("CategoryReport", reportName, documentDatabase);
             _databaseProvider = databaseProvider;
-            _documentDatabase = documentDatabase;
             _database = database;
-
-            _documentDatabase.Configure(DocumentConfiguration.Create<CategoryReportDto>()
-                .SetDocumentType("CategoryReport")
-                .SetId(r => r.ReportName, false)
-                .DisableSequence()
-                .SetComputedTimestamp(t => t.Timestamp, t => RandomSequenceExtensions.Next(RandomSequence.Parse(t)).Format())
-                .DoNotSerialize(t => t.Timestamp)
-                .SetUpdateDocumentMetadata((r, dm) =>
-                {
-                    r.ReportName = dm.Id;
-                    r.Timestamp = dm.Timestamp;
-                    return r;
-                }));
         }
 
         public async Task<RandomSequence> GetReportTimestampAsync(CancellationToken cancellationToken)
@@ -49,9 +35,7 @@ namespace Shared.Storage.Reporting.CategoryReporting.Sql
             using (Profiler.Task("CategoryReport.GetReport"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var report = await _documentDatabase.GetAsync<CategoryReportDto>(connection, DocumentQuery.All.WithIds(_publicReportName), cancellationToken).ConfigureAwait(false);
-
-                return report.Select(r => RandomSequence.Parse(r.Timestamp)).SingleOrDefault();
+                return await _reportDocument.GetTimestampAsync(connection, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -60,7 +44,7 @@ namespace Shared.Storage.Reporting.CategoryReporting.Sql
             using (Profiler.Task("CategoryReport.Update"))
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var updatedReport = await UpdateReportAsync(transaction, update, cancellationToken).ConfigureAwait(false);
+                var timestamp = await _reportDocument.SaveAsync(transaction, update.Timestamp, cancellationToken).ConfigureAwait(false);
 
                 if (update.DeleteCategoryGroups.Any())
                 {
@@ -94,7 +78,7 @@ namespace Shared.Storage.Reporting.CategoryReporting.Sql
 
                 transaction.Commit();
 
-                return RandomSequence.Parse(updatedReport.Timestamp);
+                return timestamp;
             }
         }
 
@@ -103,11 +87,7 @@ namespace Shared.Storage.Reporting.CategoryReporting.Sql
             using (Profiler.Task("CategoryReport.Delete"))
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var deletedCount = await _documentDatabase.DeleteAsync<CategoryReportDto>(transaction, DocumentQuery.All.WithIds(_publicReportName).WithTimestamp(timestamp.Format()), cancellationToken).ConfigureAwait(false);
-                if (deletedCount != 1)
-                {
-                    throw new DBConcurrencyException($"Category report '{_publicReportName}' not deleted.");
-                }
+                await _reportDocument.DeleteAsync(transaction, timestamp, cancellationToken).ConfigureAwait(false);
 
                 cancellationToken.ThrowIfCancellationRequested();
                 await transaction.ExecuteNonQueryAsync(_databaseProvider.DeleteAllCategoryGroupsSql(), cancellationToken).ConfigureAwait(false);
@@ -155,32 +135,6 @@ namespace Shared.Storage.Reporting.CategoryReporting.Sql
                         Other = JsonConvert.DeserializeObject<Dictionary<string, string>>(r[8].AsString())
                     })
                     .ToArray();
-            }
-        }
-
-        private async Task<CategoryReportDto> UpdateReportAsync(IDatabaseTransaction transaction, CategoryReportUpdate update, CancellationToken cancellationToken)
-        {
-            using (Profiler.Task("CategoryReport.UpdateReport"))
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-
-                if (update.Timestamp == null)
-                {
-                    return await _documentDatabase.CreateAsync(transaction, new CategoryReportDto
-                    {
-                        ReportName = _publicReportName,
-                    }, cancellationToken).ConfigureAwait(false);
-                }
-                else
-                {
-                    var report = new CategoryReportDto
-                    {
-                        ReportName = _publicReportName,
-                        Timestamp = update.Timestamp.Format(),
-                    };
-
-                    return await _documentDatabase.UpdateAsync(transaction, report, cancellationToken).ConfigureAwait(false);
-                }
             }
         }
 

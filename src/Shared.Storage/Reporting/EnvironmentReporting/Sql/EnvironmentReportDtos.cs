@@ -1,8 +1,8 @@
+using Shared.Storage.Reporting.Sql;
+
 namespace Shared.Storage.Reporting.EnvironmentReporting.Sql
 {
-    public class EnvironmentReportDto
+    public class EnvironmentReportDto : ReportDocumentDto
     {
-        public string ReportName { get; set; }
-        public string Timestamp { get; set; }
     }
 }

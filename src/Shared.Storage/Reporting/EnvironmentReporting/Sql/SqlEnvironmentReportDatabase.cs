@@ -12,35 +12,21 @@ using Newtonsoft.Json;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb;
+using Shared.Storage.Reporting.Sql;
 
 namespace Shared.Storage.Reporting.EnvironmentReporting.Sql
 {
     public class SqlEnvironmentReportDatabase : IEnvironmentReportDatabase
     {
-        private readonly string _publicReportName;
+        private readonly SqlReportDocument<EnvironmentReportDto> _reportDocument;
         private readonly ISqlEnvironmentReportDatabaseProvider _databaseProvider;
-        private readonly SqlDocumentDatabase _documentDatabase;
         private readonly ISqlDatabase _database;
 
         public SqlEnvironmentReportDatabase(string reportName, ISqlDatabase database, ISqlEnvironmentReportDatabaseProvider databaseProvider, SqlDocumentDatabase documentDatabase)
         {
-            _publicReportName = ReportNames.GetPublicName(reportName);
+            _reportDocument = new SqlReportDocument<EnvironmentReportDto>("EnvironmentReport", reportName, documentDatabase);
             _databaseProvider = databaseProvider;
-            _documentDatabase = documentDatabase;
             _database = database;
-
-            _documentDatabase.Configure(DocumentConfiguration.Create<EnvironmentReportDto>()
-                .SetDocumentType("EnvironmentReport")
-                .SetId(r => r.ReportName, false)
-                .DisableSequence()
-                .SetComputedTimestamp(t => t.Timestamp, t => RandomSequenceExtensions.Next(RandomSequence.Parse(t)).Format())
-                .DoNotSerialize(t => t.Timestamp)
-                .SetUpdateDocumentMetadata((r, dm) =>
-                {
-                    r.ReportName = dm.Id;
-                    r.Timestamp = dm.Timestamp;
-                    return r;
-                }));
         }
 
         public async Task<RandomSequence> GetReportTimestampAsync(CancellationToken cancellationToken)
@@ -48,9 +34,7 @@ namespace Shared.Storage.Reporting.EnvironmentReporting.Sql
             using (Profiler.Task("EnvironmentReport.GetReport"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var report = await _documentDatabase.GetAsync<EnvironmentReportDto>(connection, DocumentQuery.All.WithIds(_publicReportName), cancellationToken).ConfigureAwait(false);
-
-                return report.Select(r => RandomSequence.Parse(r.Timestamp)).SingleOrDefault();
+                return await _reportDocument.GetTimestampAsync(connection, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -59,7 +43,7 @@ namespace Shared.Storage.Reporting.EnvironmentReporting.Sql
             using (Profiler.Task("EnvironmentReport.Update"))
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var updatedReport = await UpdateReportAsync(transaction, update, cancellationToken).ConfigureAwait(false);
+                var timestamp = await _reportDocument.SaveAsync(transaction, update.Timestamp, cancellationToken).ConfigureAwait(false);
 
                 if (update.DeleteEnvironments.Any())
                 {
@@ -78,7 +62,7 @@ namespace Shared.Storage.Reporting.EnvironmentReporting.Sql
 
                 transaction.Commit();
 
-                return RandomSequence.Parse(updatedReport.Timestamp);
+                return timestamp;
             }
         }
 
@@ -87,11 +71,7 @@ namespace Shared.Storage.Reporting.EnvironmentReporting.Sql
             using (Profiler.Task("EnvironmentReport.Delete"))
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var deletedCount = await _documentDatabase.DeleteAsync<EnvironmentReportDto>(transaction, DocumentQuery.All.WithIds(_publicReportName).WithTimestamp(timestamp.Format()), cancellationToken).ConfigureAwait(false);
-                if (deletedCount != 1)
-                {
-                    throw new DBConcurrencyException($"Environment report '{_publicReportName}' not deleted.");
-                }
+                await _reportDocument.DeleteAsync(transaction, timestamp, cancellationToken).ConfigureAwait(false);
 
                 cancellationToken.ThrowIfCancellationRequested();
                 await transaction.ExecuteNonQueryAsync(_databaseProvider.DeleteAllEnvironmentsSql(), cancellationToken).ConfigureAwait(false);
@@ -116,32 +96,6 @@ namespace Shared.Storage.Reporting.EnvironmentReporting.Sql
                         Other = JsonConvert.DeserializeObject<Dictionary<string, string>>(r[5].AsString())
                     })
                     .ToArray();
-            }
-        }
-
-        private async Task<EnvironmentReportDto> UpdateReportAsync(IDatabaseTransaction transaction, EnvironmentReportUpdate update, CancellationToken cancellationToken)
-        {
-            using (Profiler.Task("EnvironmentReport.UpdateReport"))
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-
-                if (update.Timestamp == null)
-                {
-                    return await _documentDatabase.CreateAsync(transaction, new EnvironmentReportDto
-                    {
-                        ReportName = _publicReportName,
-                    }, cancellationToken).ConfigureAwait(false);
-                }
-                else
-                {
-                    var report = new EnvironmentReportDto
-                    {
-                        ReportName = _publicReportName,
-                        Timestamp = update.Timestamp.Format(),
-                    };
-
-                    return await _documentDatabase.UpdateAsync(transaction, report, cancellationToken).ConfigureAwait(false);
-                }
             }
         }
 

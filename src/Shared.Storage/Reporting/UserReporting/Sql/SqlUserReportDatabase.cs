@@ -12,35 +12,21 @@ using Newtonsoft.Json;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.DocumentDb;
+using Shared.Storage.Reporting.Sql;
 
 namespace Shared.Storage.Reporting.UserReporting.Sql
 {
     public class SqlUserReportDatabase : IUserReportDatabase
     {
-        private readonly string _publicReportName;
+        private readonly SqlReportDocument<UserReportDto> _reportDocument;
         private readonly ISqlUserReportDatabaseProvider _databaseProvider;
-        private readonly SqlDocumentDatabase _documentDatabase;
         private readonly ISqlDatabase _database;
 
         public SqlUserReportDatabase(string reportName, ISqlDatabase database, ISqlUserReportDatabaseProvider databaseProvider, SqlDocumentDatabase documentDatabase)
         {
-            _publicReportName = ReportNames.GetPublicName(reportName);
+            _reportDocument = new SqlReportDocument<UserReportDto>("UserReport", reportName, documentDatabase);
             _databaseProvider = databaseProvider;
-            _documentDatabase = documentDatabase;
             _database = database;
-
-            _documentDatabase.Configure(DocumentConfiguration.Create<UserReportDto>()
-                .SetDocumentType("UserReport")
-                .SetId(r => r.ReportName, false)
-                .DisableSequence()
-                .SetComputedTimestamp(t => t.Timestamp, t => RandomSequenceExtensions.Next(RandomSequence.Parse(t)).Format())
-                .DoNotSerialize(t => t.Timestamp)
-                .SetUpdateDocumentMetadata((r, dm) =>
-                {
-                    r.ReportName = dm.Id;
-                    r.Timestamp = dm.Timestamp;
-                    return r;
-                }));
         }
 
         public async Task<RandomSequence> GetReportTimestampAsync(CancellationToken cancellationToken)
@@ -48,9 +34,7 @@ namespace Shared.Storage.Reporting.UserReporting.Sql
             using (Profiler.Task("UserReport.GetReport"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var report = await _documentDatabase.GetAsync<UserReportDto>(connection, DocumentQuery.All.WithIds(_publicReportName), cancellationToken).ConfigureAwait(false);
-
-                return report.Select(r => RandomSequence.Parse(r.Timestamp)).SingleOrDefault();
+                return await _reportDocument.GetTimestampAsync(connection, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -59,7 +43,7 @@ namespace Shared.Storage.Reporting.UserReporting.Sql
             using (Profiler.Task("UserReport.Update"))
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var updatedReport = await UpdateReportAsync(transaction, update, cancellationToken).ConfigureAwait(false);
+                var timestamp = await _reportDocument.SaveAsync(transaction, update.Timestamp, cancellationToken).ConfigureAwait(false);
 
                 if (update.DeleteUsers.Any())
                 {
@@ -78,7 +62,7 @@ namespace Shared.Storage.Reporting.UserReporting.Sql
 
                 transaction.Commit();
 
-                return RandomSequence.Parse(updatedReport.Timestamp);
+                return timestamp;
             }
         }
 
@@ -87,11 +71,7 @@ namespace Shared.Storage.Reporting.UserReporting.Sql
             using (Profiler.Task("UserReport.Delete"))
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var deletedCount = await _documentDatabase.DeleteAsync<UserReportDto>(transaction, DocumentQuery.All.WithIds(_publicReportName).WithTimestamp(timestamp.Format()), cancellationToken).ConfigureAwait(false);
-                if (deletedCount != 1)
-                {
-                    throw new DBConcurrencyException($"User report '{_publicReportName}' not deleted.");
-                }
+                await _reportDocument.DeleteAsync(transaction, timestamp, cancellationToken).ConfigureAwait(false);
 
                 cancellationToken.ThrowIfCancellationRequested();
                 await transaction.ExecuteNonQueryAsync(_databaseProvider.DeleteAllUsersSql(), cancellationToken).ConfigureAwait(false);
@@ -116,32 +96,6 @@ namespace Shared.Storage.Reporting.UserReporting.Sql
                         Other = JsonConvert.DeserializeObject<Dictionary<string, string>>(r[5].AsString())
                     })
                     .ToArray();
-            }
-        }
-
-        private async Task<UserReportDto> UpdateReportAsync(IDatabaseTransaction transaction, UserReportUpdate update, CancellationToken cancellationToken)
-        {
-            using (Profiler.Task("UserReport.UpdateReport"))
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-
-                if (update.Timestamp == null)
-                {
-                    return await _documentDatabase.CreateAsync(transaction, new UserReportDto
-                    {
-                        ReportName = _publicReportName,
-                    }, cancellationToken).ConfigureAwait(false);
-                }
-                else
-                {
-                    var report = new UserReportDto
-                    {
-                        ReportName = _publicReportName,
-                        Timestamp = update.Timestamp.Format(),
-                    };
-
-                    return await _documentDatabase.UpdateAsync(transaction, report, cancellationToken).ConfigureAwait(false);
-                }
             }
         }
 

@@ -1,8 +1,8 @@
+using Shared.Storage.Reporting.Sql;
+
 namespace Shared.Storage.Reporting.UserReporting.Sql
 {
-    public class UserReportDto
+    public class UserReportDto : ReportDocumentDto
     {
-        public string ReportName { get; set; }
-        public string Timestamp { get; set; }
     }
 }

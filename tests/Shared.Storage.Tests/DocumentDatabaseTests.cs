@@ -2,7 +2,9 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.SystemInformation;
 using Shared.Storage.DocumentDb;
+using Shared.Storage.Timelines.Diagnostics;
 using Xunit;
 
 namespace Shared.Storage.Tests
@@ -65,6 +67,18 @@ namespace Shared.Storage.Tests
             var touched = await _documents.UpdateTimestampAsync(transaction, created, None);
             var stored = (await _documents.GetAsync<NoteDocument>(transaction, DocumentQuery.All.WithKeys("touched"), None)).Single();
             Assert.Equal((touched.Timestamp, touched.UpdatedUtcTime), (stored.Timestamp, stored.UpdatedUtcTime));
+        }
+
+        [Fact]
+        public async Task TimestampOfADocumentWithAComputedIdAndNoKeyIsUpdated()
+        {
+            new TimelineEnvironmentDatabase(new DocumentDatabaseWithCachingFactory(_documents, _fixture.DatabaseProvider, _fixture.ConnectionInfo));
+            using var transaction = await _fixture.Database.StartTransactionAsync(None);
+            await _documents.CreateAsync(transaction, new TimelineEnvironmentDocument { Environment = new SystemEnvironment { EnvironmentId = "other" } }, None);
+            var created = await _documents.CreateAsync(transaction, new TimelineEnvironmentDocument { Environment = new SystemEnvironment { EnvironmentId = "touched" } }, None);
+            var touched = await _documents.UpdateTimestampAsync(transaction, created, None);
+            var stored = (await _documents.GetAsync<TimelineEnvironmentDocument>(transaction, DocumentQuery.All.WithIds("touched"), None)).Single();
+            Assert.Equal((2, touched.Timestamp), (RandomSequence.Parse(stored.Timestamp).Sequence, stored.Timestamp));
         }
 
         [Fact]

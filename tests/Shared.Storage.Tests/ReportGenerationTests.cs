@@ -124,6 +124,19 @@ namespace Shared.Storage.Tests
         }
 
         [Fact]
+        public async Task ATimelineWithNoBaseTypeGetsNoReportAndStopsNoOther()
+        {
+            var storage = _fixture.CreateStorage();
+            await SaveAsync(storage, "generic", ChangeLogSchemas.Group, null, Create(1, EntityTypes.Group, new { key = "notepad", name = "Notepad" }));
+            await SaveAsync(storage, "beside", ChangeLogSchemas.Application, null,
+                Create(1, EntityTypes.Group, new { key = "notepad", name = "Notepad" }),
+                Create(2, EntityTypes.Activity, Activity("typing", 1, null, 60, 90)));
+            await UpdateReportsAsync(storage);
+            Assert.Equal("typing", (await storage.ActivityReportDatabase.GetActivityAsync("beside-publish", 2, None))?.Name);
+            Assert.Null(await storage.ActivityReportDatabase.EntityReportDatabase.GetReportAsync("generic-publish", None));
+        }
+
+        [Fact]
         public async Task TeamUserEnvironmentAndCategoryReportsFollowTheirStores()
         {
             var storage = _fixture.CreateStorage("{\"environment\":{\"deviceName\":\"Desk\"}}");

@@ -97,6 +97,18 @@ namespace Shared.Storage.Tests
         }
 
         [Fact]
+        public async Task AnHoursOfDayFilterHoldsOverAWholeYear()
+        {
+            Date january = new Date(new DateTime(2026, 1, 1)), december = new Date(new DateTime(2026, 12, 31));
+            var nine = new[] { 9 };
+            Assert.Equal(2, (await _storage.TopGroupsReports.GetAsync(new GetTopGroupsQuery(january, december, AllDays, nine, null, Query(ReportGroupType.Application)), None)).TotalHours);
+            var users = await _storage.TopGroupUsersReports.GetAsync(new GetTopGroupUsersQuery(Query(ReportGroupType.Application), new[] { "q-writer" }, GroupByUnit.Users, 10, january, december, AllDays, nine), None);
+            Assert.Equal(new[] { ("Ben", 1.0) }, users.Select(u => (u.Name, u.TotalHours)));
+            var times = await _storage.ActivityReportDatabase.GetQueryTimesAsync(ApplicationTimelines.Select(t => t.TimelinePublishKey).ToArray(), null, january, december, nine, AllDays, 0, null, None);
+            Assert.Equal(7200, times.Sum(t => t.TotalSeconds));
+        }
+
+        [Fact]
         public async Task TopGroupUsersAreCountedByUserDeviceAndTeam()
         {
             Assert.Equal(new[] { ("Ben", 2.0), ("Anna", 0.5) }, await GetTopUsersAsync(GroupByUnit.Users, ReportGroupType.Application, "q-writer"));
@@ -119,6 +131,24 @@ namespace Shared.Storage.Tests
             var top = await _storage.TopGroupsReports.GetAsync(new GetTopGroupsQuery(new Date(Day), new Date(Day), AllDays, AllHours, 1,
                 new CommonReportQuery(timelines, null, 0, ReportGroupType.Application)), None);
             Assert.Equal(("b-shared", 25.5), top.GroupReportResults.Select(g => (g.Key, g.TotalHours)).Single());
+        }
+
+        [Fact]
+        public async Task ARenamedGroupIsAnsweredByItsNewName()
+        {
+            var changes = new[] { Create(1, EntityTypes.Group, new { key = "r-browser", name = "Browser" }), Create(2, EntityTypes.Activity, Activity("web", 1, null, 9 * 60, 10 * 60)) };
+            var renamed = await SaveAsync(_storage, "r-apps7", ChangeLogSchemas.Application, null, changes);
+            await SaveAsync(_storage, "r-apps8", ChangeLogSchemas.Application, null, changes);
+            await UpdateReportsAsync(_storage);
+            var timelines = new[] { new CommonReportTimeline("r-apps7-publish", "r-apps7", "Laptop", Anna), new CommonReportTimeline("r-apps8-publish", "r-apps8", "Desk", new CommonReportUser(8, "Ben")) };
+            var query = new GetTopGroupsQuery(new Date(Day), new Date(Day), AllDays, AllHours, null, new CommonReportQuery(timelines, null, 0, ReportGroupType.Application));
+            Assert.Equal("Browser", (await _storage.TopGroupsReports.GetAsync(query, None)).GroupReportResults.Single().Name);
+
+            await SaveAsync(_storage, "r-apps7", ChangeLogSchemas.Application, renamed, new Change(new RandomSequence(3, 3), ChangeType.Update, EntityTypes.Group, 1,
+                Values(new { key = "r-browser", name = "Browser" }), Values(new { key = "r-browser", name = "Web Browser" }), false, Day));
+            await UpdateReportsAsync(_storage);
+            Assert.Equal("Web Browser", (await _storage.TopGroupsReports.GetAsync(query, None)).GroupReportResults.Single().Name);
+            Assert.Equal("Web Browser", (await _storage.ActivityReportDatabase.GetCommonGroupsAsync(ReportGroupType.Application, new[] { "r-browser" }, None)).Single().Name);
         }
 
         [Fact]

@@ -4,30 +4,30 @@ using Shared.Storage.Reporting.ActivityReport;
 
 namespace Shared.Storage.Helpers
 {
-    /// <summary>The common ids of common groups and group lists already read, by tenant, group type and key hash.</summary>
+    /// <summary>The common ids of common groups and group lists already read, by group type and key hash, one for every tenant as their rows are.</summary>
     public static class CommonIdProvider
     {
-        private static readonly ConcurrentDictionary<(int?, byte, string), int> CommonGroupIds = new ConcurrentDictionary<(int?, byte, string), int>();
-        private static readonly ConcurrentDictionary<(int?, byte, string), int> CommonGroupListIds = new ConcurrentDictionary<(int?, byte, string), int>();
+        private static readonly ConcurrentDictionary<(byte, string), int> CommonGroupIds = new ConcurrentDictionary<(byte, string), int>();
+        private static readonly ConcurrentDictionary<(byte, string), int> CommonGroupListIds = new ConcurrentDictionary<(byte, string), int>();
 
         public static int? GetCommonGroupId(Tenant tenant, byte reportGroupType, string keyHash)
         {
-            return CommonGroupIds.TryGetValue((tenant?.UserId, reportGroupType, keyHash), out var commonId) ? commonId : (int?)null;
+            return CommonGroupIds.TryGetValue((reportGroupType, keyHash), out var commonId) ? commonId : (int?)null;
         }
 
         public static void UpdateCommonGroupIdCommon(Tenant tenant, ActivityReportCommonKey commonKey, int commonId)
         {
-            CommonGroupIds[(tenant?.UserId, commonKey.ReportGroupType, commonKey.KeyHash)] = commonId;
+            CommonGroupIds[(commonKey.ReportGroupType, commonKey.KeyHash)] = commonId;
         }
 
         public static int? GetCommonGroupListId(Tenant tenant, byte reportGroupType, string keyHash)
         {
-            return CommonGroupListIds.TryGetValue((tenant?.UserId, reportGroupType, keyHash), out var commonId) ? commonId : (int?)null;
+            return CommonGroupListIds.TryGetValue((reportGroupType, keyHash), out var commonId) ? commonId : (int?)null;
         }
 
         public static void UpdateCommonGroupListIdCommon(Tenant tenant, ActivityReportCommonKey commonKey, int commonId)
         {
-            CommonGroupListIds[(tenant?.UserId, commonKey.ReportGroupType, commonKey.KeyHash)] = commonId;
+            CommonGroupListIds[(commonKey.ReportGroupType, commonKey.KeyHash)] = commonId;
         }
     }
 }

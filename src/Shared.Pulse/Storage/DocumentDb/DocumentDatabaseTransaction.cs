@@ -100,7 +100,7 @@ namespace Shared.Storage.DocumentDb
             var metadata = _mapper.CreateMetaData(document);
 
             // Check if id is one property
-            if (configuration.Id == null)
+            if (configuration.Id == null && configuration.GetId == null)
             {
                 // No Id property so lets use key
                 // Throws if nothing is updated

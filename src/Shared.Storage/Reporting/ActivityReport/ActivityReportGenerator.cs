@@ -47,9 +47,9 @@ namespace Shared.Storage.Reporting.ActivityReport
 
         public bool IsTimelineValid(Timeline timeline)
         {
-            return timeline != null && timeline.Schema.Type.BaseType.Name.IsAnyOf(
+            return timeline != null && timeline.Schema.Type.BaseType?.Name.IsAnyOf(
                 ChangeLogSchemas.Group.Type.Name,
-                ChangeLogSchemas.GroupList.Type.Name);
+                ChangeLogSchemas.GroupList.Type.Name) == true;
         }
 
         public async Task<bool> DoesTimelineRequireUpdateAsync(Report report, Timeline timeline, CancellationToken cancellationToken)

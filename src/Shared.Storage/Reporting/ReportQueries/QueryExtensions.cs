@@ -11,6 +11,11 @@ namespace Shared.Storage.Reporting.ReportQueries
             return Enum.GetValues<DayOfWeek>().All(daysOfWeek.Contains);
         }
 
+        public static bool IsAllHoursOfDay(this int[] hoursOfDay)
+        {
+            return Enumerable.Range(0, 24).All(hoursOfDay.Contains);
+        }
+
         public static bool IsAllDaysOfWeek(this IDayOfWeekQuery query)
         {
             return query.DaysOfWeek.IsAllDaysOfWeek();

@@ -209,7 +209,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     return new QueryTimeRow[]{};
                 }
 
-                bool tablesByHour = !daysOfWeek.IsAllDaysOfWeek() || returnColumn is QueryTimeColumn.HourOfDay or QueryTimeColumn.Date;
+                bool tablesByHour = !daysOfWeek.IsAllDaysOfWeek() || !hoursOfDay.IsAllHoursOfDay() || returnColumn is QueryTimeColumn.HourOfDay or QueryTimeColumn.Date;
 
                 var hourQueryByTable = _commonReportingQueries.GetHourQueryByTable(fromDate, toDate, tablesByHour, dayStartShift);
                 var selectAndGroupByColumns = GetSelectAndGroupByColumns(returnColumn);

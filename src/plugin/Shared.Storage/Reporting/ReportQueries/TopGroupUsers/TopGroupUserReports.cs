@@ -92,7 +92,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroupUsers
 
         async Task<System.Collections.Generic.Dictionary<string, int>> GetTotalSecondsByTimelinePublishkeyAsync(GetTopGroupUsersQuery query, int[] commonGroupIds, CancellationToken cancellationToken)
         {
-            var hourQueryByTable = _commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate, !query.IsAllDaysOfWeek(), query.ReportQuery.ShiftDayStart);
+            var hourQueryByTable = _commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate, !query.IsAllDaysOfWeek() || !query.HoursOfDay.IsAllHoursOfDay(), query.ReportQuery.ShiftDayStart);
             if (query.ReportQuery.GroupType == null)
                 throw new ArgumentException(nameof(ReportGroupType), query.ReportQuery.GroupType.ToString());
 

@@ -39,7 +39,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroups
                 if (timelinePublishKeys.Length == 0)
                     return new TopGroupsReportsResult { GroupReportResults = new GroupReportResult[0] };
 
-                var hourQueryByTable = _commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate, !query.IsAllDaysOfWeek(), query.ReportQuery.ShiftDayStart);
+                var hourQueryByTable = _commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate, !query.IsAllDaysOfWeek() || !query.HoursOfDay.IsAllHoursOfDay(), query.ReportQuery.ShiftDayStart);
                 if (query.ReportQuery.GroupType == null)
                     throw new System.ArgumentException(nameof(ReportGroupType), query.ReportQuery.GroupType.ToString());
 

@@ -61,6 +61,13 @@ namespace Shared.Storage.Tests
             }, None);
             Assert.Equal(new[] { "c", "a2" }, saved.Select(n => n.Text));
             Assert.Equal(new[] { "a2", "c" }, (await _notes.GetAsync(new[] { first.NoteId, second.NoteId, saved[0].NoteId }, None)).Select(n => n.Text).OrderBy(t => t));
+
+            var created = await _notes.ExecuteBatchAsync(new[]
+            {
+                new DocumentDatabaseBatchCommand<Note>(new Note(0, "batch4", "d", null, default), DocumentDatabaseBatchCommandType.Create),
+                new DocumentDatabaseBatchCommand<Note>(new Note(0, "batch5", "e", null, default), DocumentDatabaseBatchCommandType.Create)
+            }, None).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { "d", "e" }, created.Select(n => n.Text));
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace Shared.Storage.Tests
         public void ConnectionInfoMergesTheDatabaseTypeSettingsOverTheCommonOnes()
         {
             var snapshot = new GlobalAppSettings(new DynamicSettings(
-                "{\"database\": {\"connectionString\": \"Host=common\", \"passwordu\": \"secret\", \"schema\": \"common\", \"connectionPool\": {\"maxConnections\": 3, \"maxConnectionIdleTime\": 60}}," +
+                "{\"database\": {\"connectionString\": \"Host=common\", \"passwordu\": \"secret\", \"schema\": \"common\", \"connectionPool\": {\"minConnections\": 2, \"maxConnections\": 3, \"maxConnectionIdleTime\": 60}}," +
                 " \"postgreSql\": {\"database\": {\"schema\": \"own\", \"connectionPool\": {\"maxConnections\": 5}}}}")).GetSnapshot();
 
             var connectionInfo = snapshot.GetConnectionInfo("PostgreSql");
@@ -33,6 +33,8 @@ namespace Shared.Storage.Tests
             Assert.Equal("own", snapshot.GetDatabaseSetting("PostgreSql", "schema"));
             Assert.Equal("common", snapshot.GetDatabaseSetting("SqlServer", "schema"));
             Assert.Null(new GlobalAppSettings(new DynamicSettings("{}")).GetSnapshot().GetConnectionInfo(null).ConnectionPoolInfo);
+            Assert.DoesNotContain("secret", connectionInfo.WithConnectionString("Host=common;Password=secret").ToString());
+            Assert.Equal(2, snapshot.Get<ConnectionSettingsDto>("database").ConnectionPool.MinConnections);
         }
 
         [Fact]

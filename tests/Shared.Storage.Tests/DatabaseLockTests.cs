@@ -26,6 +26,7 @@ namespace Shared.Storage.Tests
             Assert.True(new ProcessDatabaseLockProvider(new NamedProcess()).IsLockOwnedByMe(namedLock));
             Assert.False(provider.IsLockOwnedByMe(namedLock));
             Assert.False(await provider.IsLockOwnerAliveAsync(namedLock));
+            Assert.True(await new ProcessDatabaseLockProvider(new NamedProcess()).IsLockOwnerAliveAsync(namedLock));
 
             var otherProcessLock = $"{{\"processId\": {Process.GetCurrentProcess().Id + 100000}, \"processName\": \"{Process.GetCurrentProcess().ProcessName}\"}}";
             Assert.False(provider.IsLockOwnedByMe(otherProcessLock));

@@ -131,6 +131,7 @@ namespace Shared.Storage.Tests
             var shortcut = TagShortcut.ToTagKeyShortcut(new TagShortcut { Tags = new[] { "a", ":billable", "b" }, Key = '1' });
             Assert.Equal(("a, b", true), (shortcut.DisplayName, shortcut.isBillable));
             Assert.Equal(new[] { "a", "b", ":billable" }, TagShortcut.FromTagKeyShortcut(shortcut).Tags);
+            Assert.Null(TagShortcut.ToTagKeyShortcut(TagShortcut.FromTagKeyShortcut(new TagKeyShortcut { Key = '2' })).DisplayName);
         }
     }
 }

@@ -31,8 +31,14 @@ namespace Oblatix.ManicTime.Shared.Profiling
 
         public static IDisposable NewTask(string name)
         {
+            var outerScope = CurrentScope.Value;
             CurrentScope.Value = null;
-            return Task(name);
+            var task = Task(name);
+            return new Disposable(() =>
+            {
+                task.Dispose();
+                CurrentScope.Value = outerScope;
+            });
         }
 
         public static void Info(string name, string value = null)

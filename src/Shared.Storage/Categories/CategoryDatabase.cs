@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Linq;
 using System.Reactive;
 using System.Threading;
@@ -166,6 +167,10 @@ namespace Shared.Storage.Categories
         using (await _updateLock.LockAsync(cancellationToken).ConfigureAwait(false))
         {
           var categoryBeforeSave = await _categoryDatabase.GetSingleAsync(category.CategoryId, cancellationToken).ConfigureAwait(false);
+          if (categoryBeforeSave == null)
+          {
+            throw new DBConcurrencyException($"Category not found ({category.CategoryId}).");
+          }
           var categoryToSave = categoryBeforeSave.SetName(categoryNameToSave);
           var savedCategory = await _categoryDatabase.UpdateAsync(categoryToSave, cancellationToken).ConfigureAwait(false);
           _categorySavedObserver.OnNext(new CategorySaved(categoryBeforeSave, savedCategory));

@@ -122,7 +122,7 @@ namespace Shared.Storage.Users
                     else
                     {
                         userBefore = await _documentDatabase.GetSingleAsync(user.UserId, cancellationToken).ConfigureAwait(false);
-                        if (userBefore.Deleted)
+                        if (userBefore?.Deleted == true)
                             throw new InvalidOperationException("User is marked as deleted.");
 
                         userAfter = await _documentDatabase.UpdateAsync(user, cancellationToken).ConfigureAwait(false);

@@ -13,7 +13,7 @@ namespace Shared.Storage.Users
 
         public static TagKeyShortcut ToTagKeyShortcut(TagShortcut tagShortcut)
         {
-            bool isBillable = tagShortcut.Tags.Contains(":billable");
+            bool isBillable = tagShortcut.Tags?.Contains(":billable") == true;
             string displayName;
 
             if (isBillable)
@@ -23,7 +23,7 @@ namespace Shared.Storage.Users
                 displayName = string.Join(", ", list);
             }
             else
-                displayName = string.Join(", ", tagShortcut.Tags);
+                displayName = tagShortcut.Tags == null ? null : string.Join(", ", tagShortcut.Tags);
 
             return new TagKeyShortcut()
             {

@@ -144,9 +144,10 @@ namespace Shared.Storage.DocumentDb
             var locks = new List<IDisposable>();
             try
             {
-                foreach (var entity in entities)
+                // Each document once and in one order, so that batches on the same documents cannot deadlock.
+                foreach (var documentId in entities.Select(e => _configuration.CreateDocumentId(_configuration.GetEntityId(e))).Distinct().OrderBy(id => id, StringComparer.Ordinal))
                 {
-                    locks.Add(await WriteLockAsync(entity, cancellationToken).ConfigureAwait(false));
+                    locks.Add(await _writeLock.LockAsync(documentId, cancellationToken).ConfigureAwait(false));
                 }
                 return new Disposable(() => Enumerable.Reverse(locks).Each(l => l.Dispose()));
             }

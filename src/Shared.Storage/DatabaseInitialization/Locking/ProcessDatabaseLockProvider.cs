@@ -37,14 +37,18 @@ namespace Shared.Storage.DatabaseInitialization.Locking
         return Task.FromResult(false);
       }
       var databaseLock = CreateDto(value);
-      return Task.FromResult(Process.GetProcesses().Any(
-        p =>
+      var processes = Process.GetProcesses();
+      try
+      {
+        return Task.FromResult(processes.Any(p => LockBelongsToProcess(databaseLock, p, () => _currentProcessNameProvider?.GetCurrentProcessName())));
+      }
+      finally
+      {
+        foreach (var process in processes)
         {
-          using (p)
-          {
-            return LockBelongsToProcess(databaseLock, p);
-          }
-        }));
+          process.Dispose();
+        }
+      }
     }
 
     public string CreateLock()

@@ -2,6 +2,8 @@ namespace Shared.Storage.Databases.Sql
 {
 	public class ConnectionPoolSettingsDto
 	{
+		public int? MinConnections { get; }
+
 		public int? MaxConnections { get; }
 
 		public int? MaxConnectionIdleTime { get; }
@@ -14,6 +16,7 @@ namespace Shared.Storage.Databases.Sql
 			int? maxConnectionAge
 		)
 		{
+			MinConnections = minConnections;
 			MaxConnections = maxConnections;
 			MaxConnectionIdleTime = maxConnectionIdleTime;
 			MaxConnectionAge = maxConnectionAge;

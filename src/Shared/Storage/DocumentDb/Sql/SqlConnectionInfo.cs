@@ -1,3 +1,5 @@
+using System.Data.Common;
+
 namespace Shared.Storage.DocumentDb.Sql
 {
     public class SqlConnectionInfo
@@ -17,7 +19,11 @@ namespace Shared.Storage.DocumentDb.Sql
 
         public override string ToString()
         {
-            return "ConnectionString: " + ConnectionString + ", Password: " + Password;
+            var connectionString = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
+            foreach (var passwordKey in new[] { "Password", "Pwd", "Psw" })
+                if (connectionString.ContainsKey(passwordKey))
+                    connectionString[passwordKey] = "*****";
+            return "ConnectionString: " + connectionString + ", Password: " + (Password == null ? null : "*****");
         }
 
         public SqlConnectionInfo WithPassword(string password) => new SqlConnectionInfo(

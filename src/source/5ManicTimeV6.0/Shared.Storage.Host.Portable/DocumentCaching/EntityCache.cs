@@ -61,7 +61,9 @@ namespace Shared.Storage.DocumentCaching
 
                 using (Profiler.Task("EntityCache.Get (update)"))
                 {
-                    var invalidatedEntities = _invalidated.ToArray();
+                    KeyValuePair<TId, int>[] invalidatedEntities;
+                    lock (_syncRoot)
+                        invalidatedEntities = _invalidated.ToArray();
 
                     Dictionary<TId, RandomSequence> dbTimestamps;
                     HashSet<TId> entitiesToDelete;

@@ -170,7 +170,7 @@ namespace Shared.Storage.Tests
         public async Task ActivitiesBeforeTheMinimumTimeAreLeftOutAndAFailingTimelineIsReported()
         {
             var storage = _fixture.CreateStorage("{\"activityReport\":{\"minDate\":\"2026-03-02T00:00:00\"}}");
-            await SaveAsync(storage, "early", ChangeLogSchemas.Application, null,
+            var early = await SaveAsync(storage, "early", ChangeLogSchemas.Application, null,
                 Create(1, EntityTypes.Group, new { key = "notepad", name = "Notepad" }),
                 Create(2, EntityTypes.Activity, Activity("before", 1, null, -120, -60)),
                 Create(3, EntityTypes.Activity, Activity("across", 1, null, -30, 30)));
@@ -183,6 +183,11 @@ namespace Shared.Storage.Tests
             var activity = (await storage.ActivityReportDatabase.GetActivitiesAsync(new[] { "early-publish" }, null, null, None))["early-publish"].Single();
             Assert.Equal(("across", Day), (activity.Name, activity.StartTime.DateTime));
             Assert.Equal(Day, (await storage.ActivityReportDatabase.EntityReportDatabase.GetReportAsync("early-publish", None)).MinTime);
+
+            await SaveAsync(storage, "early", ChangeLogSchemas.Application, early, Create(4, EntityTypes.Group, new { key = "word", name = "Word" }),
+                new Change(new RandomSequence(5, 5), ChangeType.Update, EntityTypes.Activity, 3, Values(Activity("across", 1, null, -30, 30)), Values(Activity("across", 4, null, -30, 30)), false, Day));
+            await UpdateReportsAsync(storage);
+            Assert.Equal(4, (await storage.ActivityReportDatabase.GetActivityAsync("early-publish", 3, None)).GroupId);
             await Task.Delay(200);
             lock (statuses)
             {

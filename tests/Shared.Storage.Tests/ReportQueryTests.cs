@@ -148,7 +148,9 @@ namespace Shared.Storage.Tests
                 Values(new { key = "r-browser", name = "Browser" }), Values(new { key = "r-browser", name = "Web Browser" }), false, Day));
             await UpdateReportsAsync(_storage);
             Assert.Equal("Web Browser", (await _storage.TopGroupsReports.GetAsync(query, None)).GroupReportResults.Single().Name);
-            Assert.Equal("Web Browser", (await _storage.ActivityReportDatabase.GetCommonGroupsAsync(ReportGroupType.Application, new[] { "r-browser" }, None)).Single().Name);
+            var browser = (await _storage.ActivityReportDatabase.GetCommonGroupsAsync(ReportGroupType.Application, new[] { "r-browser", "r-browser" }, None)).Single();
+            Assert.Equal("Web Browser", browser.Name);
+            Assert.Equal("Web Browser", (await _storage.ActivityReportDatabase.GetCommonGroupsAsync(new[] { browser.CommonId, browser.CommonId }, None)).Single().Name);
         }
 
         [Fact]

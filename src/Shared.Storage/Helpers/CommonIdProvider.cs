@@ -4,7 +4,7 @@ using Shared.Storage.Reporting.ActivityReport;
 
 namespace Shared.Storage.Helpers
 {
-    /// <summary>The common ids of common groups and group lists already read, by group type and key hash, one for every tenant as their rows are.</summary>
+    /// <summary>The common ids of common groups and group lists already read, by group type and key hash, one entry shared by every tenant, as their rows are.</summary>
     public static class CommonIdProvider
     {
         private static readonly ConcurrentDictionary<(byte, string), int> CommonGroupIds = new ConcurrentDictionary<(byte, string), int>();

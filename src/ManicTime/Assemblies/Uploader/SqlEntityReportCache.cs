@@ -10,6 +10,7 @@ namespace Shared.Storage.Reporting.Sql
     {
         private readonly ConcurrentDictionary<string, Tuple<ReportTimeline, SqlReport>> _byTimelinePublishKey = new ConcurrentDictionary<string, Tuple<ReportTimeline, SqlReport>>();
         private readonly SemaphoreSlim _populateLock = new SemaphoreSlim(1, 1);
+        private readonly ConcurrentDictionary<string, bool> _removedWhileLoading = new ConcurrentDictionary<string, bool>();
         private volatile bool _isPopulated;
 
         public async Task EnsurePopulatedAsync(Func<CancellationToken, Task<Tuple<ReportTimeline, SqlReport>[]>> loadAsync, CancellationToken cancellationToken)
@@ -27,10 +28,13 @@ namespace Shared.Storage.Reporting.Sql
                     return;
                 }
 
-                // Entries set while loading are newer than the loaded ones, so they are kept.
+                // Entries set or removed while loading are newer than the loaded ones, so they are kept, or stay out.
                 foreach (var item in await loadAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    _byTimelinePublishKey.TryAdd(item.Item2.Report.TimelinePublishKey, item);
+                    if (!_removedWhileLoading.ContainsKey(item.Item2.Report.TimelinePublishKey))
+                    {
+                        _byTimelinePublishKey.TryAdd(item.Item2.Report.TimelinePublishKey, item);
+                    }
                 }
 
                 _isPopulated = true;
@@ -54,6 +58,10 @@ namespace Shared.Storage.Reporting.Sql
         public void Remove(string timelinePublishKey)
         {
             _byTimelinePublishKey.TryRemove(timelinePublishKey, out _);
+            if (!_isPopulated)
+            {
+                _removedWhileLoading[timelinePublishKey] = true;
+            }
         }
     }
 }

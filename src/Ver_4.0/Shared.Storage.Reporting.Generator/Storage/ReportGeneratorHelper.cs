@@ -418,7 +418,7 @@ namespace Shared.Storage.Reporting.Generator
 						var deletedChange = UpdateReportChange(updateChange.Value, ChangeType.Delete, EntityValues.Empty, newStateValue);
 						reportChanges.DeleteByEntityTypeAndId.GetOrAdd(EntityTypes.Activity, _ => new Dictionary<int, ReportChange>()).Add(deletedChange.EntityId, deletedChange);
 					}
-					else if (!trimmedNewState.Equals(trimmedOldState))
+					else
 					{
 						var oldStateValue = updateChange.Value.OldState.AddOrReplaceWith(new EntityValues(trimmedOldState.CreateFieldValue()));
 						var newStateValue = updateChange.Value.NewState.AddOrReplaceWith(new EntityValues(trimmedNewState.CreateFieldValue()));

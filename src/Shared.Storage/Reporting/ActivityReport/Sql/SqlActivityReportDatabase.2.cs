@@ -129,7 +129,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 var notCachedCommonIds = new List<int>();
                 var groups = new Dictionary<int, ActivityReportCommonGroup>();
-                foreach (int commonId in commonIds)
+                foreach (int commonId in commonIds.Distinct())
                 {
                     var cachedGroup = _activityReportCache.GetCommonGroupByCommonId(Tenant, commonId);
                     if (cachedGroup == null)
@@ -169,7 +169,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 var notCachedKeyHashes = new List<string>();
                 var groups = new Dictionary<string, ActivityReportCommonGroup>();
-                foreach (string keyHash in keys.Select(ReportHelper.CreateKeyHash))
+                foreach (string keyHash in keys.Select(ReportHelper.CreateKeyHash).Distinct())
                 {
                     var cachedGroup = _activityReportCache.GetCommonGroupByKeyHash(Tenant, keyHash);
                     if (cachedGroup == null)

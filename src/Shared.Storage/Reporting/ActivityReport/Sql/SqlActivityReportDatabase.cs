@@ -3,226 +3,426 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Autofac;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Json;
 using Oblatix.ManicTime.Shared.Profiling;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.Multitenancy;
+using Shared.Storage.Reporting.CategoryReporting.Sql;
+using Shared.Storage.Reporting.CommonQueries;
+using Shared.Storage.Reporting.EnvironmentReporting.Sql;
+using Shared.Storage.Reporting.Sql;
+using Shared.Storage.Reporting.TeamReporting.Sql;
+using Shared.Storage.Reporting.UserReporting.Sql;
+using Shared.Storage.Sequences;
 
 namespace Shared.Storage.Reporting.ActivityReport.Sql
 {
     public partial class SqlActivityReportDatabase : IActivityReportDatabase
     {
-        public async Task<Dictionary<string, ActivityReportActivity[]>> GetActivitiesAsync(string[] timelinePublishKeys, DateTime? fromTime, DateTime? toTime, CancellationToken cancellationToken)
+        private readonly ISqlDatabaseProvider _databaseProvider;
+        private readonly ISqlActivityReportDatabaseProvider _activityDatabaseProvider;
+        private readonly ISqlEntityReportDatabaseProvider _entityDatabaseProvider;
+        private readonly TenantAccessor _tenantAccessor;
+        private readonly ISqlSequence _sequence;
+        private readonly SqlReportingDatabase _reportingDatabase;
+        private readonly SqlEntityReportCache _entityReportCache;
+        private readonly SqlActivityReportCache _activityReportCache;
+        private readonly CommonReportingQueries _commonReportingQueries;
+        private DateTime _lastCommonGroupGarbageCollectionTime;
+
+        private Tenant Tenant => _tenantAccessor.Tenant;
+
+        private readonly ISqlDatabase _database;
+
+        public IEntityReportDatabase EntityReportDatabase { get; }
+
+        public Reporting.EnvironmentReporting.IEnvironmentReportDatabase EnvironmentReportDatabase { get; }
+
+        public Reporting.UserReporting.IUserReportDatabase UserReportDatabase { get; }
+
+        public Reporting.TeamReporting.ITeamReportDatabase TeamReportDatabase { get; }
+
+        public CategoryReporting.ICategoryReportDatabase CategoryReportDatabase { get; }
+
+        public ISqlActivityReportDatabaseProvider SqlDatabaseProvider => _activityDatabaseProvider;
+
+        public SqlActivityReportDatabase(
+            ISqlDatabaseProvider databaseProvider,
+            ISqlActivityReportDatabaseProvider activityDatabaseProvider,
+            ISqlEntityReportDatabaseProvider entityDatabaseProvider,
+            EnvironmentReporting.Sql.ISqlEnvironmentReportDatabaseProvider environmentReportDatabaseProvider,
+            UserReporting.Sql.ISqlUserReportDatabaseProvider userReportDatabaseProvider,
+            Reporting.TeamReporting.Sql.ISqlTeamReportDatabaseProvider teamReportDatabaseProvider,
+            Reporting.CategoryReporting.Sql.ISqlCategoryReportDatabaseProvider categoryReportDatabaseProvider,
+            ISqlSequence sequence,
+            SqlReportingDatabase reportingDatabase,
+            SqlDocumentDatabase documentDatabase,
+            SqlEntityReportCache entityReportCache,
+            SqlActivityReportCache activityReportCache,
+            CommonReportingQueries commonReportingQueries,
+            TenantAccessor tenantAccessor,
+            IObserver<ReportDeleted> reportDeletedObserver)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.GetActivities"))
+            _databaseProvider = databaseProvider;
+            _activityDatabaseProvider = activityDatabaseProvider;
+            _entityDatabaseProvider = entityDatabaseProvider;
+            _sequence = sequence;
+            _reportingDatabase = reportingDatabase;
+            _entityReportCache = entityReportCache;
+            _activityReportCache = activityReportCache;
+            _commonReportingQueries = commonReportingQueries;
+            _tenantAccessor = tenantAccessor;
+
+            _database = databaseProvider.GetDatabase(activityDatabaseProvider.ConnectionInfo);
+
+            EntityReportDatabase = new SqlEntityReportDatabase(ReportName, _database, _reportingDatabase,
+                entityDatabaseProvider, entityReportCache, reportDeletedObserver);
+            EnvironmentReportDatabase = new EnvironmentReporting.Sql.SqlEnvironmentReportDatabase(ReportName,
+                _database, environmentReportDatabaseProvider, documentDatabase);
+            UserReportDatabase = new UserReporting.Sql.SqlUserReportDatabase(ReportName, _database,
+                userReportDatabaseProvider, documentDatabase);
+            TeamReportDatabase = new TeamReporting.Sql.SqlTeamReportDatabase(ReportName, _database,
+                teamReportDatabaseProvider, documentDatabase);
+            CategoryReportDatabase = new CategoryReporting.Sql.SqlCategoryReportDatabase(ReportName,
+                _database, categoryReportDatabaseProvider, documentDatabase);
+        }
+
+        public async Task<string> GetServerInfoAsync(CancellationToken cancellationToken)
+        {
+            using (Profiler.Task("SqlActivityReportDatabase.GetServerInfo", null))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var timelinePublishKeyByReportId = await GetTimelinePublishKeysByReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
-                var result = new Dictionary<string, ActivityReportActivity[]>();
-
-                if (!timelinePublishKeyByReportId.Any())
-                    return result;
-
-                foreach (var group in timelinePublishKeyByReportId.Keys.Batch(100))
-                {
-                    var parameters = group.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
-
-                    using (Profiler.Task("GetActivitiesSql"))
-                    {
-                        EnumerableHelper.Each(connection.EnumerateValues(_activityDatabaseProvider.GetActivitiesSql(parameters.Select(p => p.Name), fromTime, toTime), parameters.AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("FromTime", fromTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("ToTime", toTime)
-                            }).ToArray())
-
-                            .Select(r => new {ReportId = r[0].AsInt32(), Activity = CreateActivity(r)})
-                            .Where(r =>
-                            {
-                                if (toTime != null && r.Activity.StartTime.DateTime >= toTime.Value)
-                                {
-                                    return false;
-                                }
-                                if (fromTime != null)
-                                {
-                                    return r.Activity.EndTime.DateTime > fromTime.Value;
-                                }
-                                return true;
-                            })
-                            .GroupBy(x => x.ReportId), g => {result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray());}
-                        );
-                    }
-                }
-
-                return result;
+                return await connection.ExecuteScalarAsync(_databaseProvider.GetServerInfoSql(), cancellationToken)
+                        .ConfigureAwait(false) as string;
             }
         }
-        
-        public async Task<ActivityReportActivity[]> GetLastCreatedActivitiesAsync(string timelinePublishKey, int count, CancellationToken cancellationToken)
+
+        public async Task<Reporting.Report> GetReportAsync(string timelinePublishKey, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.GetLastCreatedActivities"))
+            using (Profiler.Task("SqlActivityReportDatabase.GetReport", null))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);
-                var result = new List<ActivityReportActivity>();
+                var i = await _reportingDatabase.GetReportAsync(connection, ReportName, timelinePublishKey, cancellationToken)
+                    .ConfigureAwait(false);
+                return i?.Report;
+            }
+        }
 
-                if (reportId == null)
+        public async Task<Reporting.Report> DeleteBeforeMinTimeAsync(Report report, DateTime? minTime, CancellationToken cancellationToken)
+        {
+            using (Profiler.Task("SqlActivityReportDatabase.DeleteBeforeMinTime", null))
+            using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                if (minTime != null)
                 {
-                    return Array.Empty<ActivityReportActivity>();
+                    await DeleteActivitiesBeforeMinTimeAsync(transaction, minTime.Value, cancellationToken).ConfigureAwait(false);
+                    await DeleteActivitiesByHourBeforeMinTimeAsync(transaction, minTime.Value, cancellationToken).ConfigureAwait(false);
+                    await DeleteGroupTimesBeforeMinTimeAsync(transaction, minTime.Value, cancellationToken).ConfigureAwait(false);
                 }
-                
-                using (Profiler.Task("GetLastCreatedActivitiesSql"))
+
+                var i = await _reportingDatabase.UpdateReportAsync(transaction, report.SubscriptionPosition, DateTime.UtcNow, report.SubscriptionKey, report.ReportName, report.TimelinePublishKey,
+                    report.TimelineKey, report.Timestamp, minTime, true, cancellationToken).ConfigureAwait(false);
+
+                transaction.Commit();
+
+                return i.Report;
+            }
+        }
+
+        private async Task DeleteActivitiesBeforeMinTimeAsync(IDatabaseTransaction transaction, DateTime minTime, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+
+            // If it is shortened, set the start time to the min time.
+            await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.UpdateActivityWhereStartTimeBeforeMinTimeSql(),
+                CreateMinTimeParameters(minTime, false).ToArray(), CancellationToken.None).ConfigureAwait(false);
+
+            // If it is deleted, delete it
+            await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.DeleteActivityWhereEndTimeBeforeMinTimeSql(),
+                CreateMinTimeParameters(minTime, false).ToArray(), CancellationToken.None).ConfigureAwait(false);
+        }
+
+        private async Task DeleteActivitiesByHourBeforeMinTimeAsync(IDatabaseTransaction transaction, DateTime minTime, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+
+            await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.DeleteActivityByHourWhereEndTimeBeforeMinTimeSql(),
+                CreateMinTimeParameters(minTime, false).ToArray(), CancellationToken.None).ConfigureAwait(false);
+        }
+
+        private async Task DeleteGroupTimesBeforeMinTimeAsync(IDatabaseTransaction transaction, DateTime minTime, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+
+            foreach (var type in _groupTypesToDeleteBeforeMinTime)
+            {
+                await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.UpdateReportGroupTypeByYearBeforeMinTimeSql((byte)type),
+                    CreateMinTimeParameters(minTime, true).ToArray(), CancellationToken.None).ConfigureAwait(false);
+
+                await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.DeleteGroupTimesByYearBeforeMinTimeSql((byte)type),
+                    CreateMinTimeParameters(minTime, true).ToArray(), CancellationToken.None).ConfigureAwait(false);
+
+                await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.DeleteGroupTimesByDayBeforeMinTimeSql((byte)type),
+                    CreateMinTimeParameters(minTime, false).ToArray(), CancellationToken.None).ConfigureAwait(false);
+
+                await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.DeleteGroupTimesByYearWhereTotalSecondsZeroSql((byte)type),
+                    CancellationToken.None).ConfigureAwait(false);
+            }
+        }
+
+        private IEnumerable<DbQueryParameter> CreateMinTimeParameters(DateTime minTime, bool includeYear)
+        {
+            yield return DbQueryParameter.Create("minTime", minTime);
+
+            if (includeYear)
+            {
+                yield return DbQueryParameter.Create("minTimeYear", new DateTime(minTime.Year, 1, 1));
+            }
+        }
+
+        public async Task<Reporting.Report> UpdateAsync(ActivityReportUpdate update, CancellationToken cancellationToken)
+        {
+            using (Profiler.Task("SqlActivityReportDatabase.Update", null))
+            using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                if (update.UpdateGroupTimes || update.UpdateGroupListTimes)
                 {
-                    EnumerableHelper.Each(connection.EnumerateValues(_activityDatabaseProvider.GetLastCreatedActivitiesSql(), new []
+                    if (update.ReportUpdate.CreateGroups.Any() ||
+                        update.ReportUpdate.UpdateGroups.Any() ||
+                        update.ReportUpdate.DeleteGroupIds.Any() ||
+                        update.ReportUpdate.CreateGroupLists.Any() ||
+                        update.ReportUpdate.UpdateGroupLists.Any() ||
+                        update.ReportUpdate.DeleteGroupListIds.Any())
+                    {
+                        await LockCommonGroupsAsync(transaction, cancellationToken).ConfigureAwait(false);
+                    }
+
+                    var commonGroupIds = await UpdateCommonGroupsAsync(transaction, update.ReportUpdate, cancellationToken)
+                            .ConfigureAwait(false);
+
+                    UpdateGroupCommonIds(transaction, update, update.CommonReportGroupTypes, commonGroupIds, cancellationToken);
+
+                    var commonGroupListIds = await UpdateCommonGroupListsAsync(transaction, update.ReportUpdate, cancellationToken)
+                            .ConfigureAwait(false);
+
+                    UpdateGroupListCommonIds(transaction, update, update.CommonReportGroupTypes, commonGroupListIds, cancellationToken);
+                }
+
+                var reportHelper = new SqlReportDatabaseHelper(transaction, _reportingDatabase, _entityDatabaseProvider,
+                    ReportName, update.ReportUpdate, _entityReportCache);
+
+                var r = await reportHelper.UpdateAsync(cancellationToken).ConfigureAwait(false);
+
+                await UpdateActivitiesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
+
+                if (update.UpdateGroupTimes)
+                {
+                    await MoveGroupTimesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
+                    await UpdateGroupTimesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
+                }
+
+                if (update.UpdateGroupListTimes)
+                {
+                    await MoveGroupListTimesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
+                    await UpdateGroupListTimesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
+                }
+
+                await UpdateActivityTimesByHourAsync(transaction, r.ReportId, update.ActivityTimeTableDeltas, cancellationToken).ConfigureAwait(false);
+
+                transaction.Commit();
+
+                return r.Report;
+            }
+        }
+
+        public async Task CollectGarbageAsync(ReportGroupType[] reportGroupTypes, CancellationToken cancellationToken)
+        {
+            using (Profiler.Task("SqlActivityReportDatabase.CollectGarbage", null))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+
+                SqlReport[] reports;
+
+                using (var connection = await _database.OpenConnectionAsync(cancellationToken))
+                {
+                    reports = await _reportingDatabase.GetReportsMarkedForDeletionAsync(connection, ReportName, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+
+                foreach (var report in reports)
+                {
+                    await ((SqlEntityReportDatabase)EntityReportDatabase).CollectGarbageAsync(report.ReportId, cancellationToken).ConfigureAwait(false);
+
+                    await CollectGarbageAsync(report.ReportId, _activityDatabaseProvider.CollectActivityGarbageSql(),
+                        cancellationToken).ConfigureAwait(false);
+
+                    foreach (var timeTableRule in ActivityReportTimeTableRules.All)
+                    {
+                        foreach (var reportGroupType in reportGroupTypes)
                         {
-                            DbQueryParameter.Create("ReportId", reportId),
-                            DbQueryParameter.Create("ActivityCount", count),
-                        }).Select(CreateActivity), g =>
-                        {
-                            result.Add(g);
+                            await CollectGarbageAsync(report.ReportId,
+                                _activityDatabaseProvider.CollectTimeGarbageSql(timeTableRule,
+                                    (byte)reportGroupType), cancellationToken).ConfigureAwait(false);
                         }
-                    );
-                }
-
-                return result.ToArray();
-            }
-        }
-
-        public async Task<Dictionary<string, ActivityReportActivityTime[]>> GetActivityTimesAsync(string[] timelinePublishKeys, DateTime? fromTime, DateTime? toTime, CancellationToken cancellationToken)
-        {
-            using (Profiler.Task("SqlActivityReportDatabase.GetActivities"))
-            using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
-            {
-                var timelinePublishKeyByReportId = await GetTimelinePublishKeysByReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
-                var result = new Dictionary<string, ActivityReportActivityTime[]>();
-
-                if (!timelinePublishKeyByReportId.Any())
-                    return result;
-
-                foreach (var group in timelinePublishKeyByReportId.Keys.Batch(100))
-                {
-                    var parameters = group.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
-
-                    using (Profiler.Task("GetActivitiesSql"))
+                    }
+                    using (var transaction = await _database.StartTransactionAsync(cancellationToken))
                     {
-                        EnumerableHelper.Each(connection.EnumerateValues(_activityDatabaseProvider.GetActivityTimesSql(parameters.Select(p => p.Name), fromTime, toTime), parameters.AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("FromTime", fromTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("ToTime", toTime)
-                            }).ToArray())
+                        cancellationToken.ThrowIfCancellationRequested();
+                        await _reportingDatabase.DeleteReportAsync(transaction, ReportName, report.Report.TimelinePublishKey,
+                            report.Report.Timestamp, cancellationToken).ConfigureAwait(false);
 
-                            .Select(r => new { ReportId = r[0].AsInt32(), Activity = CreateActivityTime(r) })
-                            .Where(r =>
-                            {
-                                if (toTime != null && r.Activity.StartTime.DateTime >= toTime.Value)
-                                {
-                                    return false;
-                                }
-                                if (fromTime != null)
-                                {
-                                    return r.Activity.EndTime.DateTime > fromTime.Value;
-                                }
-                                return true;
-                            })
-                            .GroupBy(x => x.ReportId), g => { result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray()); }
-                        );
+                        transaction.Commit();
                     }
                 }
 
-                return result;
-            }
-        }
-
-        public async Task<Dictionary<string, ActiveTimeActivity[]>> GetActiveTimeActivitiesAsync(string[] timelinePublishKeys, DateTime fromTime, DateTime toTime, CancellationToken cancellationToken)
-        {
-            using (Profiler.Task("SqlActivityReportDatabase.GetActiveTimeActivities"))
-            using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
-            {
-                var timelinePublishKeyByReportId = await GetTimelinePublishKeysByReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
-                var result = new Dictionary<string, ActiveTimeActivity[]>();
-
-                if (!timelinePublishKeyByReportId.Any())
-                    return result;
-
-                foreach (var group in timelinePublishKeyByReportId.Keys.Batch(100))
+                if (Clock.DateTimeUtcNow() - _lastCommonGroupGarbageCollectionTime > TimeSpan.FromDays(1))
                 {
-                    var parameters = group.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
+                    _lastCommonGroupGarbageCollectionTime = Clock.DateTimeUtcNow();
 
-                    using (Profiler.Task("GetActiveTimeActivitiesSql"))
+                    // Collect group garbage
+                    cancellationToken.ThrowIfCancellationRequested();
+
+                    using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
                     {
-                        EnumerableHelper.Each(connection.EnumerateValues(
-                                    _activityDatabaseProvider.GetActiveTimeActivitiesSql(parameters.Select(p => p.Name), fromTime, toTime),
-                                    parameters
-                                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("FromHour", fromTime.StartHour().StartDateTime) })
-                                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("ToHour", toTime.EndHour().EndDateTime) })
-                                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("FromTime", fromTime) })
-                                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("ToTime", toTime) })
-                                .ToArray())
+                        await LockCommonGroupsAsync(transaction, cancellationToken).ConfigureAwait(false);
 
-                            .Select(r => new { ReportId = r[0].AsInt32(), Activity = CreateActiveTimeActivity(r) })
-                            .Where(r => r.Activity.StartTime < toTime && r.Activity.EndTime > fromTime)
-                            .GroupBy(x => x.ReportId), g => { result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray()); }
-                        );
+                        cancellationToken.ThrowIfCancellationRequested();
+
+                        var count =
+                            await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.ColllectCommonGroupGarbageSql(),
+                                cancellationToken).ConfigureAwait(false);
+
+                        if (count > 0)
+                        {
+                            transaction.Commit();
+                        }
+                    }
+                    cancellationToken.ThrowIfCancellationRequested();
+
+                    using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+                    {
+                        await LockCommonGroupsAsync(transaction, cancellationToken).ConfigureAwait(false);
+
+                        cancellationToken.ThrowIfCancellationRequested();
+
+                        var count =
+                            await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.CollectCommonGroupListGarbageSql(),
+                                cancellationToken).ConfigureAwait(false);
+
+                        if (count > 0)
+                        {
+                            transaction.Commit();
+                        }
                     }
                 }
-
-                return result;
             }
         }
-        
-        public async Task EnumerateActivitiesAsync(string timelinePublishKey, DateTime? fromTime, DateTime? toTime, int batchSize, Func<IReadOnlyList<ActivityReportActivity>, CancellationToken, Task> onBatchReady, bool orderAscending, CancellationToken cancellationToken)
+
+        public async Task<ActivityReportActivity> GetActivityAsync(string timelinePublishKey, int activityId,
+            CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.EnumerateActivitiesAsync"))
-            using (await _database.LockForLongRunningQueryAsync(TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false))
-            using(Profiler.Task("SqlActivityReportDatabase.EnumerateActivitiesAsync (CommitLockAcquired)"))
+            using (Profiler.Task("SqlActivityReportDatabase.GetActivity", null))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
                 var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);
 
                 if (reportId == null)
+                    return null;
+
+                return connection.EnumerateValues(_activityDatabaseProvider.GetActivitySql(),
+                        DbQueryParameter.Create("ReportId", reportId),
+                        DbQueryParameter.Create("ActivityId", activityId))
+                    .Select(CreateActivity)
+                    .FirstOrDefault();
+            }
+        }
+
+        public async Task<ActivityReportActivity[]> GetActivitiesAsync(string timelinePublishKey, int[] activityIds, CancellationToken cancellationToken)
+        {
+            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesById", null))
+            using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);
+
+                if (reportId == null || !activityIds.Any())
                 {
-                    return;
+                    return new ActivityReportActivity[] { };
                 }
 
-                var sharedParameters = new[] { DbQueryParameter.Create("ReportId", reportId) };
+                var activities = new List<ActivityReportActivity>();
+                foreach (var batch in activityIds.Batch(100))
+                {
+                    var parameters = batch
+                        .Select((aId, i) => DbQueryParameter.Create($"ActivityId{i}", aId))
+                        .ToArray();
+                    var sql = _activityDatabaseProvider.GetActivitiesByIdsSql(parameters.Select(p => p.Name));
+                    var allParams = parameters.AppendItem(DbQueryParameter.Create("ReportId", reportId.Value)).ToArray();
 
-                var sql = _activityDatabaseProvider.GetActivitiesSql(sharedParameters.Select(p => p.Name), fromTime, toTime, orderAscending);
-                var parameters = sharedParameters
-                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime) })
-                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime) })
-                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("FromTime", fromTime) })
-                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("ToTime", toTime) })
-                    .ToArray();
+                    activities.AddRange(connection.EnumerateValues(sql, allParams)
+                        .Select(CreateActivity));
+                }
+                return activities.ToArray();
+            }
+        }
 
-                await connection.EnumerateValuesAsync(sql, parameters, batchSize,
-                    async (batch, ct) =>
-                        await onBatchReady(
-                            batch.Select(CreateActivity)
-                                .Where(r =>
-                                {
-                                    if (toTime != null && r.StartTime.DateTime >= toTime.Value)
-                                    {
-                                        return false;
-                                    }
+        public async Task<ActivityReportActivity[]> GetActivitiesByGroupIdsAsync(string timelinePublishKey, int[] groupIds, CancellationToken cancellationToken)
+        {
+            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesByGroupIdsAsync", null))
+            using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);
 
-                                    if (fromTime != null)
-                                    {
-                                        return r.EndTime.DateTime > fromTime.Value;
-                                    }
+                if (reportId == null || !groupIds.Any())
+                {
+                    return new ActivityReportActivity[] { };
+                }
 
-                                    return true;
-                                }).ToArray(),
-                            ct).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+                var activities = new List<ActivityReportActivity>();
+                foreach (var batch in groupIds.Batch(100))
+                {
+                    var parameters = batch
+                        .Select((glId, i) => DbQueryParameter.Create($"GroupId{i}", glId))
+                        .ToArray();
+                    var sql = _activityDatabaseProvider.GetActivitiesByGroupIdsSql(parameters.Select(p => p.Name));
+                    var allParams = parameters.AppendItem(DbQueryParameter.Create("ReportId", reportId.Value)).ToArray();
+
+                    activities.AddRange(connection.EnumerateValues(sql, allParams)
+                        .Select(CreateActivity)
+                        .ToArray());
+                }
+                return activities.ToArray();
+            }
+        }
+
+        public async Task<ActivityReportActivity[]> GetActivitiesByGroupListIdsAsync(string timelinePublishKey, int[] groupListIds, CancellationToken cancellationToken)
+        {
+            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesByGroupListIds", null))
+            using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);
+
+                if (reportId == null || !groupListIds.Any())
+                {
+                    return new ActivityReportActivity[] { };
+                }
+
+                var activities = new List<ActivityReportActivity>();
+                foreach (var batch in groupListIds.Batch(100))
+                {
+                    var parameters = batch
+                        .Select((glId, i) => DbQueryParameter.Create($"GroupListId{i}", glId))
+                        .ToArray();
+                    var sql = _activityDatabaseProvider.GetActivitiesByGroupListIdsSql(parameters.Select(p => p.Name));
+                    var allParams = parameters.AppendItem(DbQueryParameter.Create("ReportId", reportId.Value)).ToArray();
+
+                    activities.AddRange(connection.EnumerateValues(sql, allParams)
+                        .Select(CreateActivity)
+                        .ToArray());
+                }
+                return activities.ToArray();
             }
         }
     }

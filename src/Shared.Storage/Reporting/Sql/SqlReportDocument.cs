@@ -23,7 +23,7 @@ namespace Shared.Storage.Reporting.Sql
                 .SetDocumentType(documentType)
                 .SetId(r => r.ReportName, false)
                 .DisableSequence()
-                .SetComputedTimestamp(t => t.Timestamp, t => RandomSequenceExtensions.Next(RandomSequence.Parse(t)).Format())
+                .SetComputedTimestamp(t => t.Timestamp, t => RandomSequence.Parse(t).Next().Format())
                 .DoNotSerialize(t => t.Timestamp)
                 .SetUpdateDocumentMetadata((r, dm) =>
                 {

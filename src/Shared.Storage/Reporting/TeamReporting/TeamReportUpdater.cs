@@ -45,22 +45,22 @@ namespace Shared.Storage.Reporting.TeamReporting
 					return;
 				}
 
-				var createUsers = currentTeams.Where(t => !_reportTeamCache.ContainsKey(t.TeamId)).Select(CreateReportTeam).ToArray();
-				var updateUsers = currentTeams.Select(t => new { Team = t, ReportTeam = _reportTeamCache.GetValueOrDefault(t.TeamId) })
+				var createTeams = currentTeams.Where(t => !_reportTeamCache.ContainsKey(t.TeamId)).Select(CreateReportTeam).ToArray();
+				var updateTeams = currentTeams.Select(t => new { Team = t, ReportTeam = _reportTeamCache.GetValueOrDefault(t.TeamId) })
 					.Where(x => x.ReportTeam != null && !Equals(x.ReportTeam.Timestamp, x.Team.Timestamp)).Select(x => CreateReportTeam(x.Team))
 					.ToArray();
-				var deleteUsers = _reportTeamCache.Values.Where(t1 => _teamCache.Teams.All(t2 => t2.TeamId != t1.TeamId)).Select(u => u.TeamId).ToArray();
+				var deleteTeams = _reportTeamCache.Values.Where(t1 => _teamCache.Teams.All(t2 => t2.TeamId != t1.TeamId)).Select(t => t.TeamId).ToArray();
 
 				var update = new TeamReportUpdate(
 					_reportTimestamp,
-					createUsers,
-					updateUsers,
-					deleteUsers);
+					createTeams,
+					updateTeams,
+					deleteTeams);
 
 				try
 				{
 					_reportTimestamp = await _teamReportDatabase.UpdateReportAsync(update, cancellationToken).ConfigureAwait(false);
-					_reportTeamCache = currentTeams.Select(CreateReportTeam).ToDictionary(u => u.TeamId);
+					_reportTeamCache = currentTeams.Select(CreateReportTeam).ToDictionary(t => t.TeamId);
 				}
 				catch (Exception)
 				{
@@ -101,7 +101,7 @@ namespace Shared.Storage.Reporting.TeamReporting
 				_reportTimestamp = dbTimestamp;
 				_reportTeamCache = _reportTimestamp == null
 					? new Dictionary<int, ReportTeam>()
-					: (await _teamReportDatabase.GetTeamsAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(u => u.TeamId);
+					: (await _teamReportDatabase.GetTeamsAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(t => t.TeamId);
 			}
 
 			_reportRefreshStopwatch.Restart();

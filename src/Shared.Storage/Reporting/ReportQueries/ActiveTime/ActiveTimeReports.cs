@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Intervals;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -38,7 +39,7 @@ namespace Shared.Storage.Reporting.ReportQueries.ActiveTime
 
         public async Task<GetActiveTimeResult> GetAsync(GetActiveTimeQuery query, CancellationToken cancellationToken)
         {
-            using (Profiler.Task(string.Format("ActiveTimeReports.Get.{0}", query.GroupBy), null))
+            using (Profiler.Task(string.Format("ActiveTimeReports.Get.{0}", query.GroupBy)))
             {
                 var parameters = await GetActiveTimeParametersAsync(query, cancellationToken).ConfigureAwait(false);
                 if (parameters.AreEmpty)
@@ -86,7 +87,7 @@ namespace Shared.Storage.Reporting.ReportQueries.ActiveTime
                 .ToDictionary(g => g.Key, g => g.Select(t => t.TimelinePublishKey).ToArray());
             parameters.GroupTimelinePublishKeys = new Dictionary<ActiveTimeGroup, TimelinePublishKey[]>
             {
-                { new ActiveTimeGroup { Name = "All" }, timelineKeysByUser.Values.SelectMany(id => id).ToArray() }
+                { new ActiveTimeGroup { Name = "All" }, timelineKeysByUser.Values.SelectMany(keys => keys).ToArray() }
             };
 
             return parameters;
@@ -100,13 +101,11 @@ namespace Shared.Storage.Reporting.ReportQueries.ActiveTime
                 return new ActiveTimesParameters();
             }
 
-            var parameters = new ActiveTimesParameters
+            return new ActiveTimesParameters
             {
                 Timelines = reportQuery.Timelines.ToDictionary(t => t.TimelinePublishKey),
                 GroupTimelinePublishKeys = timelinesByTeam.ToDictionary(kv => new ActiveTimeGroup { GroupId = kv.Key.TeamId.ToString(), Name = kv.Key.Name }, kv => kv.Value.Select(t => t.TimelinePublishKey).ToArray())
             };
-
-            return parameters;
         }
 
         private ActiveTimesParameters GetActiveTimesParametersByUsers(CommonReportQuery reportQuery)
@@ -143,7 +142,7 @@ namespace Shared.Storage.Reporting.ReportQueries.ActiveTime
             var activityStartTime = SharedDateTimeHelper.GetMaxTime(fromTime, activityInterval.Start);
             var activityEndTime = SharedDateTimeHelper.GetMinTime(toTime, activityInterval.End);
 
-            Func<Oblatix.ManicTime.Shared.Hour, Interval<int>> getTimeInterval = hour =>
+            Func<Hour, Interval<int>> getTimeInterval = hour =>
             {
                 var startInterval = activityStartTime <= hour.StartDateTime ? 0 : Convert.ToInt32((activityStartTime - hour.StartDateTime).TotalSeconds);
                 var endInterval = activityEndTime >= hour.EndDateTime ? 60 * 60 : Convert.ToInt32((activityEndTime - hour.StartDateTime).TotalSeconds);
@@ -197,11 +196,11 @@ namespace Shared.Storage.Reporting.ReportQueries.ActiveTime
 
         private Interval<DateTime>[] CalculateIntervals(ActiveTimeActivity[] activities, string[] activeTagCombinations, bool inverseActiveTagCombinations)
         {
-            var activeIntervals = activities.Where(a => !(a.IsActive == false) && !a.GroupListId.HasValue).Select(CreateIntervalFromActivity).ToArray();
-            var intervals = activities.Where(a => IsActiveTag(a, activeTagCombinations, inverseActiveTagCombinations, true)).Select(CreateIntervalFromActivity).ToArray();
+            var activeIntervals = activities.Where(a => a.IsActive != false && !a.GroupListId.HasValue).Select(CreateIntervalFromActivity).ToArray();
+            var tagIntervals = activities.Where(a => IsActiveTag(a, activeTagCombinations, inverseActiveTagCombinations, active: true)).Select(CreateIntervalFromActivity).ToArray();
             var awayIntervals = activities.Where(a => IsActiveTag(a, activeTagCombinations, inverseActiveTagCombinations, active: false)).Select(CreateIntervalFromActivity).ToArray();
 
-            return ActiveTimeCalc.Calculate(activeIntervals, intervals, awayIntervals);
+            return ActiveTimeCalc.Calculate(activeIntervals, tagIntervals, awayIntervals);
         }
 
         private async Task<GetActiveTimeResult> GetActiveTimesAverageAsync(GetActiveTimeQuery query, ActiveTimesParameters parameters, CancellationToken cancellationToken)
@@ -220,10 +219,10 @@ namespace Shared.Storage.Reporting.ReportQueries.ActiveTime
                 activitiesByTimelinePublishKey = new Dictionary<TimelinePublishKey, ActiveTimeActivity[]>();
             }
 
-            var calculatedActiveTimesByUserByGroup = parameters.GroupTimelinePublishKeys.ToDictionary(k => k.Key,
-                v =>
+            var calculatedActiveTimesByUserByGroup = parameters.GroupTimelinePublishKeys.ToDictionary(group => group.Key,
+                group =>
                 {
-                    var activitiesByUser = activitiesByTimelinePublishKey.Where(a => v.Value.Contains(a.Key)).GroupBy(g => parameters.Timelines[g.Key].Owner.UserId,
+                    var activitiesByUser = activitiesByTimelinePublishKey.Where(a => group.Value.Contains(a.Key)).GroupBy(g => parameters.Timelines[g.Key].Owner.UserId,
                         g => g.Value);
 
                     return activitiesByUser
@@ -231,24 +230,24 @@ namespace Shared.Storage.Reporting.ReportQueries.ActiveTime
                             .SelectMany(i => CreateActiveTimes(g.Key, i, fromTime, toTime)).ToArray());
                 });
 
-            var viewModels = parameters.GroupTimelinePublishKeys.Select(g => CreateActiveTimeViewModel(calculatedActiveTimesByUserByGroup[g.Key], query, g.Key, dayStartShift))
+            var groups = parameters.GroupTimelinePublishKeys.Select(g => CreateActiveTimeGroup(calculatedActiveTimesByUserByGroup[g.Key], query, g.Key, dayStartShift))
                 .Where(vm => vm != null).ToArray();
-            return new GetActiveTimeResult(query.FromDate, query.ToDate, viewModels);
+            return new GetActiveTimeResult(query.FromDate, query.ToDate, groups);
         }
 
-        private static GetActiveTimeGroup CreateActiveTimeViewModel(Dictionary<UserId, ActiveTime[]> activeTimesByUser, GetActiveTimeQuery query, ActiveTimeGroup group,
+        private static GetActiveTimeGroup CreateActiveTimeGroup(Dictionary<UserId, ActiveTime[]> activeTimesByUser, GetActiveTimeQuery query, ActiveTimeGroup group,
             int dayStartShift)
         {
-            var calculatedDayActivitiesByUser = activeTimesByUser.SelectMany(atimes => atimes.Value
+            var dayActivities = activeTimesByUser.SelectMany(atimes => atimes.Value
                     .Where(at => query.IsWithinHourOfDay(at.Hour) && query.IsWithinDayOfWeek(at.Hour, dayStartShift) && at.ActiveEndTime > at.ActiveStartTime).GroupBy(at => (at.Hour - dayStartShift).Date)
                     .Where(at => at.Key >= query.FromDate && at.Key <= query.ToDate)
                     .Select(g => DayActivity.CreateValidOrDefault(g, dayStartShift, atimes.Key))
                     .Where(g => g != null))
                 .ToArray();
             return new GetActiveTimeGroup(group.GroupId, group.Name,
-                calculatedDayActivitiesByUser.Length == 0 ? (TimeSpan?)null : TimeSpan.FromSeconds(Convert.ToInt32(calculatedDayActivitiesByUser.Average(at => at.StartTime))),
-                calculatedDayActivitiesByUser.Length == 0 ? (TimeSpan?)null : TimeSpan.FromSeconds(Convert.ToInt32(calculatedDayActivitiesByUser.Average(at => at.EndTime))),
-                calculatedDayActivitiesByUser.GroupBy(a => a.Date)
+                dayActivities.Length == 0 ? (TimeSpan?)null : TimeSpan.FromSeconds(Convert.ToInt32(dayActivities.Average(at => at.StartTime))),
+                dayActivities.Length == 0 ? (TimeSpan?)null : TimeSpan.FromSeconds(Convert.ToInt32(dayActivities.Average(at => at.EndTime))),
+                dayActivities.GroupBy(a => a.Date)
                     .Select(g => new GetActiveTimeDay(g.Key,
                         TimeSpan.FromSeconds(Convert.ToInt32(g.Average(a => a.StartTime))),
                         TimeSpan.FromSeconds(Convert.ToInt32(g.Average(a => a.EndTime))),

@@ -1,5 +1,6 @@
 using System;
 using Oblatix.ManicTime.Shared;
+using Shared.Storage.Reporting.CommonQueries;
 
 namespace Shared.Storage.Reporting.ReportQueries.TopGroups
 {
@@ -11,9 +12,9 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroups
         public int[] HoursOfDay { get; }
         public int? MaxResultCount { get; }
 
-        public Storage.Reporting.CommonQueries.CommonReportQuery ReportQuery { get; }
+        public CommonReportQuery ReportQuery { get; }
 
-        public GetTopGroupsQuery(Date? fromDate, Date? toDate, DayOfWeek[] daysOfWeek, int[] hoursOfDay, int? maxResultCount, Storage.Reporting.CommonQueries.CommonReportQuery reportQuery)
+        public GetTopGroupsQuery(Date? fromDate, Date? toDate, DayOfWeek[] daysOfWeek, int[] hoursOfDay, int? maxResultCount, CommonReportQuery reportQuery)
         {
             FromDate = fromDate;
             ToDate = toDate;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -41,7 +43,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroups
 
                 var hourQueryByTable = _commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate, !query.IsAllDaysOfWeek() || !query.HoursOfDay.IsAllHoursOfDay(), query.ReportQuery.ShiftDayStart);
                 if (query.ReportQuery.GroupType == null)
-                    throw new System.ArgumentException(nameof(ReportGroupType), query.ReportQuery.GroupType.ToString());
+                    throw new ArgumentException(nameof(ReportGroupType), query.ReportQuery.GroupType.ToString());
 
                 var totalHours = await _activityReportDatabase.GetGroupTotalHoursAsync(timelinePublishKeys, (ReportGroupType)query.ReportQuery.GroupType, hourQueryByTable, query.DaysOfWeek, query.HoursOfDay, query.ReportQuery.ShiftDayStart, cancellationToken).ConfigureAwait(false);
                 var hours = await _activityReportDatabase.GetTopGroupsTotalHoursByKeyAsync(timelinePublishKeys, (ReportGroupType)query.ReportQuery.GroupType, query.MaxResultCount, hourQueryByTable, query.DaysOfWeek, query.HoursOfDay, query.ReportQuery.ShiftDayStart, cancellationToken).ConfigureAwait(false);
@@ -54,7 +56,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroups
             }
         }
 
-        async Task FillGroupsWithDetails(System.Collections.Generic.Dictionary<int, GroupReportResult> groups, double totalHours, ReportGroupType reportGroupType, CancellationToken cancellationToken)
+        async Task FillGroupsWithDetails(Dictionary<int, GroupReportResult> groups, double totalHours, ReportGroupType reportGroupType, CancellationToken cancellationToken)
         {
             if (groups.Count == 0)
                 return;
@@ -72,7 +74,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroups
             }
         }
 
-        async Task FillTagsWithDetails(System.Collections.Generic.Dictionary<int, GroupReportResult> groupLists, double totalHours, ReportGroupType reportGroupType, CancellationToken cancellationToken)
+        async Task FillTagsWithDetails(Dictionary<int, GroupReportResult> groupLists, double totalHours, ReportGroupType reportGroupType, CancellationToken cancellationToken)
         {
             if (groupLists.Count == 0)
                 return;

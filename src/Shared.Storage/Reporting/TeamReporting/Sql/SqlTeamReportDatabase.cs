@@ -37,7 +37,7 @@ namespace Shared.Storage.Reporting.TeamReporting.Sql
                 .SetDocumentType("TeamReport")
                 .SetId(r => r.ReportName, false)
                 .DisableSequence()
-                .SetComputedTimestamp(t => t.Timestamp, t => RandomSequenceExtensions.Next(RandomSequence.Parse(t)).Format())
+                .SetComputedTimestamp(t => t.Timestamp, t => RandomSequence.Parse(t).Next().Format())
                 .DoNotSerialize(t => t.Timestamp)
                 .SetUpdateDocumentMetadata((r, dm) =>
                 {
@@ -52,9 +52,9 @@ namespace Shared.Storage.Reporting.TeamReporting.Sql
             using (Profiler.Task("TeamReport.GetReport"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken))
             {
-                var report = await _documentDatabase.GetAsync<TeamReportDto>(connection, DocumentQuery.All.WithIds(_publicReportName), cancellationToken);
+                var reports = await _documentDatabase.GetAsync<TeamReportDto>(connection, DocumentQuery.All.WithIds(_publicReportName), cancellationToken);
 
-                return report.Select(r => RandomSequence.Parse(r.Timestamp)).SingleOrDefault();
+                return reports.Select(r => RandomSequence.Parse(r.Timestamp)).SingleOrDefault();
             }
         }
 
@@ -168,9 +168,9 @@ namespace Shared.Storage.Reporting.TeamReporting.Sql
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var teamsGrouped = teams.Select(t => DbRow.Create(t.TeamId, t.Name, DateTime.SpecifyKind(t.UpdatedUtcTime, DateTimeKind.Unspecified), t.Timestamp.Format(),
+                var rows = teams.Select(t => DbRow.Create(t.TeamId, t.Name, DateTime.SpecifyKind(t.UpdatedUtcTime, DateTimeKind.Unspecified), t.Timestamp.Format(),
                     JsonConvert.SerializeObject(t.Other, JsonSettings.Default))).ToArray();
-                await transaction.InsertRowsAsync(_databaseProvider.TeamTable, teamsGrouped, cancellationToken).ConfigureAwait(false);
+                await transaction.InsertRowsAsync(_databaseProvider.TeamTable, rows, cancellationToken).ConfigureAwait(false);
 
                 await InsertTeamMembersAsync(transaction, teams, cancellationToken).ConfigureAwait(false);
             }

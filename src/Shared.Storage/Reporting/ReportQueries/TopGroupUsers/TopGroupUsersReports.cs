@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -51,7 +52,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroupUsers
             var timelinesByPublishKey = query.ReportQuery.Timelines.ToDictionary(t => t.TimelinePublishKey);
 
             var rawReport =
-                from x in (await GetTotalSecondsByTimelinePublishkeyAsync(query, commonGroupIds, cancellationToken).ConfigureAwait(false))
+                from x in (await GetTotalSecondsByTimelinePublishKeyAsync(query, commonGroupIds, cancellationToken).ConfigureAwait(false))
                     .Select(kv => new { Timeline = timelinesByPublishKey[kv.Key], Value = kv.Value })
                     .Where(x => x.Timeline != null)
                     .Select(x => new { SourceId = TimelineDevice.CreateId(x.Timeline.DeviceName, x.Timeline.Owner.UserId), DeviceName = TimelineDevice.CreateName(x.Timeline.DeviceName, x.Timeline.Owner.DisplayName), TotalHours = (double)x.Value / (60 * 60) })
@@ -67,7 +68,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroupUsers
             var timelinesByPublishKey = query.ReportQuery.Timelines.ToDictionary(t => t.TimelinePublishKey);
 
             var rawReport =
-                from x in (await GetTotalSecondsByTimelinePublishkeyAsync(query, commonGroupIds, cancellationToken).ConfigureAwait(false))
+                from x in (await GetTotalSecondsByTimelinePublishKeyAsync(query, commonGroupIds, cancellationToken).ConfigureAwait(false))
                     .Select(kv => new { Timeline = timelinesByPublishKey[kv.Key], Value = kv.Value })
                     .Where(x => x.Timeline != null)
                     .Select(x => new { x.Timeline.Owner.UserId, x.Timeline.Owner.DisplayName, TotalHours = (double)x.Value / (60 * 60) })
@@ -82,7 +83,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroupUsers
         {
             var timelinesByTeam = query.ReportQuery.TimelinesByTeam ?? await _commonReportingQueries.GetTimelinesByTeamAsync(query.ReportQuery.Timelines, cancellationToken).ConfigureAwait(false);
             var teamsByPublishKey = query.ReportQuery.Timelines.ToDictionary(t => t.TimelinePublishKey, t => timelinesByTeam.Where(te => te.Value.Any(tim => tim.TimelineKey == t.TimelineKey)).Select(te => te.Key).ToArray());
-            var rawReport = from x in (await GetTotalSecondsByTimelinePublishkeyAsync(query, commonGroupIds, cancellationToken).ConfigureAwait(false)).Where(kv => teamsByPublishKey.ContainsKey(kv.Key)).SelectMany(kv => teamsByPublishKey[kv.Key].Select(t => new { Team = t, TotalHours = (double)kv.Value / (60 * 60) }))
+            var rawReport = from x in (await GetTotalSecondsByTimelinePublishKeyAsync(query, commonGroupIds, cancellationToken).ConfigureAwait(false)).Where(kv => teamsByPublishKey.ContainsKey(kv.Key)).SelectMany(kv => teamsByPublishKey[kv.Key].Select(t => new { Team = t, TotalHours = (double)kv.Value / (60 * 60) }))
                             group x by x.Team into g
                             select new TopGroupUserViewModel { Id = g.Key.TeamId.ToString(), Name = g.Key.Name, TotalHours = g.Sum(t => t.TotalHours) } into result
                             orderby result.TotalHours descending
@@ -90,7 +91,7 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroupUsers
             return rawReport.Take(query.MaxResultCount).ToArray();
         }
 
-        async Task<System.Collections.Generic.Dictionary<string, int>> GetTotalSecondsByTimelinePublishkeyAsync(GetTopGroupUsersQuery query, int[] commonGroupIds, CancellationToken cancellationToken)
+        async Task<Dictionary<string, int>> GetTotalSecondsByTimelinePublishKeyAsync(GetTopGroupUsersQuery query, int[] commonGroupIds, CancellationToken cancellationToken)
         {
             var hourQueryByTable = _commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate, !query.IsAllDaysOfWeek() || !query.HoursOfDay.IsAllHoursOfDay(), query.ReportQuery.ShiftDayStart);
             if (query.ReportQuery.GroupType == null)

@@ -42,7 +42,7 @@ namespace Shared.Storage.Categories
         });
       _categoryDatabase = documentDatabaseFactory.Create(DocumentDatabaseWithCachingConfiguration.Create<Category, int, CategoryDto>(
         categoryConfig,
-        d => d.CreateCategory(), eid => Convert.ToInt32(eid), CategoryDto.CreateFromCategory, cid => Convert.ToString(cid), e => e.CategoryId, e => e.Timestamp, e => e.UpdatedUtcTime, TimeSpan.FromMinutes(5))
+        d => d.CreateCategory(), did => Convert.ToInt32(did), CategoryDto.CreateFromCategory, cid => Convert.ToString(cid), e => e.CategoryId, e => e.Timestamp, e => e.UpdatedUtcTime, TimeSpan.FromMinutes(5))
         .DisableWriteLocking());
 
       var categoryGroupConfig = DocumentConfiguration.Create<CategoryGroupDto>()
@@ -73,7 +73,7 @@ namespace Shared.Storage.Categories
 
     public async Task<Category> SetCategoryAsync(CategoryGroup[] groups, string categoryName, CancellationToken cancellationToken)
     {
-      using (Profiler.Task("CategoryDatabase.SetCategory (categoryName)", null))
+      using (Profiler.Task("CategoryDatabase.SetCategory (categoryName)"))
       {
         var categoryNameToSave = GetCategoryName(categoryName);
         if (string.IsNullOrEmpty(categoryNameToSave))
@@ -103,7 +103,7 @@ namespace Shared.Storage.Categories
         return;
       }
 
-      using (Profiler.Task("CategoryDatabase.ClearCategory", null))
+      using (Profiler.Task("CategoryDatabase.ClearCategory"))
       using (await _updateLock.LockAsync(cancellationToken).ConfigureAwait(false))
       {
         foreach (var batch in groupKeys.Batch(100))
@@ -116,7 +116,7 @@ namespace Shared.Storage.Categories
 
     public async Task<CategoryGroup[]> GetCategoryGroupsAsync(CategoryGroupKey[] groupKeys, CancellationToken cancellationToken)
     {
-      using (Profiler.Task("CategoryDatabase.GetCategoryGroups (groupKeys)", null))
+      using (Profiler.Task("CategoryDatabase.GetCategoryGroups (groupKeys)"))
       {
         return (await _categoryGroupDatabase.GetAsync(groupKeys.Distinct().ToArray(), cancellationToken).ConfigureAwait(false)).ToArray();
       }
@@ -124,7 +124,7 @@ namespace Shared.Storage.Categories
 
     public async Task<CategoryGroup[]> GetCategoryGroupsAsync(string categoryName, CancellationToken cancellationToken)
     {
-      using (Profiler.Task("CategoryDatabase.GetCategoryGroups (categoryName)", null))
+      using (Profiler.Task("CategoryDatabase.GetCategoryGroups (categoryName)"))
       {
         var categoryId = (await GetCategoryByNameAsync(categoryName, cancellationToken).ConfigureAwait(false))?.CategoryId;
         return categoryId == null ? new CategoryGroup[0] : await GetCategoryGroupsAsync(categoryId.Value, cancellationToken).ConfigureAwait(false);
@@ -138,7 +138,7 @@ namespace Shared.Storage.Categories
 
     public async Task<CategoryGroup[]> GetAllCategoryGroupsAsync(CancellationToken cancellationToken)
     {
-      using (Profiler.Task("CategoryDatabase.GetAllCategoryGroups", null))
+      using (Profiler.Task("CategoryDatabase.GetAllCategoryGroups"))
       {
         return await _categoryGroupDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
       }
@@ -146,7 +146,7 @@ namespace Shared.Storage.Categories
 
     public async Task<Category[]> GetAllCategoriesAsync(CancellationToken cancellationToken)
     {
-      using (Profiler.Task("CategoryDatabase.GetAllCategories", null))
+      using (Profiler.Task("CategoryDatabase.GetAllCategories"))
       {
         return await _categoryDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
       }
@@ -154,7 +154,7 @@ namespace Shared.Storage.Categories
 
     public async Task UpdateCategoryAsync(Category category, CancellationToken cancellationToken)
     {
-      using (Profiler.Task("CategoryDatabase.UpdateCategory", null))
+      using (Profiler.Task("CategoryDatabase.UpdateCategory"))
       {
         cancellationToken.ThrowIfCancellationRequested();
 
@@ -180,7 +180,7 @@ namespace Shared.Storage.Categories
 
     public async Task DeleteCategoryAsync(int categoryId, CancellationToken cancellationToken)
     {
-      using (Profiler.Task("CategoryDatabase.DeleteCategory", null))
+      using (Profiler.Task("CategoryDatabase.DeleteCategory"))
       using (await _updateLock.LockAsync(cancellationToken).ConfigureAwait(false))
       {
         var categoryBeforeSave = await _categoryDatabase.GetSingleAsync(categoryId, cancellationToken).ConfigureAwait(false);
@@ -196,7 +196,7 @@ namespace Shared.Storage.Categories
 
     public async Task<int?> GetCurrentCategoryIdAsync(CancellationToken cancellationToken)
     {
-      using (Profiler.Task("CategoryDatabase.GetCurrentCategoryId", null))
+      using (Profiler.Task("CategoryDatabase.GetCurrentCategoryId"))
       {
         return await _categoryDatabase.GetCurrentSequenceValueAsync(cancellationToken).ConfigureAwait(false);
       }
@@ -209,7 +209,7 @@ namespace Shared.Storage.Categories
         return;
       }
 
-      using (Profiler.Task("CategoryDatabase.SetCategory", null))
+      using (Profiler.Task("CategoryDatabase.SetCategory"))
       {
         var existingGroups = await GetCategoryGroupsAsync(groups.Select(g => g.CategoryGroupKey).ToArray(), cancellationToken).ConfigureAwait(false);
         var existingGroupsByGroupKeys = existingGroups.ToDictionary(g => g.CategoryGroupKey);

@@ -33,7 +33,7 @@ namespace Shared.Storage.Categories
     
     public static CategoryGroup CreateFromDto(CategoryGroupDto dto)
     {
-      return new CategoryGroup(dto.CategoryId, new CategoryGroupKey(dto.TimelineType, dto.KeyHash), dto.Key, dto.Name, (ReportGroupType) (byte) dto.GroupType, RandomSequence.Parse(dto.Timestamp), dto.UpdatedUtcTime);
+      return new CategoryGroup(dto.CategoryId, new CategoryGroupKey(dto.TimelineType, dto.KeyHash), dto.Key, dto.Name, (ReportGroupType) dto.GroupType, RandomSequence.Parse(dto.Timestamp), dto.UpdatedUtcTime);
     }
 
     public CategoryGroup SetCategory(int categoryId)

@@ -22,7 +22,7 @@ namespace Shared.Storage.Categories
         CategoryId = cg.CategoryId,
         Key = cg.Key,
         Name = cg.Name,
-        GroupType = (byte) cg.GroupType,
+        GroupType = (int) cg.GroupType,
         TimelineType = cg.CategoryGroupKey.TimelineType,
         KeyHash = cg.CategoryGroupKey.GroupKeyHash,
         Timestamp = cg.Timestamp?.Format(),

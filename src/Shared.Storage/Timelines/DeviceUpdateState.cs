@@ -2,7 +2,7 @@ using System;
 
 namespace Shared.Storage.Timelines
 {
-    /// <summary>The device update state of a timeline; it carries no values yet, so all states are equal.</summary>
+    /// <summary>The device update state of a timeline; it carries no values, so all states are equal.</summary>
     public class DeviceUpdateState : IEquatable<DeviceUpdateState>
     {
         public bool Equals(DeviceUpdateState other)

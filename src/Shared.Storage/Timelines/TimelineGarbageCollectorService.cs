@@ -65,8 +65,8 @@ namespace Shared.Storage.Timelines
                     {
                         try
                         {
-                            using var lck = await _timelineLockService.LockAndGetTimelineForUpdateAsync(timeline.TimelineKey, TimeSpan.FromSeconds(3), CancellationToken.None).ConfigureAwait(false);
-                            await _timelineService.DeleteUnusedChangeLogsAsync(lck.Timeline, CancellationToken.None);
+                            using var timelineLock = await _timelineLockService.LockAndGetTimelineForUpdateAsync(timeline.TimelineKey, TimeSpan.FromSeconds(3), CancellationToken.None).ConfigureAwait(false);
+                            await _timelineService.DeleteUnusedChangeLogsAsync(timelineLock.Timeline, CancellationToken.None);
                         }
                         catch (Exception ex)
                         {

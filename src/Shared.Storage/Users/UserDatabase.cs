@@ -36,11 +36,11 @@ namespace Shared.Storage.Users
 
                 .SetUpdateDocumentMetadata((u, dm) =>
                 {
-                    var info = UserTypeAndKey.Parse(dm.Key);
+                    var userTypeAndKey = UserTypeAndKey.Parse(dm.Key);
                     return new ServerUser(
                         userId: Convert.ToInt32(dm.Id),
-                        userType: info.UserType,
-                        userKey: info.UserKey,
+                        userType: userTypeAndKey.UserType,
+                        userKey: userTypeAndKey.UserKey,
                         username: u.Username,
                         name: u.Name,
                         deleted: u.Deleted,

@@ -7,7 +7,7 @@ namespace Shared.Storage.Users
         public int OwnerId { get; set; }
         public RandomSequence Timestamp { get; set; }
         public TagKeyShortcut[] TagKeyShortcuts { get; set; }
-        public Nullable<DateTime> MigratedUtc { get; set; }
+        public DateTime? MigratedUtc { get; set; }
     }
 
     public class TagKeyShortcut

@@ -39,9 +39,9 @@ namespace Shared.Storage.TimelineAlerts.Caching
 
 		public void Update(string timelineKey, ReportGroup[] groups, ReportGroupList[] groupLists)
 		{
-			var alertReportItemCacheByTimeline = this[timelineKey];
-			groups.Each(g => alertReportItemCacheByTimeline.CacheIfUpdated(g));
-			groupLists.Each(gl => alertReportItemCacheByTimeline.CacheIfUpdated(gl));
+			var alertReportItemCache = this[timelineKey];
+			groups.Each(g => alertReportItemCache.CacheIfUpdated(g));
+			groupLists.Each(gl => alertReportItemCache.CacheIfUpdated(gl));
 		}
         
 		public async Task<Dictionary<string, ReportGroup>> GetAndCacheGroupsAsync(string timelineKey, Timeline timeline, string[] groupKeys, CancellationToken cancellationToken)
@@ -130,8 +130,7 @@ namespace Shared.Storage.TimelineAlerts.Caching
 				.Distinct()
 				.ToArray();
 				
-			var groupsResult = await GetAndCacheGroupsAsync(timeline, groupIdsToFetch, cancellationToken).ConfigureAwait(false);
-			var groupsById = groupsResult;
+			var groupsById = await GetAndCacheGroupsAsync(timeline, groupIdsToFetch, cancellationToken).ConfigureAwait(false);
 			return groupListsByKey.ToDictionary(
 				gl => gl.Key,
 				gl =>

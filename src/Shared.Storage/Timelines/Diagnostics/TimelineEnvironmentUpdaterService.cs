@@ -34,7 +34,7 @@ namespace Shared.Storage.Timelines.Diagnostics
         public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
         {
             _environmentDeviceName = _appSettings.GetSnapshot().Get<string>("environment.deviceName");
-            _appSettingsSubscription = ((IObservable<IGlobalAppSettingsSnapshot>)_appSettings).Subscribe(OnAppSettingsChanged);
+            _appSettingsSubscription = _appSettings.Subscribe(OnAppSettingsChanged);
             UpdateTimelineEnvironmentAsync(_cancellationTokenSource.Token);
             return Task.FromResult(StartupServiceStartResult.Started);
         }

@@ -6,6 +6,7 @@ using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Storage.Caching;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Profiling;
 
@@ -91,7 +92,7 @@ namespace Shared.Storage.Users.Caching
 
         public IObservable<CachedValueUpdated<int, ServerUser>> Observe()
         {
-            return _cacheUpdatedSubject.ObserveOn(Oblatix.ManicTime.Shared.Schedulers.TaskPool);
+            return _cacheUpdatedSubject.ObserveOn(Schedulers.TaskPool);
         }
 
         public void Dispose()

@@ -6,7 +6,7 @@ using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Shared.Storage.Users.Caching
 {
-    public partial class UserCacheService : IStartupService
+    public class UserCacheService : IStartupService
     {
         readonly UserCache _userCache;
         Task _refreshTask;

@@ -182,7 +182,7 @@ namespace Shared.Storage.Reporting.ActivityReport
 
                         if (unknownGroupListIdsNotExisting.Any())
                         {
-                            throw new InvalidOperationException("Unknown group lists: " + String.Join(", ", unknownGroupListIdsNotExisting));
+                            throw new InvalidOperationException("Unknown group lists: " + string.Join(", ", unknownGroupListIdsNotExisting));
                         }
 
                         groupLists.Each(gl => entityCache.GroupListCache.Add(gl.GroupListId, gl));

@@ -66,7 +66,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         string CollectActivityGarbageSql();
         string CollectTimeGarbageSql(ActivityReportTimeTableRule rule, byte reportGroupType);
-        string ColllectCommonGroupGarbageSql();
+        string CollectCommonGroupGarbageSql();
         string CollectCommonGroupListGarbageSql();
 
         string UpdateActivityWhereStartTimeBeforeMinTimeSql();

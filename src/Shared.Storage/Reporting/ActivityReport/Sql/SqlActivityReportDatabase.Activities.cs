@@ -26,21 +26,18 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 if (!timelinePublishKeyByReportId.Any())
                     return result;
 
-                foreach (var group in timelinePublishKeyByReportId.Keys.Batch(100))
+                foreach (var reportIdBatch in timelinePublishKeyByReportId.Keys.Batch(100))
                 {
-                    var parameters = group.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
+                    var parameters = reportIdBatch.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
 
                     using (Profiler.Task("GetActivitiesSql"))
                     {
-                        EnumerableHelper.Each(connection.EnumerateValues(_activityDatabaseProvider.GetActivitiesSql(parameters.Select(p => p.Name), fromTime, toTime), parameters.AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("FromTime", fromTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("ToTime", toTime)
-                            }).ToArray())
+                        connection.EnumerateValues(_activityDatabaseProvider.GetActivitiesSql(parameters.Select(p => p.Name), fromTime, toTime), parameters
+                                .AppendItem(DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime))
+                                .AppendItem(DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime))
+                                .AppendItem(DbQueryParameter.Create("FromTime", fromTime))
+                                .AppendItem(DbQueryParameter.Create("ToTime", toTime))
+                                .ToArray())
 
                             .Select(r => new {ReportId = r[0].AsInt32(), Activity = CreateActivity(r)})
                             .Where(r =>
@@ -55,8 +52,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                                 }
                                 return true;
                             })
-                            .GroupBy(x => x.ReportId), g => {result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray());}
-                        );
+                            .GroupBy(x => x.ReportId).Each(g => {result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray());});
                     }
                 }
 
@@ -79,15 +75,11 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 
                 using (Profiler.Task("GetLastCreatedActivitiesSql"))
                 {
-                    EnumerableHelper.Each(connection.EnumerateValues(_activityDatabaseProvider.GetLastCreatedActivitiesSql(), new []
+                    connection.EnumerateValues(_activityDatabaseProvider.GetLastCreatedActivitiesSql(), new []
                         {
                             DbQueryParameter.Create("ReportId", reportId),
                             DbQueryParameter.Create("ActivityCount", count),
-                        }).Select(CreateActivity), g =>
-                        {
-                            result.Add(g);
-                        }
-                    );
+                        }).Select(CreateActivity).Each(activity => result.Add(activity));
                 }
 
                 return result.ToArray();
@@ -105,21 +97,18 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 if (!timelinePublishKeyByReportId.Any())
                     return result;
 
-                foreach (var group in timelinePublishKeyByReportId.Keys.Batch(100))
+                foreach (var reportIdBatch in timelinePublishKeyByReportId.Keys.Batch(100))
                 {
-                    var parameters = group.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
+                    var parameters = reportIdBatch.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
 
                     using (Profiler.Task("GetActivitiesSql"))
                     {
-                        EnumerableHelper.Each(connection.EnumerateValues(_activityDatabaseProvider.GetActivityTimesSql(parameters.Select(p => p.Name), fromTime, toTime), parameters.AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("FromTime", fromTime)
-                            }).AppendItem(new DbQueryParameter[] {
-                                DbQueryParameter.Create("ToTime", toTime)
-                            }).ToArray())
+                        connection.EnumerateValues(_activityDatabaseProvider.GetActivityTimesSql(parameters.Select(p => p.Name), fromTime, toTime), parameters
+                                .AppendItem(DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime))
+                                .AppendItem(DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime))
+                                .AppendItem(DbQueryParameter.Create("FromTime", fromTime))
+                                .AppendItem(DbQueryParameter.Create("ToTime", toTime))
+                                .ToArray())
 
                             .Select(r => new { ReportId = r[0].AsInt32(), Activity = CreateActivityTime(r) })
                             .Where(r =>
@@ -134,8 +123,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                                 }
                                 return true;
                             })
-                            .GroupBy(x => x.ReportId), g => { result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray()); }
-                        );
+                            .GroupBy(x => x.ReportId).Each(g => { result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray()); });
                     }
                 }
 
@@ -154,25 +142,24 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 if (!timelinePublishKeyByReportId.Any())
                     return result;
 
-                foreach (var group in timelinePublishKeyByReportId.Keys.Batch(100))
+                foreach (var reportIdBatch in timelinePublishKeyByReportId.Keys.Batch(100))
                 {
-                    var parameters = group.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
+                    var parameters = reportIdBatch.Select((r, i) => DbQueryParameter.Create("ReportId" + i, r)).ToArray();
 
                     using (Profiler.Task("GetActiveTimeActivitiesSql"))
                     {
-                        EnumerableHelper.Each(connection.EnumerateValues(
+                        connection.EnumerateValues(
                                     _activityDatabaseProvider.GetActiveTimeActivitiesSql(parameters.Select(p => p.Name), fromTime, toTime),
                                     parameters
-                                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("FromHour", fromTime.StartHour().StartDateTime) })
-                                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("ToHour", toTime.EndHour().EndDateTime) })
-                                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("FromTime", fromTime) })
-                                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("ToTime", toTime) })
+                                    .AppendItem(DbQueryParameter.Create("FromHour", fromTime.StartHour().StartDateTime))
+                                    .AppendItem(DbQueryParameter.Create("ToHour", toTime.EndHour().EndDateTime))
+                                    .AppendItem(DbQueryParameter.Create("FromTime", fromTime))
+                                    .AppendItem(DbQueryParameter.Create("ToTime", toTime))
                                 .ToArray())
 
                             .Select(r => new { ReportId = r[0].AsInt32(), Activity = CreateActiveTimeActivity(r) })
                             .Where(r => r.Activity.StartTime < toTime && r.Activity.EndTime > fromTime)
-                            .GroupBy(x => x.ReportId), g => { result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray()); }
-                        );
+                            .GroupBy(x => x.ReportId).Each(g => { result.Add(timelinePublishKeyByReportId[g.Key], g.Select(x => x.Activity).ToArray()); });
                     }
                 }
 
@@ -198,10 +185,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 var sql = _activityDatabaseProvider.GetActivitiesSql(sharedParameters.Select(p => p.Name), fromTime, toTime, orderAscending);
                 var parameters = sharedParameters
-                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime) })
-                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime) })
-                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("FromTime", fromTime) })
-                    .AppendItem(new DbQueryParameter[] { DbQueryParameter.Create("ToTime", toTime) })
+                    .AppendItem(DbQueryParameter.Create("FromHour", fromTime?.StartHour().StartDateTime))
+                    .AppendItem(DbQueryParameter.Create("ToHour", toTime?.EndHour().EndDateTime))
+                    .AppendItem(DbQueryParameter.Create("FromTime", fromTime))
+                    .AppendItem(DbQueryParameter.Create("ToTime", toTime))
                     .ToArray();
 
                 await connection.EnumerateValuesAsync(sql, parameters, batchSize,

@@ -52,14 +52,14 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 				{
 					cancellationToken.ThrowIfCancellationRequested();
 
-					var num = await transaction.ExecuteNonQueryAsync(
+					var deletedCount = await transaction.ExecuteNonQueryAsync(
 						collectGarbageSql,
 						new[] { DbQueryParameter.Create("ReportId", reportId) },
 						cancellationToken).ConfigureAwait(false);
 
 					transaction.Commit();
 
-					if (num == 0)
+					if (deletedCount == 0)
 					{
 						break;
 					}
@@ -69,12 +69,12 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 			cancellationToken.ThrowIfCancellationRequested();
 		}
 
-		private ActivityReportActivityWithTimelinePublishKey CreateActivityWithTimelinePublishKey(string publishKey, object[] row)
+		private ActivityReportActivityWithTimelinePublishKey CreateActivityWithTimelinePublishKey(string timelinePublishKey, object[] row)
 		{
 			return new ActivityReportActivityWithTimelinePublishKey
 			{
 				ActivityReportActivity = CreateActivity(row),
-				TimelinePublishKey = publishKey
+				TimelinePublishKey = timelinePublishKey
 			};
 		}
 
@@ -121,7 +121,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 		}
 
 		private async Task<Dictionary<ActivityReportCommonKey, int>> UpdateCommonGroupsAsync(
-			Databases.IDatabaseTransaction transaction,
+			IDatabaseTransaction transaction,
 			Generator.ReportUpdate update,
 			CancellationToken cancellationToken)
 		{
@@ -170,7 +170,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 						var rowsAffected = await transaction.ExecuteNonQueryAsync(queries, cancellationToken).ConfigureAwait(false);
 
 						if (rowsAffected != updates.Count)
-							throw new DBConcurrencyException($"Invalid number of updates. Expected {updates.Count}, " + $"but was {rowsAffected}.");
+							throw new DBConcurrencyException($"Invalid number of updates. Expected {updates.Count}, but was {rowsAffected}.");
 
 						transaction.ExecuteAfterSuccessfulCommit(() => updates.Each(g => _activityReportCache.UpdateCommonGroup(Tenant, g)));
 					}
@@ -204,7 +204,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 		}
 
 		private async Task<Dictionary<ActivityReportCommonKey, int>> UpdateCommonGroupListsAsync(
-			Databases.IDatabaseTransaction transaction,
+			IDatabaseTransaction transaction,
 			Generator.ReportUpdate update,
 			CancellationToken cancellationToken)
 		{
@@ -265,7 +265,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 		}
 
 		private void UpdateGroupCommonIds(
-			Databases.IDatabaseTransaction transaction,
+			IDatabaseTransaction transaction,
 			ActivityReportUpdate update,
 			byte[] commonReportGroupTypes,
 			Dictionary<ActivityReportCommonKey, int> commonIdByCommonKey,
@@ -304,7 +304,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
 			update.CreateActivities
 				.Concat(update.UpdateActivities)
-				.Each(a => a.CommonGroupId = a.GroupId.HasValue ? update.ReportUpdate.EntityCache.GroupCache[a.GroupId.Value].CommonId : (int?)null);
+				.Each(a => a.CommonGroupId = a.GroupId.HasValue ? update.ReportUpdate.EntityCache.GroupCache[a.GroupId.Value].CommonId : null);
 		}
 
 		#endregion

@@ -22,13 +22,13 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             {
                 using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    var timelinePublishKeys = await GetTimelinePublishKeysByReportIdsAsync(connection, new[] { timelinePublishKey }, cancellationToken).ConfigureAwait(false);
-                    if (timelinePublishKeys.Values.Count != 1)
+                    var timelinePublishKeyByReportId = await GetTimelinePublishKeysByReportIdsAsync(connection, new[] { timelinePublishKey }, cancellationToken).ConfigureAwait(false);
+                    if (timelinePublishKeyByReportId.Values.Count != 1)
                     {
                         return Enumerable.Empty<ActivityReportGroupListUsageSummary>().ToArray();
                     }
 
-                    var reportIdParameter = DbQueryParameter.Create("ReportId", timelinePublishKeys.Keys.Single());
+                    var reportIdParameter = DbQueryParameter.Create("ReportId", timelinePublishKeyByReportId.Keys.Single());
 
                     var commonGroupListIdMap = connection
                         .EnumerateValues(_activityDatabaseProvider.GetCommonGroupListIdMapSql(), reportIdParameter)
@@ -104,7 +104,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    EnumerableHelper.Each(EnumerateCommonGroupLists(connection, notCachedCommonIds).ToArray(), groupList =>
+                    EnumerateCommonGroupLists(connection, notCachedCommonIds).ToArray().Each(groupList =>
                     {
                         if (!groupLists.ContainsKey(groupList.CommonId))
                         {
@@ -144,7 +144,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    EnumerableHelper.Each(EnumerateCommonGroups(connection, notCachedCommonIds).ToArray(), group =>
+                    EnumerateCommonGroups(connection, notCachedCommonIds).ToArray().Each(group =>
                     {
                         if (!groups.ContainsKey(group.CommonId))
                         {
@@ -184,7 +184,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    EnumerableHelper.Each(EnumerateCommonGroups(connection, groupType, notCachedKeyHashes).ToArray(), group =>
+                    EnumerateCommonGroups(connection, groupType, notCachedKeyHashes).ToArray().Each(group =>
                     {
                         if (!groups.ContainsKey(group.CommonKey.KeyHash))
                         {

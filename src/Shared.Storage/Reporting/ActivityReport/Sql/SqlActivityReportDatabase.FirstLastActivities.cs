@@ -81,10 +81,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         }
 
         private Tuple<int, Interval<DateTime>>[] EnumerateFirstLastActivities(
-            IDatabaseConnection connection, string getFirstLastActivitesSql, DbQueryParameter[] reportIdParameters)
+            IDatabaseConnection connection, string firstLastActivitiesSql, DbQueryParameter[] reportIdParameters)
         {
             return connection
-                .EnumerateValues(getFirstLastActivitesSql, reportIdParameters)
+                .EnumerateValues(firstLastActivitiesSql, reportIdParameters)
                 .Select(r => Tuple.Create(r[0].AsInt32(), new Interval<DateTime>(r[1].AsDateTime(), r[2].AsDateTime())))
                 .ToArray();
         }
@@ -110,9 +110,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 var intervalByTimelinePublishKey = new Dictionary<string, Interval<DateTime>>();
 
-                foreach (var timelineIdsBatch in timelinePublishKeyByReportId.Keys.Batch(100))
+                foreach (var reportIdBatch in timelinePublishKeyByReportId.Keys.Batch(100))
                 {
-                    var parameters = timelineIdsBatch
+                    var parameters = reportIdBatch
                         .Select((r, i) => DbQueryParameter.Create("ReportId" + i, r))
                         .ToArray();
 
@@ -131,14 +131,14 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         /// </summary>
         /// <returns>Interval with first time that activity starts (Start) and last time that activity ends (End)</returns>
         public async Task<Dictionary<string, Interval<DateTime>>> GetFirstLastActiveTimesAsync(
-            string[] tagTimelinePublishKeys, string[] computerUsageTimelinePublishKey,
+            string[] tagTimelinePublishKeys, string[] computerUsageTimelinePublishKeys,
             string[] tags, bool inverse, 
             CancellationToken cancellationToken)
         {
             using (Profiler.Task(nameof(SqlActivityReportDatabase) + ".GetFirstLastActiveTimes"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
-                if (!tagTimelinePublishKeys.Any() && !computerUsageTimelinePublishKey.Any())
+                if (!tagTimelinePublishKeys.Any() && !computerUsageTimelinePublishKeys.Any())
                 {
                     return new Dictionary<string, Interval<DateTime>>();
                 }
@@ -148,25 +148,25 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 var tagTimelinePublishKeyByReportId = await GetTimelinePublishKeysByReportIdsAsync(connection, tagTimelinePublishKeys, 
                     cancellationToken).ConfigureAwait(false);
 
-                // Common group id cache
-                var commonGroupIdsCache = tags == null || !tags.Any()
+                // Common ids of the tags' group lists
+                var tagCommonGroupListIds = tags == null || !tags.Any()
                     ? new int[] { }
                     : GetCommonGroupLists(connection, ReportGroupType.Tag, tags)
                         .Select(gl => gl.CommonId).ToArray();
 
                 if (tagTimelinePublishKeyByReportId.Any())
                 {
-                    if (inverse || tags == null || commonGroupIdsCache.Any())
+                    if (inverse || tags == null || tagCommonGroupListIds.Any())
                     {
                         using (Profiler.Task("EnumerateFirstLastActivities.Tags"))
                         {
-                            foreach (var timelineBatch in tagTimelinePublishKeyByReportId.Keys.Batch(100))
+                            foreach (var reportIdBatch in tagTimelinePublishKeyByReportId.Keys.Batch(100))
                             {
-                                var parameters = timelineBatch
+                                var parameters = reportIdBatch
                                     .Select((r, i) => DbQueryParameter.Create("ReportId" + i, r))
                                     .ToArray();
 
-                                var commonGroupIdsParameters = commonGroupIdsCache.Select((id, i) =>
+                                var commonGroupListIdParameters = tagCommonGroupListIds.Select((id, i) =>
                                         DbQueryParameter.Create("CommonId" + i, id))
                                     .ToArray();
 
@@ -174,9 +174,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                                         connection,
                                         _activityDatabaseProvider.GetFirstLastActivitiesFromTagsSql(
                                             parameters.Select(p => p.Name),
-                                            commonGroupIdsParameters.Any() ? commonGroupIdsParameters.Select(p => p.Name) : null,
+                                            commonGroupListIdParameters.Any() ? commonGroupListIdParameters.Select(p => p.Name) : null,
                                             inverse),
-                                        parameters.Concat(commonGroupIdsParameters).ToArray())
+                                        parameters.Concat(commonGroupListIdParameters).ToArray())
                                     .Each(t => intervalByTimelinePublishKey.Add(tagTimelinePublishKeyByReportId[t.Item1], t.Item2));
                             }
                         }
@@ -184,16 +184,16 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 }
 
                 var cuTimelinePublishKeyByReportId =
-                    await GetTimelinePublishKeysByReportIdsAsync(connection, computerUsageTimelinePublishKey, 
+                    await GetTimelinePublishKeysByReportIdsAsync(connection, computerUsageTimelinePublishKeys, 
                         cancellationToken).ConfigureAwait(false);
 
                 if (cuTimelinePublishKeyByReportId.Any())
                 {
                     using (Profiler.Task("EnumerateFirstLastActivities.ComputerUsage"))
                     {
-                        foreach (var timelineBatch in cuTimelinePublishKeyByReportId.Keys.Batch(100))
+                        foreach (var reportIdBatch in cuTimelinePublishKeyByReportId.Keys.Batch(100))
                         {
-                            var parameters = timelineBatch
+                            var parameters = reportIdBatch
                                 .Select((r, i) => DbQueryParameter.Create("ReportId" + i, r))
                                 .ToArray();
 
@@ -227,9 +227,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     return result;
                 }
 
-                foreach (var timelineIdsBatch in timelinePublishKeyByReportId.Keys.Batch(100))
+                foreach (var reportIdBatch in timelinePublishKeyByReportId.Keys.Batch(100))
                 {
-                    var parameters = timelineIdsBatch
+                    var parameters = reportIdBatch
                         .Select((r, i) => DbQueryParameter.Create("ReportId" + i, r))
                         .ToArray();
 

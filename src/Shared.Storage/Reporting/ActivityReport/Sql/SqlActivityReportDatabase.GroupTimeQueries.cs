@@ -35,12 +35,12 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
           int[] reportIds = await GetReportIdsAsync(databaseConnection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
           foreach (int[] reportIdsBatch in reportIds.Batch(50))
           {
-            (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> hourQueryByTable1, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
+            (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> parameterizedHourQueryByTable, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
 
             using (Profiler.Task("GetTotalHoursSql"))
             {
               object totalSecondsObj = await databaseConnection.ExecuteScalarAsync(
-                _activityDatabaseProvider.GetTotalHoursSql(reportIdsBatch, (byte)reportGroupType, hourQueryByTable1, daysOfWeek, hoursOfDay, dayStartShift), hourQueryParameters, cancellationToken);
+                _activityDatabaseProvider.GetTotalHoursSql(reportIdsBatch, (byte)reportGroupType, parameterizedHourQueryByTable, daysOfWeek, hoursOfDay, dayStartShift), hourQueryParameters, cancellationToken);
 
               totalSeconds += totalSecondsObj.AsNullableInt64() ?? 0;
             }
@@ -56,66 +56,56 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
     {
       using (Profiler.Task("SqlActivityReportDatabase.GetTopGroupsTotalHoursByKey"))
       {
-        List<KeyValuePair<int, long>> totalSecondsByReportIds = new List<KeyValuePair<int, long>>();
+        List<KeyValuePair<int, long>> totalSecondsByCommonId = new List<KeyValuePair<int, long>>();
         using (IDatabaseConnection databaseConnection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
         {
           int[] reportIds = await GetReportIdsAsync(databaseConnection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
           foreach (int[] reportIdsBatch in reportIds.Batch(50))
           {
-            (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> hourQueryByTable1, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
+            (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> parameterizedHourQueryByTable, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
 
             using (Profiler.Task("GetTopGroupsSql"))
             {
               databaseConnection.EnumerateValues(
                 _activityDatabaseProvider.GetTopGroupsSql(reportIdsBatch, (byte)reportGroupType, maxResultCount,
-                  hourQueryByTable1, daysOfWeek, hoursOfDay, dayStartShift), hourQueryParameters)
-                .Each(r => totalSecondsByReportIds.Add(new KeyValuePair<int, long>(r[0].AsInt32(), r[1].AsInt64())));
+                  parameterizedHourQueryByTable, daysOfWeek, hoursOfDay, dayStartShift), hourQueryParameters)
+                .Each(r => totalSecondsByCommonId.Add(new KeyValuePair<int, long>(r[0].AsInt32(), r[1].AsInt64())));
             }
           }
         }
 
-        var totalSecondsByReportIdsArr = totalSecondsByReportIds.GroupBy(p => p.Key, p => p.Value / 3600d).Select(g => new
+        var totalHoursByCommonId = totalSecondsByCommonId.GroupBy(p => p.Key, p => p.Value / 3600d).Select(g => new
         {
           CommonId = g.Key,
           TotalHours = g.Sum()
-        }).ToArray().OrderByDescending(g => g.TotalHours).ToArray();
+        }).OrderByDescending(g => g.TotalHours).ToArray();
 
         if (maxResultCount != null)
         {
-          totalSecondsByReportIdsArr = totalSecondsByReportIdsArr.OrderByDescending(g => g.TotalHours).Take(maxResultCount.Value).ToArray();
+          totalHoursByCommonId = totalHoursByCommonId.OrderByDescending(g => g.TotalHours).Take(maxResultCount.Value).ToArray();
         }
 
-        return totalSecondsByReportIdsArr.ToDictionary(g => g.CommonId, g => g.TotalHours);
+        return totalHoursByCommonId.ToDictionary(g => g.CommonId, g => g.TotalHours);
       }
     }
 
     [ItemNotNull]
     public async Task<Dictionary<ActivityReportCommonKey, int>> GetCommonGroupIdsAsync([NotNull] IEnumerable<ActivityReportCommonKey> commonKeys, CancellationToken cancellationToken)
     {
-      IDatabaseConnection databaseConnection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-      try
+      using (await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
       {
         return await GetCommonGroupIdsOrCommonGroupListIdsAsync(commonKeys, (tenant, commonKey) => CommonIdProvider.GetCommonGroupId(tenant, commonKey.ReportGroupType, commonKey.KeyHash), CommonIdProvider.UpdateCommonGroupIdCommon,
           notCachedKeyHashesByGroupType => _activityDatabaseProvider.GetGroupIdByKeyHashSql(notCachedKeyHashesByGroupType), cancellationToken).ConfigureAwait(false);
-      }
-      finally
-      {
-        databaseConnection?.Dispose();
       }
     }
 
     [ItemNotNull]
     public async Task<Dictionary<ActivityReportCommonKey, int>> GetCommonGroupListIdsAsync([NotNull] IEnumerable<ActivityReportCommonKey> commonKeys, CancellationToken cancellationToken)
     {
-      IDatabaseConnection databaseConnection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-      try
+      using (await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
       {
         return await GetCommonGroupIdsOrCommonGroupListIdsAsync(commonKeys, (tenant, commonKey) => CommonIdProvider.GetCommonGroupListId(tenant, commonKey.ReportGroupType, commonKey.KeyHash), CommonIdProvider.UpdateCommonGroupListIdCommon,
           notCachedKeyHashesByGroupType => _activityDatabaseProvider.GetGroupListIdByKeyHashSql(notCachedKeyHashesByGroupType), cancellationToken).ConfigureAwait(false);
-      }
-      finally
-      {
-        databaseConnection?.Dispose();
       }
     }
 
@@ -134,11 +124,11 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         {
           Dictionary<int, string> timelinePublishKeyByReportId = await GetTimelinePublishKeysByReportIdsAsync(databaseConnection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
 
-          (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> hourQueryByTable1, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
+          (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> parameterizedHourQueryByTable, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
 
           foreach (int[] reportIdsBatch in timelinePublishKeyByReportId.Keys.Batch(50))
           {
-            string sql = _activityDatabaseProvider.GetTotalSecondsByReportIdsSql(reportIdsBatch, commonGroupIds, (byte)reportGroupType, hourQueryByTable1, daysOfWeek, hoursOfDay, dayStartShift);
+            string sql = _activityDatabaseProvider.GetTotalSecondsByReportIdsSql(reportIdsBatch, commonGroupIds, (byte)reportGroupType, parameterizedHourQueryByTable, daysOfWeek, hoursOfDay, dayStartShift);
             databaseConnection.EnumerateValues(sql, hourQueryParameters).Each(r => result.Add(timelinePublishKeyByReportId[r[0].AsInt32()], r[1].AsInt32()));
           }
         }
@@ -156,11 +146,11 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         using (IDatabaseConnection databaseConnection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
         {
           Dictionary<int, string> timelinePublishKeyByReportId = await GetTimelinePublishKeysByReportIdsAsync(databaseConnection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
-          (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> hourQueryByTable1, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
+          (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> parameterizedHourQueryByTable, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
 
           foreach (int[] reportIdsBatch in timelinePublishKeyByReportId.Keys.Batch(50))
           {
-            databaseConnection.EnumerateValues(_activityDatabaseProvider.GetTotalSecondsByReportHourSql(reportIdsBatch, commonGroupIds, (byte)reportGroupType, hourQueryByTable1), hourQueryParameters)
+            databaseConnection.EnumerateValues(_activityDatabaseProvider.GetTotalSecondsByReportHourSql(reportIdsBatch, commonGroupIds, (byte)reportGroupType, parameterizedHourQueryByTable), hourQueryParameters)
               .Each(r => result.Add(new TimelineHourDbView(timelinePublishKeyByReportId[r[0].AsInt32()], new Hour(r[1].AsDateTime()), r[2].AsInt32())));
           }
         }
@@ -184,11 +174,11 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         using (IDatabaseConnection databaseConnection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
         {
           int[] reportIds = await GetReportIdsAsync(databaseConnection, timelinePublishKeys, cancellationToken).ConfigureAwait(false);
-          (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> hourQueryByTable1, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
+          (Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> parameterizedHourQueryByTable, DbQueryParameter[] hourQueryParameters) = GetHourQueryByTableWithParameters(hourQueryByTable);
 
           foreach (int[] reportIdsBatch in reportIds.Batch(50))
           {
-            databaseConnection.EnumerateValues(_activityDatabaseProvider.GetTotalSecondsByReportDaySql(reportIdsBatch, commonGroupIds, (byte)reportGroupType, hourQueryByTable1, dateType, firstDayOfWeek, hoursOfDay, dayStartShift), hourQueryParameters)
+            databaseConnection.EnumerateValues(_activityDatabaseProvider.GetTotalSecondsByReportDaySql(reportIdsBatch, commonGroupIds, (byte)reportGroupType, parameterizedHourQueryByTable, dateType, firstDayOfWeek, hoursOfDay, dayStartShift), hourQueryParameters)
               .Each(r => result.Add(new TimelineDayDbView(r[0].AsInt32(), new Date(r[1].AsDateTime()), r[2].AsInt32())));
           }
         }
@@ -199,27 +189,27 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
     [ItemNotNull]
     private async Task<Dictionary<ActivityReportCommonKey, int>> GetCommonGroupIdsOrCommonGroupListIdsAsync([NotNull] IEnumerable<ActivityReportCommonKey> commonKeys, [NotNull][InstantHandle] Func<Tenant, ActivityReportCommonKey, int?> getFromCache,
-      [NotNull][InstantHandle] Action<Tenant, ActivityReportCommonKey, int> updateCache, [NotNull][InstantHandle] Func<Dictionary<byte, HashSet<string>>, string> getGroupReportSql, CancellationToken cancellationToken)
+      [NotNull][InstantHandle] Action<Tenant, ActivityReportCommonKey, int> updateCache, [NotNull][InstantHandle] Func<Dictionary<byte, HashSet<string>>, string> getSql, CancellationToken cancellationToken)
     {
       var commonIds = new Dictionary<ActivityReportCommonKey, int>();
 
       var notCachedKeyHashesByGroupType = new Dictionary<byte, HashSet<string>>();
       foreach (ActivityReportCommonKey reportCommonKey in commonKeys.Distinct())
       {
-        int? commonIdsFromCache = getFromCache(Tenant, reportCommonKey);
-        if (commonIdsFromCache != null)
+        int? cachedCommonId = getFromCache(Tenant, reportCommonKey);
+        if (cachedCommonId != null)
         {
-          commonIds.Add(reportCommonKey, commonIdsFromCache.Value);
+          commonIds.Add(reportCommonKey, cachedCommonId.Value);
         }
         else
         {
-          if (!notCachedKeyHashesByGroupType.TryGetValue(reportCommonKey.ReportGroupType, out HashSet<string> notCachedKeysHash))
+          if (!notCachedKeyHashesByGroupType.TryGetValue(reportCommonKey.ReportGroupType, out HashSet<string> notCachedKeyHashes))
           {
-            notCachedKeysHash = new HashSet<string>();
-            notCachedKeyHashesByGroupType.Add(reportCommonKey.ReportGroupType, notCachedKeysHash);
+            notCachedKeyHashes = new HashSet<string>();
+            notCachedKeyHashesByGroupType.Add(reportCommonKey.ReportGroupType, notCachedKeyHashes);
           }
 
-          notCachedKeysHash.Add(reportCommonKey.KeyHash);
+          notCachedKeyHashes.Add(reportCommonKey.KeyHash);
         }
       }
 
@@ -232,12 +222,12 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
       {
         DbQueryParameter[] tenantParameters = GetTenantParameters().ToArray();
 
-        foreach (object[] loadedCommonGroupArr in databaseConnection.EnumerateValues(getGroupReportSql(notCachedKeyHashesByGroupType), tenantParameters))
+        foreach (object[] row in databaseConnection.EnumerateValues(getSql(notCachedKeyHashesByGroupType), tenantParameters))
         {
-          var loadedCommonKey = new ActivityReportCommonKey(loadedCommonGroupArr[1].AsByte(), loadedCommonGroupArr[2] as string);
+          var loadedCommonKey = new ActivityReportCommonKey(row[1].AsByte(), row[2] as string);
           if (!commonIds.ContainsKey(loadedCommonKey))
           {
-            int commonId = loadedCommonGroupArr[0].AsInt32();
+            int commonId = row[0].AsInt32();
             commonIds.Add(loadedCommonKey, commonId);
             updateCache(Tenant, loadedCommonKey, commonId);
           }

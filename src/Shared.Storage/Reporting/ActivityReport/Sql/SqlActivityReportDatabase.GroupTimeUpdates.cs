@@ -16,7 +16,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
     {
         private void UpdateGroupListCommonIds(IDatabaseTransaction transaction, ActivityReportUpdate update, byte[] commonReportGroupTypes, Dictionary<ActivityReportCommonKey, int> commonIdByCommonKey, CancellationToken cancellationToken)
         {
-            var groupListsByCommonIds = update.ReportUpdate.CreateGroupLists
+            var groupListsToSetCommonIdFor = update.ReportUpdate.CreateGroupLists
                 .Concat(update.ReportUpdate.UpdateGroupLists)
                 .Select(g => g.GroupListId)
                 .Concat(update.CreateActivities.Concat(update.UpdateActivities).Where(a => a.GroupListId.HasValue).Select(a => a.GroupListId.Value))
@@ -25,10 +25,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 .Select(gl => new { CommonKey = new ActivityReportCommonKey(gl), GroupList = gl })
                 .ToArray();
 
-            var commonKeysToFetch = groupListsByCommonIds.Select(x => x.CommonKey).Where(k => !commonIdByCommonKey.ContainsKey(k)).ToArray();
+            var commonKeysToFetch = groupListsToSetCommonIdFor.Select(x => x.CommonKey).Where(k => !commonIdByCommonKey.ContainsKey(k)).ToArray();
             if (commonKeysToFetch.Any())
                 GetCommonGroupListIds(transaction, commonKeysToFetch, cancellationToken).Each(k => commonIdByCommonKey.Add(k.Key, k.Value));
-            groupListsByCommonIds.Each(x => x.GroupList.CommonId = commonIdByCommonKey.GetValueOrDefault(x.CommonKey));
+            groupListsToSetCommonIdFor.Each(x => x.GroupList.CommonId = commonIdByCommonKey.GetValueOrDefault(x.CommonKey));
 
             update.ReportUpdate.CreateGroupLists
                 .Concat(update.ReportUpdate.UpdateGroupLists)
@@ -36,7 +36,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             update.CreateActivities.Concat(update.UpdateActivities).Each(a => a.CommonGroupListId = a.GroupListId.HasValue ? update.ReportUpdate.EntityCache.GroupListCache[a.GroupListId.Value].CommonId : null);
         }
 
-        private async Task MoveGroupTimesAsync(IDatabaseTransaction transaction, Int32 reportId, ActivityReportUpdate update, CancellationToken cancellationToken)
+        private async Task MoveGroupTimesAsync(IDatabaseTransaction transaction, int reportId, ActivityReportUpdate update, CancellationToken cancellationToken)
         {
             using (Profiler.Task("MoveGroupTimesAsync"))
             {
@@ -45,7 +45,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             }
         }
 
-        private async Task MoveGroupListTimesAsync(IDatabaseTransaction transaction, Int32 reportId, ActivityReportUpdate update, CancellationToken cancellationToken)
+        private async Task MoveGroupListTimesAsync(IDatabaseTransaction transaction, int reportId, ActivityReportUpdate update, CancellationToken cancellationToken)
         {
             using (Profiler.Task("MoveGroupListTimesAsync"))
             {
@@ -54,27 +54,27 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             }
         }
 
-        private async Task MoveGroupTimesAsync(IDatabaseTransaction transaction, Int32 reportId, Tuple<ActivityReportCommonKey, ActivityReportCommonKey>[] oldAndNewKeys, Func<ActivityReportCommonKey[], IEnumerable<KeyValuePair<ActivityReportCommonKey, int>>> getCommonIds, CancellationToken cancellationToken)
+        private async Task MoveGroupTimesAsync(IDatabaseTransaction transaction, int reportId, Tuple<ActivityReportCommonKey, ActivityReportCommonKey>[] oldAndNewKeys, Func<ActivityReportCommonKey[], IEnumerable<KeyValuePair<ActivityReportCommonKey, int>>> getCommonIds, CancellationToken cancellationToken)
         {
             using (Profiler.Task("MoveGroupTimesAsync.Do"))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var changedTypes = oldAndNewKeys.Where(g => g.Item1.ReportGroupType != g.Item2.ReportGroupType).ToArray();
+                var updatesWithChangedTypes = oldAndNewKeys.Where(g => g.Item1.ReportGroupType != g.Item2.ReportGroupType).ToArray();
                 var updatesWithChangedKeys = oldAndNewKeys.Where(g => g.Item1.ReportGroupType == g.Item2.ReportGroupType && g.Item1.KeyHash != g.Item2.KeyHash).ToArray();
 
-                if (!changedTypes.Any() && !updatesWithChangedKeys.Any())
+                if (!updatesWithChangedTypes.Any() && !updatesWithChangedKeys.Any())
                     return;
 
-                var commonKeys = changedTypes.Concat(updatesWithChangedKeys).SelectMany(c => new[] { c.Item1, c.Item2 }).ToArray();
+                var commonKeys = updatesWithChangedTypes.Concat(updatesWithChangedKeys).SelectMany(c => new[] { c.Item1, c.Item2 }).ToArray();
                 var commonGroupIds = getCommonIds(commonKeys).ToDictionary();
 
-                foreach (var type in changedTypes)
+                foreach (var update in updatesWithChangedTypes)
                 {
-                    var oldGroupType = type.Item1.ReportGroupType;
-                    var oldCommonGroupId = commonGroupIds[type.Item1];
-                    var newGroupType = type.Item2.ReportGroupType;
-                    var newCommonGroupId = commonGroupIds[type.Item2];
+                    var oldGroupType = update.Item1.ReportGroupType;
+                    var oldCommonGroupId = commonGroupIds[update.Item1];
+                    var newGroupType = update.Item2.ReportGroupType;
+                    var newCommonGroupId = commonGroupIds[update.Item2];
                     await MoveGroupTimesToNewGroupTypeAsync(transaction, reportId, oldGroupType, oldCommonGroupId, newGroupType, newCommonGroupId, cancellationToken).ConfigureAwait(false);
                 }
 
@@ -88,7 +88,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             }
         }
 
-        private async Task MoveGroupTimesToNewGroupTypeAsync(IDatabaseTransaction transaction, Int32 reportId, Byte oldGroupType, Int32 oldCommonGroupId, Byte newGroupType, int newCommonGroupId, CancellationToken cancellationToken)
+        private async Task MoveGroupTimesToNewGroupTypeAsync(IDatabaseTransaction transaction, int reportId, byte oldGroupType, int oldCommonGroupId, byte newGroupType, int newCommonGroupId, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -109,7 +109,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             }
         }
 
-        private async Task MoveGroupTimesToNewCommonGroupAsync(IDatabaseTransaction transaction, Int32 reportId, Byte reportGroupType, Int32 oldCommonGroupId, Int32 newCommonGroupId, CancellationToken cancellationToken)
+        private async Task MoveGroupTimesToNewCommonGroupAsync(IDatabaseTransaction transaction, int reportId, byte reportGroupType, int oldCommonGroupId, int newCommonGroupId, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             foreach (var timeTableRule in ActivityReportTimeTableRules.All)
@@ -118,7 +118,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
                 var duplicates = transaction.EnumerateValues(_activityDatabaseProvider.GetGroupTimeDuplicatesSql(timeTableRule, reportGroupType)
                         , DbQueryParameter.Create("ReportId", reportId), DbQueryParameter.Create("OldCommonId", oldCommonGroupId), DbQueryParameter.Create("NewCommonId", newCommonGroupId))
-                    .Select(r => new { Hour = r[0].AsDateTime(), DayOfWeek = timeTableRule.ContainsDayOfWeekColumn ? r[3].AsInt32() : (Int32?)null, OldGroupTotalSeconds = r[1].AsInt32(), NewGroupTotalSeconds = r[2].AsInt32() })
+                    .Select(r => new { Hour = r[0].AsDateTime(), DayOfWeek = timeTableRule.ContainsDayOfWeekColumn ? r[3].AsInt32() : (int?)null, OldGroupTotalSeconds = r[1].AsInt32(), NewGroupTotalSeconds = r[2].AsInt32() })
                     .ToArray();
                 foreach (var duplicate in duplicates)
                 {
@@ -151,17 +151,17 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
 
 
-        private async Task UpdateGroupTimesAsync(IDatabaseTransaction transaction, Int32 reportId, ActivityReportUpdate update, CancellationToken cancellationToken)
+        private async Task UpdateGroupTimesAsync(IDatabaseTransaction transaction, int reportId, ActivityReportUpdate update, CancellationToken cancellationToken)
         {
             await UpdateGroupTimesAsync(transaction, reportId, update.GroupTimeDeltas, keys => GetCommonGroupIds(transaction, keys, cancellationToken), cancellationToken).ConfigureAwait(false);
         }
 
-        private async Task UpdateGroupListTimesAsync(IDatabaseTransaction transaction, Int32 reportId, ActivityReportUpdate update, CancellationToken cancellationToken)
+        private async Task UpdateGroupListTimesAsync(IDatabaseTransaction transaction, int reportId, ActivityReportUpdate update, CancellationToken cancellationToken)
         {
             await UpdateGroupTimesAsync(transaction, reportId, update.GroupListTimeDeltas, keys => GetCommonGroupListIds(transaction, keys, cancellationToken), cancellationToken).ConfigureAwait(false);
         }
 
-        private async Task UpdateActivityTimesByHourAsync(IDatabaseTransaction transaction, Int32 reportId, ActivityTimeTableDeltas activityTimeTableDeltas, CancellationToken cancellationToken)
+        private async Task UpdateActivityTimesByHourAsync(IDatabaseTransaction transaction, int reportId, ActivityTimeTableDeltas activityTimeTableDeltas, CancellationToken cancellationToken)
         {
             if (activityTimeTableDeltas == null)
                 return;

@@ -14,7 +14,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         private const string ReportName = "Activity";
 
         /// <summary>The group types that have group times and common groups.</summary>
-        private static readonly ReportGroupType[] _groupTypesToDeleteBeforeMinTime = { ReportGroupType.Application, ReportGroupType.Document, ReportGroupType.WebSite, ReportGroupType.Tag };
+        private static readonly ReportGroupType[] _groupTimeReportGroupTypes = { ReportGroupType.Application, ReportGroupType.Document, ReportGroupType.WebSite, ReportGroupType.Tag };
 
         private async Task<Dictionary<int, string>> GetTimelinePublishKeysByReportIdsAsync(IDatabaseQueryable queryable, string[] timelinePublishKeys, CancellationToken cancellationToken)
         {
@@ -47,7 +47,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         {
             var groups = update.CreateGroups
                 .Concat(update.UpdateGroups)
-                .Where(g => _groupTypesToDeleteBeforeMinTime.Contains((ReportGroupType)g.ReportGroupType))
+                .Where(g => _groupTimeReportGroupTypes.Contains((ReportGroupType)g.ReportGroupType))
                 .GroupBy(g => new ActivityReportCommonKey(g))
                 .ToDictionary(g => g.Key, g => g.Last());
             var commonIds = GetCommonGroupIds(transaction, groups.Keys.ToArray(), cancellationToken).ToDictionary();
@@ -61,7 +61,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         {
             var groupLists = update.CreateGroupLists
                 .Concat(update.UpdateGroupLists)
-                .Where(gl => _groupTypesToDeleteBeforeMinTime.Contains((ReportGroupType)gl.ReportGroupType))
+                .Where(gl => _groupTimeReportGroupTypes.Contains((ReportGroupType)gl.ReportGroupType))
                 .GroupBy(gl => new ActivityReportCommonKey(gl))
                 .ToDictionary(g => g.Key, g => g.Last());
             var commonIds = GetCommonGroupListIds(transaction, groupLists.Keys.ToArray(), cancellationToken).ToDictionary();

@@ -53,10 +53,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             ISqlDatabaseProvider databaseProvider,
             ISqlActivityReportDatabaseProvider activityDatabaseProvider,
             ISqlEntityReportDatabaseProvider entityDatabaseProvider,
-            EnvironmentReporting.Sql.ISqlEnvironmentReportDatabaseProvider environmentReportDatabaseProvider,
-            UserReporting.Sql.ISqlUserReportDatabaseProvider userReportDatabaseProvider,
-            Reporting.TeamReporting.Sql.ISqlTeamReportDatabaseProvider teamReportDatabaseProvider,
-            Reporting.CategoryReporting.Sql.ISqlCategoryReportDatabaseProvider categoryReportDatabaseProvider,
+            ISqlEnvironmentReportDatabaseProvider environmentReportDatabaseProvider,
+            ISqlUserReportDatabaseProvider userReportDatabaseProvider,
+            ISqlTeamReportDatabaseProvider teamReportDatabaseProvider,
+            ISqlCategoryReportDatabaseProvider categoryReportDatabaseProvider,
             ISqlSequence sequence,
             SqlReportingDatabase reportingDatabase,
             SqlDocumentDatabase documentDatabase,
@@ -80,19 +80,19 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
             EntityReportDatabase = new SqlEntityReportDatabase(ReportName, _database, _reportingDatabase,
                 entityDatabaseProvider, entityReportCache, reportDeletedObserver);
-            EnvironmentReportDatabase = new EnvironmentReporting.Sql.SqlEnvironmentReportDatabase(ReportName,
+            EnvironmentReportDatabase = new SqlEnvironmentReportDatabase(ReportName,
                 _database, environmentReportDatabaseProvider, documentDatabase);
-            UserReportDatabase = new UserReporting.Sql.SqlUserReportDatabase(ReportName, _database,
+            UserReportDatabase = new SqlUserReportDatabase(ReportName, _database,
                 userReportDatabaseProvider, documentDatabase);
-            TeamReportDatabase = new TeamReporting.Sql.SqlTeamReportDatabase(ReportName, _database,
+            TeamReportDatabase = new SqlTeamReportDatabase(ReportName, _database,
                 teamReportDatabaseProvider, documentDatabase);
-            CategoryReportDatabase = new CategoryReporting.Sql.SqlCategoryReportDatabase(ReportName,
+            CategoryReportDatabase = new SqlCategoryReportDatabase(ReportName,
                 _database, categoryReportDatabaseProvider, documentDatabase);
         }
 
         public async Task<string> GetServerInfoAsync(CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.GetServerInfo", null))
+            using (Profiler.Task("SqlActivityReportDatabase.GetServerInfo"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
                 return await connection.ExecuteScalarAsync(_databaseProvider.GetServerInfoSql(), cancellationToken)
@@ -100,20 +100,20 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             }
         }
 
-        public async Task<Reporting.Report> GetReportAsync(string timelinePublishKey, CancellationToken cancellationToken)
+        public async Task<Report> GetReportAsync(string timelinePublishKey, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.GetReport", null))
+            using (Profiler.Task("SqlActivityReportDatabase.GetReport"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var i = await _reportingDatabase.GetReportAsync(connection, ReportName, timelinePublishKey, cancellationToken)
+                var sqlReport = await _reportingDatabase.GetReportAsync(connection, ReportName, timelinePublishKey, cancellationToken)
                     .ConfigureAwait(false);
-                return i?.Report;
+                return sqlReport?.Report;
             }
         }
 
-        public async Task<Reporting.Report> DeleteBeforeMinTimeAsync(Report report, DateTime? minTime, CancellationToken cancellationToken)
+        public async Task<Report> DeleteBeforeMinTimeAsync(Report report, DateTime? minTime, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.DeleteBeforeMinTime", null))
+            using (Profiler.Task("SqlActivityReportDatabase.DeleteBeforeMinTime"))
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
                 if (minTime != null)
@@ -123,12 +123,12 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                     await DeleteGroupTimesBeforeMinTimeAsync(transaction, minTime.Value, cancellationToken).ConfigureAwait(false);
                 }
 
-                var i = await _reportingDatabase.UpdateReportAsync(transaction, report.SubscriptionPosition, DateTime.UtcNow, report.SubscriptionKey, report.ReportName, report.TimelinePublishKey,
+                var sqlReport = await _reportingDatabase.UpdateReportAsync(transaction, report.SubscriptionPosition, DateTime.UtcNow, report.SubscriptionKey, report.ReportName, report.TimelinePublishKey,
                     report.TimelineKey, report.Timestamp, minTime, true, cancellationToken).ConfigureAwait(false);
 
                 transaction.Commit();
 
-                return i.Report;
+                return sqlReport.Report;
             }
         }
 
@@ -157,7 +157,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            foreach (var type in _groupTypesToDeleteBeforeMinTime)
+            foreach (var type in _groupTimeReportGroupTypes)
             {
                 await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.UpdateReportGroupTypeByYearBeforeMinTimeSql((byte)type),
                     CreateMinTimeParameters(minTime, true).ToArray(), CancellationToken.None).ConfigureAwait(false);
@@ -183,9 +183,9 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             }
         }
 
-        public async Task<Reporting.Report> UpdateAsync(ActivityReportUpdate update, CancellationToken cancellationToken)
+        public async Task<Report> UpdateAsync(ActivityReportUpdate update, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.Update", null))
+            using (Profiler.Task("SqlActivityReportDatabase.Update"))
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
                 if (update.UpdateGroupTimes || update.UpdateGroupListTimes)
@@ -214,33 +214,33 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 var reportHelper = new SqlReportDatabaseHelper(transaction, _reportingDatabase, _entityDatabaseProvider,
                     ReportName, update.ReportUpdate, _entityReportCache);
 
-                var r = await reportHelper.UpdateAsync(cancellationToken).ConfigureAwait(false);
+                var sqlReport = await reportHelper.UpdateAsync(cancellationToken).ConfigureAwait(false);
 
-                await UpdateActivitiesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
+                await UpdateActivitiesAsync(transaction, sqlReport.ReportId, update, cancellationToken).ConfigureAwait(false);
 
                 if (update.UpdateGroupTimes)
                 {
-                    await MoveGroupTimesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
-                    await UpdateGroupTimesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
+                    await MoveGroupTimesAsync(transaction, sqlReport.ReportId, update, cancellationToken).ConfigureAwait(false);
+                    await UpdateGroupTimesAsync(transaction, sqlReport.ReportId, update, cancellationToken).ConfigureAwait(false);
                 }
 
                 if (update.UpdateGroupListTimes)
                 {
-                    await MoveGroupListTimesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
-                    await UpdateGroupListTimesAsync(transaction, r.ReportId, update, cancellationToken).ConfigureAwait(false);
+                    await MoveGroupListTimesAsync(transaction, sqlReport.ReportId, update, cancellationToken).ConfigureAwait(false);
+                    await UpdateGroupListTimesAsync(transaction, sqlReport.ReportId, update, cancellationToken).ConfigureAwait(false);
                 }
 
-                await UpdateActivityTimesByHourAsync(transaction, r.ReportId, update.ActivityTimeTableDeltas, cancellationToken).ConfigureAwait(false);
+                await UpdateActivityTimesByHourAsync(transaction, sqlReport.ReportId, update.ActivityTimeTableDeltas, cancellationToken).ConfigureAwait(false);
 
                 transaction.Commit();
 
-                return r.Report;
+                return sqlReport.Report;
             }
         }
 
         public async Task CollectGarbageAsync(ReportGroupType[] reportGroupTypes, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.CollectGarbage", null))
+            using (Profiler.Task("SqlActivityReportDatabase.CollectGarbage"))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -292,7 +292,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                         cancellationToken.ThrowIfCancellationRequested();
 
                         var count =
-                            await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.ColllectCommonGroupGarbageSql(),
+                            await transaction.ExecuteNonQueryAsync(_activityDatabaseProvider.CollectCommonGroupGarbageSql(),
                                 cancellationToken).ConfigureAwait(false);
 
                         if (count > 0)
@@ -324,7 +324,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         public async Task<ActivityReportActivity> GetActivityAsync(string timelinePublishKey, int activityId,
             CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.GetActivity", null))
+            using (Profiler.Task("SqlActivityReportDatabase.GetActivity"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
                 var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);
@@ -342,7 +342,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         public async Task<ActivityReportActivity[]> GetActivitiesAsync(string timelinePublishKey, int[] activityIds, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesById", null))
+            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesById"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
                 var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);
@@ -370,7 +370,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         public async Task<ActivityReportActivity[]> GetActivitiesByGroupIdsAsync(string timelinePublishKey, int[] groupIds, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesByGroupIdsAsync", null))
+            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesByGroupIdsAsync"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
                 var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);
@@ -384,7 +384,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
                 foreach (var batch in groupIds.Batch(100))
                 {
                     var parameters = batch
-                        .Select((glId, i) => DbQueryParameter.Create($"GroupId{i}", glId))
+                        .Select((groupId, i) => DbQueryParameter.Create($"GroupId{i}", groupId))
                         .ToArray();
                     var sql = _activityDatabaseProvider.GetActivitiesByGroupIdsSql(parameters.Select(p => p.Name));
                     var allParams = parameters.AppendItem(DbQueryParameter.Create("ReportId", reportId.Value)).ToArray();
@@ -399,7 +399,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
         public async Task<ActivityReportActivity[]> GetActivitiesByGroupListIdsAsync(string timelinePublishKey, int[] groupListIds, CancellationToken cancellationToken)
         {
-            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesByGroupListIds", null))
+            using (Profiler.Task("SqlActivityReportDatabase.GetActivitiesByGroupListIds"))
             using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
                 var reportId = await GetReportIdAsync(connection, timelinePublishKey, cancellationToken).ConfigureAwait(false);

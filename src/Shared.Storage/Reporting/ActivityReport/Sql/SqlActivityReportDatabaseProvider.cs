@@ -513,7 +513,7 @@ create index {table}_Hour_Idx on {table} (ReportId, ReportGroupType, Hour);
             return DeleteGarbageSql(GroupTimeTableName(rule), $"ReportGroupType = {reportGroupType} and ReportId = @ReportId");
         }
 
-        public string ColllectCommonGroupGarbageSql()
+        public string CollectCommonGroupGarbageSql()
         {
             var types = string.Join(", ", CommonGroupReportGroupTypes);
             return $"delete from {CommonGroupTable.Name} c where not exists (select 1 from {_tablePrefix}Group g where g.CommonId = c.CommonId)" +

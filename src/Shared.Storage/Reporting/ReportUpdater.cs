@@ -31,7 +31,7 @@ namespace Shared.Storage.Reporting
         private readonly IDisposable _timelineCacheUpdatedSubscription;
         private string _environmentId;
         private readonly ConcurrentDictionary<string, TimelineReportUpdater> _timelineReportUpdaterByTimelinePublishKey = new ConcurrentDictionary<string, TimelineReportUpdater>();
-        private readonly Dictionary<string, Tuple<Stopwatch, int>> _errorByByTimelinePublishKey = new Dictionary<string, Tuple<Stopwatch, int>>();
+        private readonly Dictionary<string, Tuple<Stopwatch, int>> _errorByTimelinePublishKey = new Dictionary<string, Tuple<Stopwatch, int>>();
         private readonly Subject<ReportUpdaterStatusChanged> _statusChangedSubject = new Subject<ReportUpdaterStatusChanged>();
 
         public ReportUpdater(GlobalAppSettings appSettings, ITimelineService timelineService, ITimelineCache timelineCache, IObservable<TimelineCacheUpdated> timelineCacheUpdatedObservable, IReportGenerator reportGenerator, IDeviceInfoReader deviceInfoReader)
@@ -56,14 +56,14 @@ namespace Shared.Storage.Reporting
             await TryCreateNewUpdatersAsync(_reportGenerator, cancellationToken).ConfigureAwait(false);
 
             // Remove report errors for updaters that are not valid anymore
-            _errorByByTimelinePublishKey.Keys
+            _errorByTimelinePublishKey.Keys
                 .ToArray()
                 .Where(pk => !_timelineReportUpdaterByTimelinePublishKey.ContainsKey(pk))
                 .Each(ClearReportError);
 
             // Exclude report updatrs that are still in error-mode and not enough time has passed to retry them
             var reportUpdatersNotInError = _timelineReportUpdaterByTimelinePublishKey.Values
-                .Select(u => new { ReportUpdater = u, Error = _errorByByTimelinePublishKey.GetValueOrDefault(u.TimelinePublishKey)})
+                .Select(u => new { ReportUpdater = u, Error = _errorByTimelinePublishKey.GetValueOrDefault(u.TimelinePublishKey)})
                 .Where(x => x.Error == null || IsTimeForRetry(x.Error.Item1.Elapsed, x.Error.Item2))
                 .Select(x => x.ReportUpdater)
                 .ToArray();
@@ -81,9 +81,9 @@ namespace Shared.Storage.Reporting
                 if (minTime != null)
                 {
                     // Delete all the data that is outside of settings
-                    foreach (var by in validReportUpdaters)
+                    foreach (var updater in validReportUpdaters)
                     {
-                        await by.DeleteBeforeMinTimeAsync(minTime.Value, cancellationToken);
+                        await updater.DeleteBeforeMinTimeAsync(minTime.Value, cancellationToken);
                     }
                 }
 
@@ -92,13 +92,13 @@ namespace Shared.Storage.Reporting
                 foreach (var timelineReportUpdater in updatersWithChanges)
                 {
                     var isRealTime = timelineReportUpdater.IsRealTime;
-                    var r = await timelineReportUpdater.UpdateAsync(isRealTime, 5000, minTime, cancellationToken).ConfigureAwait(false);
-                    if (_errorByByTimelinePublishKey.ContainsKey(timelineReportUpdater.TimelinePublishKey))
+                    var updated = await timelineReportUpdater.UpdateAsync(isRealTime, 5000, minTime, cancellationToken).ConfigureAwait(false);
+                    if (_errorByTimelinePublishKey.ContainsKey(timelineReportUpdater.TimelinePublishKey))
                     {
                         ClearReportError(timelineReportUpdater.TimelinePublishKey);
                     }
 
-                    if (r)
+                    if (updated)
                     {
                         reportUpdated = true;
                         if (!isRealTime)
@@ -160,45 +160,45 @@ namespace Shared.Storage.Reporting
         {
             _environmentId ??= deviceInfo.EnvironmentId;
 
-            int retVal;
+            int points;
             if (updater.Timeline?.Schema.Type.Name == ChangeLogSchemas.Tag.Type.Name)
             {
                 // Timeline tags have priority over activity and computer usage
                 // Timeline tags from current device have priority over timeline tags from other devices
-                retVal = updater.Timeline?.EnvironmentId == _environmentId ? 8 : 6;
+                points = updater.Timeline?.EnvironmentId == _environmentId ? 8 : 6;
             }
             else if (updater.Timeline?.Schema.Type.Name == ChangeLogSchemas.ComputerUsage.Type.Name)
             {
                 // Computer usage has priority over activity
-                retVal = 4;
+                points = 4;
             }
             else if (updater.Timeline?.Schema.Type.Name == ChangeLogSchemas.Application.Type.Name)
             {
-                retVal = 2;
+                points = 2;
             }
             else
             {
-                retVal = 0;
+                points = 0;
             }
 
             if (updater.IsRealTime)
             {
-                retVal++;
+                points++;
             }
 
-            return retVal;
+            return points;
         }
 
         private void SetReportError(string timelinePublishKey, Exception ex)
         {
-            var errorCounter = _errorByByTimelinePublishKey.TryGetValue(timelinePublishKey, out var data) ? data.Item2 + 1 : 1;
-            _errorByByTimelinePublishKey[timelinePublishKey] = Tuple.Create(Stopwatch.StartNew(), errorCounter);
+            var errorCounter = _errorByTimelinePublishKey.TryGetValue(timelinePublishKey, out var data) ? data.Item2 + 1 : 1;
+            _errorByTimelinePublishKey[timelinePublishKey] = Tuple.Create(Stopwatch.StartNew(), errorCounter);
             _statusChangedSubject.OnNext(new ReportUpdaterStatusChanged(timelinePublishKey, ex));
         }
 
         private void ClearReportError(string timelinePublishKey)
         {
-            _errorByByTimelinePublishKey.Remove(timelinePublishKey);
+            _errorByTimelinePublishKey.Remove(timelinePublishKey);
             _statusChangedSubject.OnNext(new ReportUpdaterStatusChanged(timelinePublishKey, null));
         }
 

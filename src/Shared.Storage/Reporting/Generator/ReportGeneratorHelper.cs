@@ -27,48 +27,48 @@ namespace Shared.Storage.Reporting.Generator
 					switch (entry.ChangeType)
 					{
 						case ChangeType.Create:
-							var byId = createByEntityTypeAndId.GetOrAdd(entry.EntityType, _ => new Dictionary<int, ReportChange>());
-							byId.Add(entry.EntityId, new ReportChange(entry));
+							var createsById = createByEntityTypeAndId.GetOrAdd(entry.EntityType, _ => new Dictionary<int, ReportChange>());
+							createsById.Add(entry.EntityId, new ReportChange(entry));
 							break;
 						case ChangeType.Update:
-							var c1 = createByEntityTypeAndId.GetValueOrDefault(entry.EntityType)?.GetValueOrDefault(entry.EntityId);
-							if (c1 != null)
+							var existingCreate = createByEntityTypeAndId.GetValueOrDefault(entry.EntityType)?.GetValueOrDefault(entry.EntityId);
+							if (existingCreate != null)
 							{
 								createByEntityTypeAndId[entry.EntityType][entry.EntityId] = new ReportChange(Change.CreateNew(entry.ChangeId, entry.EntityType, entry.EntityId, entry.NewValues));
 							}
 							else
 							{
-								var c2 = updateByEntityTypeAndId.GetValueOrDefault(entry.EntityType)?.GetValueOrDefault(entry.EntityId);
-								if (c2 != null)
+								var existingUpdate = updateByEntityTypeAndId.GetValueOrDefault(entry.EntityType)?.GetValueOrDefault(entry.EntityId);
+								if (existingUpdate != null)
 								{
-									updateByEntityTypeAndId[entry.EntityType][entry.EntityId] = c2.Update(entry);
+									updateByEntityTypeAndId[entry.EntityType][entry.EntityId] = existingUpdate.Update(entry);
 								}
 								else
 								{
-									var ur = updateByEntityTypeAndId.GetOrAdd(entry.EntityType, _ => new Dictionary<int, ReportChange>());
-									ur[entry.EntityId] = new ReportChange(entry);
+									var updatesById = updateByEntityTypeAndId.GetOrAdd(entry.EntityType, _ => new Dictionary<int, ReportChange>());
+									updatesById[entry.EntityId] = new ReportChange(entry);
 								}
 							}
 							break;
 						case ChangeType.Delete:
-							var u1 = createByEntityTypeAndId.GetValueOrDefault(entry.EntityType);
-							if (u1?.Remove(entry.EntityId) ?? false)
+							var existingCreatesById = createByEntityTypeAndId.GetValueOrDefault(entry.EntityType);
+							if (existingCreatesById?.Remove(entry.EntityId) ?? false)
 							{
-								var byId2 = phantomDeleteByEntityTypeAndId.GetOrAdd(entry.EntityType, _ => new Dictionary<int, ReportChange>());
-								byId2.Add(entry.EntityId, new ReportChange(entry));
+								var phantomDeletesById = phantomDeleteByEntityTypeAndId.GetOrAdd(entry.EntityType, _ => new Dictionary<int, ReportChange>());
+								phantomDeletesById.Add(entry.EntityId, new ReportChange(entry));
 							}
 							else
 							{
-								var dr = deleteByEntityTypeAndId.GetOrAdd(entry.EntityType, _ => new Dictionary<int, ReportChange>());
-								var c3 = updateByEntityTypeAndId.GetValueOrDefault(entry.EntityType)?.GetValueOrDefault(entry.EntityId);
-								if (c3 != null)
+								var deletesById = deleteByEntityTypeAndId.GetOrAdd(entry.EntityType, _ => new Dictionary<int, ReportChange>());
+								var updateBeforeDelete = updateByEntityTypeAndId.GetValueOrDefault(entry.EntityType)?.GetValueOrDefault(entry.EntityId);
+								if (updateBeforeDelete != null)
 								{
 									updateByEntityTypeAndId[entry.EntityType].Remove(entry.EntityId);
-									dr.Add(entry.EntityId, c3.ApplyOldState(entry.ChangeId, entry.ChangeType));
+									deletesById.Add(entry.EntityId, updateBeforeDelete.ApplyOldState(entry.ChangeId, entry.ChangeType));
 								}
 								else
 								{
-									dr.Add(entry.EntityId, new ReportChange(entry));
+									deletesById.Add(entry.EntityId, new ReportChange(entry));
 								}
 							}
 							break;
@@ -119,7 +119,7 @@ namespace Shared.Storage.Reporting.Generator
 						.ToArray();
 					if (unknownFolderIds.Any())
 					{
-						var folders = await entityReportDatabase.GetFoldersAsync(timeline.PublishKey, unknownFolderIds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+						var folders = await entityReportDatabase.GetFoldersAsync(timeline.PublishKey, unknownFolderIds, cancellationToken).ConfigureAwait(false);
 						var notFound = unknownFolderIds.Except(folders.Select(f => f.FolderId)).ToArray();
 						if (notFound.Any())
 						{
@@ -152,7 +152,7 @@ namespace Shared.Storage.Reporting.Generator
 						.Where(id => !groupCache.ContainsKey(id))
 						.Distinct()
 						.ToArray();
-					await FillGroupCacheWithGroupsAsync(entityReportDatabase, timeline.PublishKey, unknownGroupIds, groupCache, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+					await FillGroupCacheWithGroupsAsync(entityReportDatabase, timeline.PublishKey, unknownGroupIds, groupCache, cancellationToken).ConfigureAwait(false);
 				}
 
 				using (Profiler.Task("GroupListCache"))
@@ -172,17 +172,17 @@ namespace Shared.Storage.Reporting.Generator
 						.Select(c => ReportEntityTranslator.CreateGroupList(c.EntityId, c.LastChangeId, getGroupType(c.OldState, id => folderCacheBeforeUpdate.GetValueOrDefault(id) ?? folderCache[id]), c.OldState, id => groupCacheBeforeUpdate.GetValueOrDefault(id) ?? groupCache[id]))
 						.Each(gl => groupListCacheBeforeUpdate.Add(gl.GroupListId, gl));
 
-					var unknownFolderIds = getChanges(EntityTypes.Activity, returnPhantomDeletes: false)
+					var unknownGroupListIds = getChanges(EntityTypes.Activity, returnPhantomDeletes: false)
 						.SelectMany(a => new[] { a.OldState.GetValueOrDefault<int?>("groupListId"), a.NewState.GetValueOrDefault<int?>("groupListId") })
 						.Where(id => id.HasValue)
 						.Select(id => id.Value)
 						.Where(id => !groupListCache.ContainsKey(id))
 						.Distinct()
 						.ToArray();
-					if (unknownFolderIds.Any())
+					if (unknownGroupListIds.Any())
 					{
-						var groupLists = await entityReportDatabase.GetGroupListsAsync(timeline.PublishKey, unknownFolderIds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-						var notFound = unknownFolderIds.Except(groupLists.Select(gl => gl.GroupListId)).ToArray();
+						var groupLists = await entityReportDatabase.GetGroupListsAsync(timeline.PublishKey, unknownGroupListIds, cancellationToken).ConfigureAwait(false);
+						var notFound = unknownGroupListIds.Except(groupLists.Select(gl => gl.GroupListId)).ToArray();
 						if (notFound.Any())
 						{
 							throw new InvalidOperationException("Unknown group lists: " + string.Join(", ", notFound));
@@ -190,14 +190,14 @@ namespace Shared.Storage.Reporting.Generator
 						groupLists.Each(gl => groupListCache.Add(gl.GroupListId, gl));
 					}
 
-					await FillEntitySourceIdsAsync(timelineService, timeline, folderCache, groupCache, groupListCache, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+					await FillEntitySourceIdsAsync(timelineService, timeline, folderCache, groupCache, groupListCache, cancellationToken).ConfigureAwait(false);
 
 					return new EntityCache(folderCacheBeforeUpdate, folderCache, groupCacheBeforeUpdate, groupCache, groupListCacheBeforeUpdate, groupListCache);
 				}
 			}
 		}
 
-		public static async Task<ReportGroupListCalculatedFieldsUpdate[]> CreateGroupListCalculatedFieldsUpdatesAsync(IEntityReportDatabase _database, Timeline timeline, ReportChanges reportChanges, EntityCache entityCache, CancellationToken cancellationToken)
+		public static async Task<ReportGroupListCalculatedFieldsUpdate[]> CreateGroupListCalculatedFieldsUpdatesAsync(IEntityReportDatabase entityReportDatabase, Timeline timeline, ReportChanges reportChanges, EntityCache entityCache, CancellationToken cancellationToken)
 		{
 			using (Profiler.Task("CreateGroupListCalculatedFieldsUpdates"))
 			{
@@ -208,7 +208,7 @@ namespace Shared.Storage.Reporting.Generator
 					return new ReportGroupListCalculatedFieldsUpdate[0];
 				}
 
-				var updatedGroupsIds = reportChanges.UpdateByEntityTypeAndId.GetValueOrDefault(EntityTypes.Group)
+				var updatedGroupIds = reportChanges.UpdateByEntityTypeAndId.GetValueOrDefault(EntityTypes.Group)
 					?.Select(g => new
 					{
 						OldKey = g.Value.OldState.GetValueOrDefault<string>("key"),
@@ -220,36 +220,36 @@ namespace Shared.Storage.Reporting.Generator
 					.Where(x => x.OldKey != x.NewKey || x.OldName != x.NewName)
 					.Select(g => g.Change.EntityId)
 					.ToArray();
-				if (updatedGroupsIds == null || !updatedGroupsIds.Any())
+				if (updatedGroupIds == null || !updatedGroupIds.Any())
 				{
 					return new ReportGroupListCalculatedFieldsUpdate[0];
 				}
-				var groupLists = await _database.GetGroupListsContainingGroupIdsAsync(timeline.PublishKey, updatedGroupsIds, cancellationToken);
+				var groupLists = await entityReportDatabase.GetGroupListsContainingGroupIdsAsync(timeline.PublishKey, updatedGroupIds, cancellationToken);
 				var unknownGroupIds = groupLists.SelectMany(gl => gl.GroupIds)
 					.Where(id => !entityCache.GroupCache.ContainsKey(id))
 					.ToArray();
 
-				await FillGroupCacheWithGroupsAsync(_database, timeline.PublishKey, unknownGroupIds, entityCache.GroupCache, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				await FillGroupCacheWithGroupsAsync(entityReportDatabase, timeline.PublishKey, unknownGroupIds, entityCache.GroupCache, cancellationToken).ConfigureAwait(false);
 
 				var updates = new Dictionary<int, string>(); // <groupListId, oldKey>
 				foreach (var groupList in groupLists
 					.Where(gl => !(reportChanges.DeleteByEntityTypeAndId.GetValueOrDefault(EntityTypes.GroupList)?.ContainsKey(gl.GroupListId) ?? false)))
 				{
-					ReportGroupList groupListOriginal;
-					if (!entityCache.GroupListCache.TryGetValue(groupList.GroupListId, out groupListOriginal))
+					ReportGroupList cachedGroupList;
+					if (!entityCache.GroupListCache.TryGetValue(groupList.GroupListId, out cachedGroupList))
 					{
-						groupListOriginal = groupList;
+						cachedGroupList = groupList;
 						entityCache.GroupListCache.Add(groupList.GroupListId, groupList);
 					}
 
-					var key = CreateKey(id => entityCache.GroupCache[id], groupListOriginal.GroupIds);
-					var name = CreateName(id => entityCache.GroupCache[id], groupListOriginal.GroupIds);
-					if (groupListOriginal.Key != key || groupListOriginal.Name != name)
+					var key = CreateKey(id => entityCache.GroupCache[id], cachedGroupList.GroupIds);
+					var name = CreateName(id => entityCache.GroupCache[id], cachedGroupList.GroupIds);
+					if (cachedGroupList.Key != key || cachedGroupList.Name != name)
 					{
-						updates.Add(groupList.GroupListId, groupListOriginal.Key);
-						groupListOriginal.Key = key;
-						groupListOriginal.Name = name;
-						groupListOriginal.KeyHash = ReportHelper.CreateKeyHash(key);
+						updates.Add(groupList.GroupListId, cachedGroupList.Key);
+						cachedGroupList.Key = key;
+						cachedGroupList.Name = name;
+						cachedGroupList.KeyHash = ReportHelper.CreateKeyHash(key);
 					}
 				}
 
@@ -300,8 +300,7 @@ namespace Shared.Storage.Reporting.Generator
 
 			update.MinTime = report.MinTime;
 
-			ReportTimeline existingReportTimeline = reportTimeline;
-			if (existingReportTimeline == null)
+			if (reportTimeline == null)
 			{
 				update.CreateTimeline = CreateTimeline(null, timeline);
 			}
@@ -313,11 +312,11 @@ namespace Shared.Storage.Reporting.Generator
 			return update;
 		}
 
-		public static async Task FillGroupCacheWithGroupsAsync(IEntityReportDatabase _database, string timelinePublishKey, int[] unknownGroupIds, Dictionary<int, ReportGroup> groupCache, CancellationToken cancellationToken)
+		public static async Task FillGroupCacheWithGroupsAsync(IEntityReportDatabase entityReportDatabase, string timelinePublishKey, int[] unknownGroupIds, Dictionary<int, ReportGroup> groupCache, CancellationToken cancellationToken)
 		{
 			if (unknownGroupIds.Any())
 			{
-				var groups = await _database.GetGroupsAsync(timelinePublishKey, unknownGroupIds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				var groups = await entityReportDatabase.GetGroupsAsync(timelinePublishKey, unknownGroupIds, cancellationToken).ConfigureAwait(false);
 				var notFound = unknownGroupIds.Except(groups.Select(g => g.GroupId)).ToArray();
 				if (notFound.Any())
 				{
@@ -353,7 +352,7 @@ namespace Shared.Storage.Reporting.Generator
 			var entityIdsWithNoSourceId = entitiesByEntityId.Where(kv => getSourceId(kv.Value) == null).Select(kv => kv.Key).ToArray();
 			if (entityIdsWithNoSourceId.Any())
 			{
-				var sourceIds = await timelineService.GetEntitySourceIdsAsync(timelineKey, entityType, entityIdsWithNoSourceId, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				var sourceIds = await timelineService.GetEntitySourceIdsAsync(timelineKey, entityType, entityIdsWithNoSourceId, cancellationToken).ConfigureAwait(false);
 				sourceIds.Each(kv => setSourceId(entitiesByEntityId[kv.Key], kv.Value));
 			}
 		}
@@ -369,9 +368,9 @@ namespace Shared.Storage.Reporting.Generator
 
 		public static void TrimActivitiesByMinTime(ReportChanges reportChanges, DateTime minTime)
 		{
-			var createActivityChanges = new Dictionary<int, ReportChange>(reportChanges.CreateByEntityTypeAndId.Where(x => x.Key == EntityTypes.Activity).SelectMany(a => a.Value).ToDictionary());
-			var updateActivityChanges = new Dictionary<int, ReportChange>(reportChanges.UpdateByEntityTypeAndId.Where(x => x.Key == EntityTypes.Activity).SelectMany(a => a.Value).ToDictionary());
-			var deleteActivityChanges = new Dictionary<int, ReportChange>(reportChanges.DeleteByEntityTypeAndId.Where(x => x.Key == EntityTypes.Activity).SelectMany(a => a.Value).ToDictionary());
+			var createActivityChanges = reportChanges.CreateByEntityTypeAndId.Where(x => x.Key == EntityTypes.Activity).SelectMany(a => a.Value).ToDictionary();
+			var updateActivityChanges = reportChanges.UpdateByEntityTypeAndId.Where(x => x.Key == EntityTypes.Activity).SelectMany(a => a.Value).ToDictionary();
+			var deleteActivityChanges = reportChanges.DeleteByEntityTypeAndId.Where(x => x.Key == EntityTypes.Activity).SelectMany(a => a.Value).ToDictionary();
 
 			foreach (var createChange in createActivityChanges)
 			{
@@ -393,35 +392,35 @@ namespace Shared.Storage.Reporting.Generator
 
 			foreach (var updateChange in updateActivityChanges)
 			{
-				var oldState = updateChange.Value.OldState.GetActivityTimeInterval();
-				var trimmedOldState = TrimByMinTime(oldState, minTime);
+				var oldTimeInterval = updateChange.Value.OldState.GetActivityTimeInterval();
+				var trimmedOldTimeInterval = TrimByMinTime(oldTimeInterval, minTime);
 
-				var newState = updateChange.Value.NewState.GetActivityTimeInterval();
-				var trimmedNewState = TrimByMinTime(newState, minTime);
+				var newTimeInterval = updateChange.Value.NewState.GetActivityTimeInterval();
+				var trimmedNewTimeInterval = TrimByMinTime(newTimeInterval, minTime);
 
-				if (!newState.Equals(trimmedNewState) || !oldState.Equals(trimmedOldState))
+				if (!newTimeInterval.Equals(trimmedNewTimeInterval) || !oldTimeInterval.Equals(trimmedOldTimeInterval))
 				{
 					reportChanges.UpdateByEntityTypeAndId[EntityTypes.Activity].Remove(updateChange.Key);
 
-					if (trimmedOldState == null)
+					if (trimmedOldTimeInterval == null)
 					{
-						if (trimmedNewState != null)
+						if (trimmedNewTimeInterval != null)
 						{
-							var updatedState = updateChange.Value.NewState.AddOrReplaceWith(new EntityValues(trimmedNewState.CreateFieldValue()));
+							var updatedState = updateChange.Value.NewState.AddOrReplaceWith(new EntityValues(trimmedNewTimeInterval.CreateFieldValue()));
 							var updatedChange = UpdateReportChange(updateChange.Value, ChangeType.Create, EntityValues.Empty, updatedState);
 							reportChanges.CreateByEntityTypeAndId.GetOrAdd(EntityTypes.Activity, _ => new Dictionary<int, ReportChange>()).Add(updatedChange.EntityId, updatedChange);
 						}
 					}
-					else if (trimmedNewState == null)
+					else if (trimmedNewTimeInterval == null)
 					{
-						var newStateValue = updateChange.Value.NewState.AddOrReplaceWith(new EntityValues(trimmedOldState.CreateFieldValue()));
+						var newStateValue = updateChange.Value.NewState.AddOrReplaceWith(new EntityValues(trimmedOldTimeInterval.CreateFieldValue()));
 						var deletedChange = UpdateReportChange(updateChange.Value, ChangeType.Delete, EntityValues.Empty, newStateValue);
 						reportChanges.DeleteByEntityTypeAndId.GetOrAdd(EntityTypes.Activity, _ => new Dictionary<int, ReportChange>()).Add(deletedChange.EntityId, deletedChange);
 					}
 					else
 					{
-						var oldStateValue = updateChange.Value.OldState.AddOrReplaceWith(new EntityValues(trimmedOldState.CreateFieldValue()));
-						var newStateValue = updateChange.Value.NewState.AddOrReplaceWith(new EntityValues(trimmedNewState.CreateFieldValue()));
+						var oldStateValue = updateChange.Value.OldState.AddOrReplaceWith(new EntityValues(trimmedOldTimeInterval.CreateFieldValue()));
+						var newStateValue = updateChange.Value.NewState.AddOrReplaceWith(new EntityValues(trimmedNewTimeInterval.CreateFieldValue()));
 						var updatedChange = UpdateReportChange(updateChange.Value, ChangeType.Update, oldStateValue, newStateValue);
 						reportChanges.UpdateByEntityTypeAndId[EntityTypes.Activity].Add(updatedChange.EntityId, updatedChange);
 					}
@@ -472,9 +471,9 @@ namespace Shared.Storage.Reporting.Generator
 				return;
 			}
 
-			await FillEntitySourceIdsAsync(timelineService, timeline.TimelineKey, EntityTypes.Folder, folderCache, f => f.SourceId, (f, sid) => f.SourceId = sid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-			await FillEntitySourceIdsAsync(timelineService, timeline.TimelineKey, EntityTypes.Group, groupCache, g => g.SourceId, (g, sid) => g.SourceId = sid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-			await FillEntitySourceIdsAsync(timelineService, timeline.TimelineKey, EntityTypes.GroupList, groupListCache, gl => gl.SourceId, (gl, sid) => gl.SourceId = sid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			await FillEntitySourceIdsAsync(timelineService, timeline.TimelineKey, EntityTypes.Folder, folderCache, f => f.SourceId, (f, sid) => f.SourceId = sid, cancellationToken).ConfigureAwait(false);
+			await FillEntitySourceIdsAsync(timelineService, timeline.TimelineKey, EntityTypes.Group, groupCache, g => g.SourceId, (g, sid) => g.SourceId = sid, cancellationToken).ConfigureAwait(false);
+			await FillEntitySourceIdsAsync(timelineService, timeline.TimelineKey, EntityTypes.GroupList, groupListCache, gl => gl.SourceId, (gl, sid) => gl.SourceId = sid, cancellationToken).ConfigureAwait(false);
 		}
 
 		private static ReportTimeline CreateTimeline(ReportTimeline reportTimeline, Timeline timeline)

@@ -213,18 +213,17 @@ namespace Shared.Storage.Reporting.Sql
                 // For that reason, Query is divided into batches of parameters.
                 foreach (var groupIdsBatch in groupIds.Distinct().Batch(100))
                 {
-                    var sqlGroupListIdParameters = groupIdsBatch.Select((id, i) => DbQueryParameter.Create("GroupId" + i, id)).ToArray();
-                    EnumerableHelper.Each(GetGroupListItems(connection, _entityDatabaseProvider.GetGroupListItemsForGroupListsContainingGroupIdsSql(sqlGroupListIdParameters.Select(p => p.Name)), sqlGroupListIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray()), kv => { groupIdsByGroupListId[kv.Key] = kv.Value; });
+                    var groupIdParameters = groupIdsBatch.Select((id, i) => DbQueryParameter.Create("GroupId" + i, id)).ToArray();
+                    GetGroupListItems(connection, _entityDatabaseProvider.GetGroupListItemsForGroupListsContainingGroupIdsSql(groupIdParameters.Select(p => p.Name)), groupIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray()).Each(kv => { groupIdsByGroupListId[kv.Key] = kv.Value; });
                 }
 
                 // Get the group lists found above
                 var groupLists = new List<ReportGroupList>();
                 foreach (var groupListIdsBatch in groupIdsByGroupListId.Keys.Batch(100))
                 {
-                    var sqlGroupListIdParameters = groupListIdsBatch.Select((id, i) => DbQueryParameter.Create("GroupListId" + i, id)).ToArray();
-                    EnumerableHelper.Each(
-                        connection.EnumerateValues(_entityDatabaseProvider.GetGroupListsSql(sqlGroupListIdParameters.Select(p => p.Name), null), sqlGroupListIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray()),
-                        r => { groupLists.Add(CreateGroupList(r, groupIdsByGroupListId)); });
+                    var groupListIdParameters = groupListIdsBatch.Select((id, i) => DbQueryParameter.Create("GroupListId" + i, id)).ToArray();
+                    connection.EnumerateValues(_entityDatabaseProvider.GetGroupListsSql(groupListIdParameters.Select(p => p.Name), null), groupListIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray())
+                        .Each(r => { groupLists.Add(CreateGroupList(r, groupIdsByGroupListId)); });
                 }
 
                 return groupLists.ToArray();
@@ -274,7 +273,7 @@ namespace Shared.Storage.Reporting.Sql
                     return null;
                 }
 
-                var timeline = transaction.EnumerateValues(_entityDatabaseProvider.GetTimelineSql(), DbQueryParameter.Create("ReportId", report.ReportId)).Select(CreateTimeline).FirstOrDefault();
+                var timeline = transaction.EnumerateValues(_entityDatabaseProvider.GetTimelineSql(), DbQueryParameter.Create("ReportId", report.ReportId)).Select(r => CreateTimeline(r, 0)).FirstOrDefault();
 
                 transaction.Commit();
 
@@ -344,7 +343,7 @@ namespace Shared.Storage.Reporting.Sql
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var keyHashParameters = keyHashBatch.Select((id, i) => DbQueryParameter.Create("KeyHash" + i, id)).ToArray();
+                var keyHashParameters = keyHashBatch.Select((keyHash, i) => DbQueryParameter.Create("KeyHash" + i, keyHash)).ToArray();
                 foreach (var row in connection.EnumerateValues(_entityDatabaseProvider.GetGroupsSql(null, keyHashParameters.Select(p => p.Name), null), keyHashParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray()))
                 {
                     yield return CreateGroup(row);
@@ -356,12 +355,12 @@ namespace Shared.Storage.Reporting.Sql
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            foreach (var groupIdBatches in folderIds.Distinct().Batch(100))
+            foreach (var folderIdBatch in folderIds.Distinct().Batch(100))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var groupsIdParameters = groupIdBatches.Select((id, i) => DbQueryParameter.Create("FolderId" + i, id)).ToArray();
-                foreach (var row in connection.EnumerateValues(_entityDatabaseProvider.GetGroupsSql(null, null, groupsIdParameters.Select(p => p.Name)), groupsIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray()))
+                var folderIdParameters = folderIdBatch.Select((id, i) => DbQueryParameter.Create("FolderId" + i, id)).ToArray();
+                foreach (var row in connection.EnumerateValues(_entityDatabaseProvider.GetGroupsSql(null, null, folderIdParameters.Select(p => p.Name)), folderIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray()))
                 {
                     yield return CreateGroup(row);
                 }
@@ -372,11 +371,11 @@ namespace Shared.Storage.Reporting.Sql
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var groupListItemBatch = GetGroupListItems(connection, _entityDatabaseProvider.GetGroupListItemsSql(null), new[] { DbQueryParameter.Create("ReportId", reportId) });
+            var groupIdsByGroupListId = GetGroupListItems(connection, _entityDatabaseProvider.GetGroupListItemsSql(null), new[] { DbQueryParameter.Create("ReportId", reportId) });
 
             foreach (var row in connection.EnumerateValues(_entityDatabaseProvider.GetGroupListsSql(null, null), DbQueryParameter.Create("ReportId", reportId)))
             {
-                yield return CreateGroupList(row, groupListItemBatch);
+                yield return CreateGroupList(row, groupIdsByGroupListId);
             }
         }
 
@@ -389,11 +388,11 @@ namespace Shared.Storage.Reporting.Sql
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var groupListIdParameters = groupListIdBatch.Select((id, i) => DbQueryParameter.Create("GroupListId" + i, id)).ToArray();
-                var groupListItemBatch = GetGroupListItems(connection, _entityDatabaseProvider.GetGroupListItemsSql(groupListIdParameters.Select(p => p.Name)), groupListIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray());
+                var groupIdsByGroupListId = GetGroupListItems(connection, _entityDatabaseProvider.GetGroupListItemsSql(groupListIdParameters.Select(p => p.Name)), groupListIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray());
 
                 foreach (var row in connection.EnumerateValues(_entityDatabaseProvider.GetGroupListsSql(groupListIdParameters.Select(p => p.Name), null), groupListIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray()))
                 {
-                    yield return CreateGroupList(row, groupListItemBatch);
+                    yield return CreateGroupList(row, groupIdsByGroupListId);
                 }
             }
         }
@@ -406,22 +405,22 @@ namespace Shared.Storage.Reporting.Sql
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var keyHashParameters = keyHashBatch.Select((id, i) => DbQueryParameter.Create("KeyHash" + i, id)).ToArray();
+                var keyHashParameters = keyHashBatch.Select((keyHash, i) => DbQueryParameter.Create("KeyHash" + i, keyHash)).ToArray();
                 var groupLists = connection.EnumerateValues(_entityDatabaseProvider.GetGroupListsSql(null, keyHashParameters.Select(p => p.Name)), keyHashParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray()).ToArray();
                 if (!groupLists.Any())
                 {
                     continue;
                 }
 
-                var groupListIdParameters = groupLists.Select(r => r[0].AsInt32()).ToArray().Select((id, i) => DbQueryParameter.Create("GroupListId" + i, id)).ToArray();
-                var groupListItemBatch = GetGroupListItems(
+                var groupListIdParameters = groupLists.Select(r => r[0].AsInt32()).Select((id, i) => DbQueryParameter.Create("GroupListId" + i, id)).ToArray();
+                var groupIdsByGroupListId = GetGroupListItems(
                     connection,
                     _entityDatabaseProvider.GetGroupListItemsSql(groupListIdParameters.Select(p => p.Name)),
                     groupListIdParameters.AppendItem(DbQueryParameter.Create("ReportId", reportId)).ToArray());
 
                 foreach (var row in groupLists)
                 {
-                    yield return CreateGroupList(row, groupListItemBatch);
+                    yield return CreateGroupList(row, groupIdsByGroupListId);
                 }
             }
         }
@@ -488,7 +487,7 @@ namespace Shared.Storage.Reporting.Sql
             };
         }
 
-        private ReportGroupList CreateGroupList(object[] row, Dictionary<int, int[]> groupIdsbyGroupListId)
+        private ReportGroupList CreateGroupList(object[] row, Dictionary<int, int[]> groupIdsByGroupListId)
         {
             return new ReportGroupList
             {
@@ -500,7 +499,7 @@ namespace Shared.Storage.Reporting.Sql
                 Color = row[5].AsString(),
                 IsBillable = row[6].AsNullableBoolean(),
                 CommonId = row[7].AsNullableInt32(),
-                GroupIds = groupIdsbyGroupListId.GetValueOrDefault(row[0].AsInt32()) ?? new int[0],
+                GroupIds = groupIdsByGroupListId.GetValueOrDefault(row[0].AsInt32()) ?? new int[0],
                 SourceId = row[8].AsString(),
                 CurrentChangeId = new RandomSequence(row[9].AsInt32(), row[10].AsInt32()),
                 Other = JsonConvert.DeserializeObject<ExpandoObject>(row[11].AsString())

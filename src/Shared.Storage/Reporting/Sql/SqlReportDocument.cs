@@ -35,8 +35,8 @@ namespace Shared.Storage.Reporting.Sql
 
         public async Task<RandomSequence> GetTimestampAsync(IDatabaseQueryable queryable, CancellationToken cancellationToken)
         {
-            var report = await _documentDatabase.GetAsync<TReportDto>(queryable, DocumentQuery.All.WithIds(_publicReportName), cancellationToken).ConfigureAwait(false);
-            return report.Select(r => RandomSequence.Parse(r.Timestamp)).SingleOrDefault();
+            var reports = await _documentDatabase.GetAsync<TReportDto>(queryable, DocumentQuery.All.WithIds(_publicReportName), cancellationToken).ConfigureAwait(false);
+            return reports.Select(r => RandomSequence.Parse(r.Timestamp)).SingleOrDefault();
         }
 
         /// <summary>Creates the document when <paramref name="timestamp"/> is null, otherwise updates the one with that timestamp; returns its new timestamp.</summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
@@ -20,7 +21,7 @@ namespace Oblatix.ManicTime.Shared.Helpers
             return dictionary.TryGetValue(key, out var value) ? value : default(TValue);
         }
 
-        public static TValue GetOrAdd<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, System.Func<TKey, TValue> createValue)
+        public static TValue GetOrAdd<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> createValue)
         {
             if (!dictionary.TryGetValue(key, out var value))
             {

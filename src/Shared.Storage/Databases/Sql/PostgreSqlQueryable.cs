@@ -158,9 +158,9 @@ namespace Shared.Storage.Databases.Sql
 			await using var batch = new NpgsqlBatch(Connection, Transaction);
 			foreach (var row in rows)
 			{
-				var values = row.Select((value, i) => (
-					Column: value.Key == null ? table.Columns[i] : table.Columns.Single(c => string.Equals(c.Name, value.Key, StringComparison.OrdinalIgnoreCase)),
-					value.Value)).ToArray();
+				var values = row.Select((entry, i) => (
+					Column: entry.Key == null ? table.Columns[i] : table.Columns.Single(c => string.Equals(c.Name, entry.Key, StringComparison.OrdinalIgnoreCase)),
+					entry.Value)).ToArray();
 				var command = new NpgsqlBatchCommand(
 					$"insert into {table.Name} ({string.Join(", ", values.Select(v => v.Column.Name))}) " +
 					$"values ({string.Join(", ", values.Select((v, i) => "@p" + i))})");

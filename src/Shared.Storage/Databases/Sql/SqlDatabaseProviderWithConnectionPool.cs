@@ -16,13 +16,13 @@ namespace Shared.Storage.Databases.Sql
 		public SqlDatabaseProviderWithConnectionPool(
 			Func<SqlConnectionInfo,
 				     DbConnectionPool
-			     > createConnectionPoolFromConnectionString,
+			     > createConnectionPoolFromConnectionInfo,
 			Func<DbConnectionPool, TDatabase
 			     > createDatabaseFromConnectionPool
 		)
 		{
-			_createConnectionPoolFromConnectionString =
-				createConnectionPoolFromConnectionString;
+			_createConnectionPoolFromConnectionInfo =
+				createConnectionPoolFromConnectionInfo;
 			_createDatabaseFromConnectionPool = createDatabaseFromConnectionPool;
 		}
 
@@ -40,7 +40,7 @@ namespace Shared.Storage.Databases.Sql
 
 				connectionPool = _connectionPools.GetOrAdd(
 					connectionInfo.ConnectionPoolKey,
-					(_) => _createConnectionPoolFromConnectionString(connectionInfo)
+					(_) => _createConnectionPoolFromConnectionInfo(connectionInfo)
 				);
 			}
 
@@ -78,7 +78,7 @@ namespace Shared.Storage.Databases.Sql
 			lock (_syncRoot)
 			{
 				if (_isClosed)
-					return Task.FromResult(0);
+					return Task.CompletedTask;
 
 				_isClosed = true;
 
@@ -109,7 +109,7 @@ namespace Shared.Storage.Databases.Sql
 				new ConcurrentDictionary<string, DbConnectionPool>();
 
 		private readonly Func<SqlConnectionInfo, DbConnectionPool>
-			_createConnectionPoolFromConnectionString;
+			_createConnectionPoolFromConnectionInfo;
 
 		private readonly Func<DbConnectionPool, TDatabase> _createDatabaseFromConnectionPool;
 

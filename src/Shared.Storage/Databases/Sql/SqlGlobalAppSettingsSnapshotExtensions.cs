@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -31,11 +32,11 @@ namespace Shared.Storage.Databases.Sql
 						: databaseSettings.Root,
 					databaseSettings.Value.ConnectionPool.MaxConnections,
 					databaseSettings.Value.ConnectionPool.MaxConnectionIdleTime.HasValue
-						? System.TimeSpan.FromSeconds(databaseSettings.Value.ConnectionPool.MaxConnectionIdleTime.Value)
-						: (System.TimeSpan?)null,
+						? TimeSpan.FromSeconds(databaseSettings.Value.ConnectionPool.MaxConnectionIdleTime.Value)
+						: (TimeSpan?)null,
 					databaseSettings.Value.ConnectionPool.MaxConnectionAge.HasValue
-						? System.TimeSpan.FromSeconds(databaseSettings.Value.ConnectionPool.MaxConnectionAge.Value)
-						: (System.TimeSpan?)null
+						? TimeSpan.FromSeconds(databaseSettings.Value.ConnectionPool.MaxConnectionAge.Value)
+						: (TimeSpan?)null
 				)
 				: null;
 

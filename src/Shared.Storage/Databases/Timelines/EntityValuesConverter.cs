@@ -72,8 +72,7 @@ namespace Shared.Storage.Databases.Timelines
 						return new ReadOnlyCollection<object>(list);
 
 					default:
-						object v = ReadValue(reader, first: false);
-						list.Add(v);
+						list.Add(ReadValue(reader, first: false));
 						break;
 				}
 			}
@@ -101,8 +100,7 @@ namespace Shared.Storage.Databases.Timelines
 							);
 						}
 
-						object v = ReadValue(reader, first: false);
-						dict[propertyName] = v;
+						dict[propertyName] = ReadValue(reader, first: false);
 						break;
 
 					case JsonToken.EndObject:

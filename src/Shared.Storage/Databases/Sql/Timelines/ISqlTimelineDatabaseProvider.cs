@@ -43,7 +43,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 		string ContentRowsExistSql(string changeLogKey);
 
 		/// <summary>r[0] LastSequence, r[1] ContentId of the change rows with @FromLastSequence &lt;= LastSequence &lt;= @ToLastSequence.</summary>
-		string GetChangeRows(string changeLogKey);
+		string GetChangeRowsSql(string changeLogKey);
 
 		/// <summary>Inserts the change row (@LastSequence, @ContentId).</summary>
 		string CreateChangeSql(string changeLogKey);

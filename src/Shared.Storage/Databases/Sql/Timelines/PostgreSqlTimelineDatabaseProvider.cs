@@ -71,7 +71,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 		public string ContentRowsExistSql(string changeLogKey) =>
 			$"select exists (select 1 from {GetChangeLogContentTableName(changeLogKey)})";
 
-		public string GetChangeRows(string changeLogKey) =>
+		public string GetChangeRowsSql(string changeLogKey) =>
 			$"select LastSequence, ContentId from {GetChangeLogChangeTableName(changeLogKey)} " +
 			"where LastSequence between @FromLastSequence and @ToLastSequence";
 

@@ -100,8 +100,8 @@ namespace Shared.Storage.Databases.Sql.Timelines
                 {
                     throw new ArgumentNullException(nameof(singleInstanceKey));
                 }
-                var timeline = await _timelineCache.GetAsync(OpenEntityCacheConnection, null, cancellationToken).ConfigureAwait(false);
-                return timeline.SingleOrDefault(t => t.SingleInstanceKey == singleInstanceKey);
+                var timelines = await _timelineCache.GetAsync(OpenEntityCacheConnection, null, cancellationToken).ConfigureAwait(false);
+                return timelines.SingleOrDefault(t => t.SingleInstanceKey == singleInstanceKey);
             }
         }
 
@@ -939,8 +939,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
                             var newContentId = await CreateContentAsync(
                                     transaction, changeLogKey, new[] { changesToStay }, cancellationToken)
                                 .ConfigureAwait(false);
-                            var newChangeRow = new ChangeRow(changeRow.LastSequence, newContentId);
-                            changeRowsToCreate.Add(newChangeRow);
+                            changeRowsToCreate.Add(new ChangeRow(changeRow.LastSequence, newContentId));
                         }
                     }
                 }
@@ -976,13 +975,13 @@ namespace Shared.Storage.Databases.Sql.Timelines
             }
         }
 
-        private async Task AddChangeRowsAsync(IDatabaseTransaction transaction, string changeLogKey, ChangeRow[] changes, CancellationToken cancellationToken)
+        private async Task AddChangeRowsAsync(IDatabaseTransaction transaction, string changeLogKey, ChangeRow[] changeRows, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var insertSql = _timelineDatabaseProvider.CreateChangeSql(changeLogKey);
-            foreach (var change in changes)
+            foreach (var changeRow in changeRows)
             {
-                await transaction.ExecuteNonQueryAsync(insertSql, new[] { DbQueryParameter.Create("LastSequence", change.LastSequence), DbQueryParameter.Create("ContentId", change.ContentId) }, cancellationToken).ConfigureAwait(false);
+                await transaction.ExecuteNonQueryAsync(insertSql, new[] { DbQueryParameter.Create("LastSequence", changeRow.LastSequence), DbQueryParameter.Create("ContentId", changeRow.ContentId) }, cancellationToken).ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
             }
         }
@@ -1169,7 +1168,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 
         private ChangeRow[] GetChangeRows(IDatabaseQueryable queryable, string changeLogKey, int fromLastSequence, int toLastSequence)
         {
-            var sql = _timelineDatabaseProvider.GetChangeRows(changeLogKey);
+            var sql = _timelineDatabaseProvider.GetChangeRowsSql(changeLogKey);
             return queryable.EnumerateValues(sql, 
                     DbQueryParameter.Create("FromLastSequence", fromLastSequence), 
                     DbQueryParameter.Create("ToLastSequence", toLastSequence))
@@ -1297,15 +1296,15 @@ namespace Shared.Storage.Databases.Sql.Timelines
             Dictionary<TimelineDto, TimelineChangeLogDto[]> changeLogsByTimeline, 
             Dictionary<string, ChangeLog> changeLogs)
         {
-            foreach (var timeline in changeLogsByTimeline)
+            foreach (var timelineWithChangeLogs in changeLogsByTimeline)
             {
-                foreach (var timelineChangeLog in timeline.Value)
+                foreach (var timelineChangeLog in timelineWithChangeLogs.Value)
                 {
                     if (changeLogs.GetValueOrDefault(timelineChangeLog.ChangeLogKey) == null)
                     {
                         throw new DBConcurrencyException(
-                            "Change log for timeline not found. Timeline: '" + timeline.Key.TimelineKey + "', "
-                            + $"{timeline.Key.OwnerId}, '{timeline.Key.Schema.Type.Name}'; "
+                            "Change log for timeline not found. Timeline: '" + timelineWithChangeLogs.Key.TimelineKey + "', "
+                            + $"{timelineWithChangeLogs.Key.OwnerId}, '{timelineWithChangeLogs.Key.Schema.Type.Name}'; "
                             + $"ChangeLog: '{timelineChangeLog.ChangeLogKey}'");
                     }
                 }
@@ -1317,14 +1316,10 @@ namespace Shared.Storage.Databases.Sql.Timelines
             using (Profiler.Task("GetChangesAsync.Sequences"))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                SqlChangeLog[] changeLogs;
-                IEnumerable<int> intersto;
-                ContentSequenceCalculator contentSequenceCalculator;
-                IEnumerable<T> changes;
                 using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    changeLogs = await GetChangeLogsAsync(connection, new[] { changeLogKey }, cancellationToken).ConfigureAwait(false);
+                    var changeLogs = await GetChangeLogsAsync(connection, new[] { changeLogKey }, cancellationToken).ConfigureAwait(false);
                     var changeLog = changeLogs.SingleOrDefault();
                     if (changeLog == null)
                     {
@@ -1334,11 +1329,11 @@ namespace Shared.Storage.Databases.Sql.Timelines
                     {
                         return new T[0];
                     }
-                    intersto = sortedDistinctSequences.SkipWhile(s => s < changeLog.ChangeLog.CommitedRange.From.Sequence)
+                    var sequencesInCommitedRange = sortedDistinctSequences.SkipWhile(s => s < changeLog.ChangeLog.CommitedRange.From.Sequence)
                         .TakeWhile(s => s <= changeLog.ChangeLog.CommitedRange.To.Sequence);
-                    contentSequenceCalculator = new ContentSequenceCalculator(changeLog.ContentSize);
+                    var contentSequenceCalculator = new ContentSequenceCalculator(changeLog.ContentSize);
 
-                    changes = EnumerateChanges(connection, changeLogKey, changeLog.ChangeLog.CommitedRange.To.Sequence, contentSequenceCalculator, intersto, cacheChanges, cancellationToken)
+                    var changes = EnumerateChanges(connection, changeLogKey, changeLog.ChangeLog.CommitedRange.To.Sequence, contentSequenceCalculator, sequencesInCommitedRange, cacheChanges, cancellationToken)
                         .Select(select);
 
                     if (take != null)

@@ -100,7 +100,7 @@ namespace Shared.Storage.AppSettings
         private IEnumerable<(ScopedSettingsId Id, string Content)> GetScopedSettingsContent(ScopedDynamicSettings settings)
         {
             return settings.Settings.GetAllRootKeys()
-                .Select(k => (new ScopedSettingsId(settings.Scope, k), DynamicSettingsSerializer.Serialize((object)settings.Settings.Get(k))));
+                .Select(k => (new ScopedSettingsId(settings.Scope, k), DynamicSettingsSerializer.Serialize(settings.Settings.Get(k))));
         }
 
         private ScopedDynamicSettings[] CreateScopedSettings(IEnumerable<ScopedSettings> settings)

@@ -27,7 +27,7 @@ namespace Shared.Storage.AppSettings
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
-            return Task.FromResult(0);
+            return Task.CompletedTask;
         }
     }
 }

@@ -27,20 +27,20 @@ namespace Shared.Storage.DocumentCaching
             _maxAge = maxAge;
         }
 
-        public async Task<T> GetSingleAsync(Func<CancellationToken, Task<EntityCacheDatabaseConnection>> openConnetionAsync, TId entityId, CancellationToken cancellationToken)
+        public async Task<T> GetSingleAsync(Func<CancellationToken, Task<EntityCacheDatabaseConnection>> openConnectionAsync, TId entityId, CancellationToken cancellationToken)
         {
             using var profilerTask = Profiler.Task(TaskNameGetSingle);
 
-            var entities = await GetAsync(openConnetionAsync, new[] { entityId }, cancellationToken).ConfigureAwait(false);
+            var entities = await GetAsync(openConnectionAsync, new[] { entityId }, cancellationToken).ConfigureAwait(false);
             return entities.FirstOrDefault();
         }
 
-        public async Task<T[]> GetAsync(Func<CancellationToken, Task<EntityCacheDatabaseConnection>> openConnetionAsync, TId[] entityIds, CancellationToken cancellationToken)
+        public async Task<T[]> GetAsync(Func<CancellationToken, Task<EntityCacheDatabaseConnection>> openConnectionAsync, TId[] entityIds, CancellationToken cancellationToken)
         {
             using var profilerTask = Profiler.Task(TaskNameGet);
 
             if (_cacheEnabled == false)
-                return await GetEntitiesFromDb(openConnetionAsync, entityIds).ConfigureAwait(false);
+                return await GetEntitiesFromDb(openConnectionAsync, entityIds).ConfigureAwait(false);
 
             lock (_syncRoot)
             {
@@ -50,7 +50,7 @@ namespace Shared.Storage.DocumentCaching
 
             using (await _asyncLock.LockAsync(cancellationToken).ConfigureAwait(false))
             {
-                using var profilerTask2 = Profiler.Task("EntityCache.Get (inside update lock)");
+                using var updateLockProfilerTask = Profiler.Task("EntityCache.Get (inside update lock)");
 
                 lock (_syncRoot)
                 {
@@ -72,12 +72,12 @@ namespace Shared.Storage.DocumentCaching
                     {
                         Profiler.Info("InvalidatedEntities", invalidatedEntities.Length.ToString());
 
-                        dbTimestamps = await GetTimestampsFromDb(openConnetionAsync, invalidatedEntities.Select(d => d.Key).ToArray()).ConfigureAwait(false);
+                        dbTimestamps = await GetTimestampsFromDb(openConnectionAsync, invalidatedEntities.Select(d => d.Key).ToArray()).ConfigureAwait(false);
                         entitiesToDelete = invalidatedEntities.Select(kv => kv.Key).Except(dbTimestamps.Keys).ToHashSet();
                     }
                     else
                     {
-                        dbTimestamps = await GetTimestampsFromDb(openConnetionAsync, null).ConfigureAwait(false);
+                        dbTimestamps = await GetTimestampsFromDb(openConnectionAsync, null).ConfigureAwait(false);
                         Profiler.Info("DbTimestamps", dbTimestamps.Count.ToString());
                         entitiesToDelete = _entityById.Keys.Where(tk => !dbTimestamps.ContainsKey(tk)).ToHashSet();
                     }
@@ -94,7 +94,7 @@ namespace Shared.Storage.DocumentCaching
                     T[] updatedEntitiesOrNew;
                     if (entitiesToUpdateOrAdd.Any())
                     {
-                        updatedEntitiesOrNew = await GetEntitiesFromDb(openConnetionAsync, entitiesToUpdateOrAdd.ToArray());
+                        updatedEntitiesOrNew = await GetEntitiesFromDb(openConnectionAsync, entitiesToUpdateOrAdd.ToArray());
                         entitiesToUpdateOrAdd.Except(updatedEntitiesOrNew.Select(t => _getId(t))).Each(tk => { entitiesToDelete.Add(tk); });
                     }
                     else
@@ -120,7 +120,7 @@ namespace Shared.Storage.DocumentCaching
             }
         }
 
-        private async Task<Dictionary<TId, RandomSequence>> GetTimestampsFromDb(Func<CancellationToken, Task<EntityCacheDatabaseConnection>> openConnetionAsync, TId[] entityIds)
+        private async Task<Dictionary<TId, RandomSequence>> GetTimestampsFromDb(Func<CancellationToken, Task<EntityCacheDatabaseConnection>> openConnectionAsync, TId[] entityIds)
         {
             if (entityIds?.Length == 0)
                 return new Dictionary<TId, RandomSequence>();
@@ -130,11 +130,11 @@ namespace Shared.Storage.DocumentCaching
             if (entityIds == null)
                 Profiler.Info("All");
 
-            using var connection = await openConnetionAsync(CancellationToken.None).ConfigureAwait(false);
+            using var connection = await openConnectionAsync(CancellationToken.None).ConfigureAwait(false);
             return await _getTimestampsFromDb(connection.Connection, entityIds?.Length > 100 ? null : entityIds, CancellationToken.None).ConfigureAwait(false);
         }
 
-        private async Task<T[]> GetEntitiesFromDb(Func<CancellationToken, Task<EntityCacheDatabaseConnection>> openConnetionAsync, TId[] entityIds)
+        private async Task<T[]> GetEntitiesFromDb(Func<CancellationToken, Task<EntityCacheDatabaseConnection>> openConnectionAsync, TId[] entityIds)
         {
             if (entityIds?.Length == 0)
                 return new T[0];
@@ -144,7 +144,7 @@ namespace Shared.Storage.DocumentCaching
             if (entityIds == null)
                 Profiler.Info("All");
 
-            using var connection = await openConnetionAsync(CancellationToken.None).ConfigureAwait(false);
+            using var connection = await openConnectionAsync(CancellationToken.None).ConfigureAwait(false);
             return await _getEntitiesFromDb(connection.Connection, entityIds?.Length > 100 ? null : entityIds, CancellationToken.None).ConfigureAwait(false);
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Shared.Storage.DatabaseVersioning;
 
@@ -19,7 +20,7 @@ namespace Shared.Storage.DatabaseInitialization.Sql
         return DatabaseVersionCheckResult.IncompatibleVersion;
       }
 
-      var lastUseVersion = lastUseRow == null ? null : System.Version.Parse(lastUseRow.Details.DatabaseVersion);
+      var lastUseVersion = lastUseRow == null ? null : Version.Parse(lastUseRow.Details.DatabaseVersion);
 
       if (latestVersionRow.Version >= updaters.Last().Version && !updaters.Any(u => lastUseVersion != null && u.Version > lastUseVersion && u.ContainsPatch))
       {
@@ -31,7 +32,7 @@ namespace Shared.Storage.DatabaseInitialization.Sql
     public static ISqlDatabaseVersionUpdater[] GetUpgraders(DatabaseVersionRow latestVersionRow, DatabaseLastUseRow lastUseRow, ISqlDatabaseVersionUpdater[] updaters)
     {
       var checkVersion = lastUseRow != null ?
-        System.Version.Parse(lastUseRow.Details.DatabaseVersion) :
+        Version.Parse(lastUseRow.Details.DatabaseVersion) :
         latestVersionRow?.Version;
       return updaters.Where(t => checkVersion == null || t.Version > checkVersion).ToArray();
     }

@@ -324,12 +324,12 @@ namespace Shared.Storage.DocumentDb
 
         private RandomSequence GetEntityTimestamp(TEntity entity)
         {
-            return !Equals(entity, null) ? _configuration.GetEntityTimestamp(entity) : (RandomSequence)null;
+            return !Equals(entity, null) ? _configuration.GetEntityTimestamp(entity) : null;
         }
 
         private DateTime? GetEntityUpdatedUtcTime(TEntity entity)
         {
-            return !object.Equals(entity, null) ? _configuration.GetEntityUpdatedUtcTime(entity) : (DateTime?)null;
+            return !Equals(entity, null) ? _configuration.GetEntityUpdatedUtcTime(entity) : (DateTime?)null;
         }
 
         private async Task<EntityCacheDatabaseConnection> OpenEntityCacheConnection(

@@ -55,7 +55,7 @@ namespace Shared.Storage.DocumentDb.Sql
             string id = sequenceName == null ? (row.Metadata.Id ?? "0") : (await _sequence.GetNextValueAsync(_transaction, sequenceName, 1, true, cancellationToken).ConfigureAwait(false)).ToString();
             DateTime updatedUtcTime = UtcNow();
             
-            (await _transaction.ExecuteNonQueryAsync(_documentDatabaseProvider.CreateDocumentSql(),
+            await _transaction.ExecuteNonQueryAsync(_documentDatabaseProvider.CreateDocumentSql(),
                 new[]
                 {
                     DbQueryParameter.Create("Id", id),
@@ -67,7 +67,7 @@ namespace Shared.Storage.DocumentDb.Sql
                     DbQueryParameter.Create("Content", row.Content),
                     DbQueryParameter.Create("DocumentType", documentType)
                 }, cancellationToken
-            ).ConfigureAwait(false)).AsInt32();
+            ).ConfigureAwait(false);
 
             return new DocumentMetadata(id, key, row.Metadata.Index, row.Metadata.Owner, updatedUtcTime, newTimestamp);
         }
@@ -125,7 +125,7 @@ namespace Shared.Storage.DocumentDb.Sql
             {
                 string sql = _documentDatabaseProvider.DeleteDocumentSql(batch);
                 DbQueryParameter[] parameters = _queryHelper.EnumerateParameters(documentType, batch).ToArray();
-                rowsAffected += (await _transaction.ExecuteNonQueryAsync(sql, parameters, cancellationToken).ConfigureAwait(false)).AsInt32();
+                rowsAffected += await _transaction.ExecuteNonQueryAsync(sql, parameters, cancellationToken).ConfigureAwait(false);
             }
             return rowsAffected;
         }

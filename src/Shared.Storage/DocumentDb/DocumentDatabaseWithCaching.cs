@@ -18,7 +18,7 @@ namespace Shared.Storage.DocumentDb
         private readonly ISqlDatabase _database;
         private readonly DocumentDatabaseWithCachingConfiguration<TEntity, TEntityId, TDocument> _configuration;
 
-        private readonly Task<IDisposable> NoLockTask = Task.FromResult<IDisposable>(null);
+        private readonly Task<IDisposable> _noLockTask = Task.FromResult<IDisposable>(null);
 
         public DocumentDatabaseWithCaching(
             SqlDocumentDatabase sqlDocumentDatabase,
@@ -103,7 +103,7 @@ namespace Shared.Storage.DocumentDb
                                 await _documentDatabase.DeleteAsync(transaction, command.Entity, cancellationToken).ConfigureAwait(false);
                                 break;
                             default:
-                                throw new ArgumentOutOfRangeException("Type", $@"Invalid entity type: {command.Type}");
+                                throw new ArgumentOutOfRangeException("Type", $"Invalid entity type: {command.Type}");
                         }
                     }
                     transaction.Commit();
@@ -129,7 +129,7 @@ namespace Shared.Storage.DocumentDb
         {
             if (!_configuration.WriteLockingEnabled)
             {
-                return NoLockTask;
+                return _noLockTask;
             }
             return _writeLock.LockAsync(_configuration.CreateDocumentId(_configuration.GetEntityId(entity)), cancellationToken);
         }
@@ -138,7 +138,7 @@ namespace Shared.Storage.DocumentDb
         {
             if (!_configuration.WriteLockingEnabled)
             {
-                return NoLockTask;
+                return _noLockTask;
             }
 
             var locks = new List<IDisposable>();

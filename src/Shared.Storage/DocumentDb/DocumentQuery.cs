@@ -116,7 +116,7 @@ namespace Shared.Storage.DocumentDb
             }
             var fieldWithExceedNoOfEntities = fields.Single(x => x.Item1?.Length > 100);
             return fieldWithExceedNoOfEntities.Item1.Batch(100)
-                .Select(entryWithExceededLimit => fieldWithExceedNoOfEntities.Item2(entryWithExceededLimit)).ToArray();
+                .Select(batch => fieldWithExceedNoOfEntities.Item2(batch)).ToArray();
         }
     }
 }

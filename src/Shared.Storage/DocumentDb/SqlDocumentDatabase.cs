@@ -150,7 +150,7 @@ namespace Shared.Storage.DocumentDb
                 var sequenceName = _mapper.GetConfiguration<T>().ActualSequenceName;
                 return sequenceName != null
                     ? await _sequence.GetCurrentValueAsync(queryable, sequenceName, cancellationToken).ConfigureAwait(false)
-                    : (int?)null;
+                    : null;
             }
         }
     }

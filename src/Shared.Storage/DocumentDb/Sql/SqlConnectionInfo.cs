@@ -19,11 +19,11 @@ namespace Shared.Storage.DocumentDb.Sql
 
         public override string ToString()
         {
-            var connectionString = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
+            var builder = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
             foreach (var passwordKey in new[] { "Password", "Pwd", "Psw" })
-                if (connectionString.ContainsKey(passwordKey))
-                    connectionString[passwordKey] = "*****";
-            return "ConnectionString: " + connectionString + ", Password: " + (Password == null ? null : "*****");
+                if (builder.ContainsKey(passwordKey))
+                    builder[passwordKey] = "*****";
+            return "ConnectionString: " + builder + ", Password: " + (Password == null ? null : "*****");
         }
 
         public SqlConnectionInfo WithPassword(string password) => new SqlConnectionInfo(

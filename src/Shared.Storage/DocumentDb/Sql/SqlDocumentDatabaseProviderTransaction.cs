@@ -148,8 +148,8 @@ namespace Shared.Storage.DocumentDb.Sql
 
         private static DateTime UtcNow()
         {
-            // ReSharper disable once UselessBinaryOperation
             DateTime time = DateTime.UtcNow;
+            // ReSharper disable once UselessBinaryOperation
             return new DateTime(time.Year, time.Month, time.Day, time.Hour, time.Minute, time.Second, time.Millisecond / 10 * 10, time.Kind);
         }
     }

@@ -19,7 +19,7 @@ namespace Shared.Storage.DocumentDb.Sql
 
         public Task<DocumentRow[]> QueryAsync(IDatabaseQueryable queryable, string documentType, DocumentQuery query, CancellationToken cancellationToken)
         {
-            return Task.Run(() => DoBatchQuery(query, documentType, queryable, _documentDatabaseProvider.QuerySql, CreateDocument, cancellationToken), cancellationToken);
+            return Task.Run(() => DoBatchQuery(query, documentType, queryable, _documentDatabaseProvider.QuerySql, CreateDocumentRow, cancellationToken), cancellationToken);
         }
 
         public Task<DocumentMetadata[]> QueryMetadataAsync(IDatabaseQueryable queryable, string documentType, DocumentQuery query, CancellationToken cancellationToken)
@@ -78,7 +78,7 @@ namespace Shared.Storage.DocumentDb.Sql
             }
         }
 
-        private DocumentRow CreateDocument(object[] row)
+        private DocumentRow CreateDocumentRow(object[] row)
         {
             return new DocumentRow(row[6].AsString(), CreateDocumentMetadata(row));
         }
